@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using DaldaRia.Core;
+using DaldaRia.Core.Caldera;
+using DaldaRia.Core.Orders;
+using Button = System.Windows.Controls.Button;
+using MessageBox = System.Windows.MessageBox;
+
+
+namespace DaldaRia.App;
+
+public partial class MainWindow : Window
+{
+    /// <summary>Controlla gli ordini da inviare contro le offerte aperte proprie
+    /// di segno opposto, rileggendo book e offerte aperte (o usando l'ultima
+    /// lettura se non riescono).</summary>
+    private async Task<(bool Blocked, string? Warning)> WashTradeConflictAsync(List<string> csv)
+    {
+        var lines = OrderFile.Parse(new[] { "Societa;Prodotto;Operazione;Quantita;Prezzo" }.Concat(csv).ToList());
+        List<BookRow> book;
+        try
+        {
+            book = await CalderaApi.GetBookAsync(_client.Main);
+        }
+        catch (Exception ex) when (ex is CalderaException or HttpRequestException or TaskCanceledException)
+        {
+            book = _live.Snapshot.Book;
+            Log($"Book non riletto ({ex.Message}): controllo sull'ultima lettura");
+        }
+        var open = new List<OpenOrder>();
+        foreach (var code in lines.Select(l => l.Company).Distinct())
+        {
+            var op = _client.Operators.First(o => o.Code == code);
+            try
+            {
+                var session = await _client.SessionForAsync(code);
+                open.AddRange(await CalderaApi.GetOpenOrdersAsync(session, op));
+            }
+            catch (Exception ex) when (ex is CalderaException or HttpRequestException or TaskCanceledException)
+            {
+                open.AddRange(_live.Snapshot.Open.Where(o => o.Company == code));
+                Log($"Transazioni aperte di {op.Name} non rilette ({ex.Message}): controllo sull'ultima lettura");
+            }
+        }
+        var conflicts = WashTrade.FindAgainstOpen(lines.Select(l => (l, ReferencePrice(l, book))), open, book);
+        if (conflicts.Count == 0)
+            return (false, null);
+        var uncovered = conflicts.Where(c => !c.Covered).ToList();
+        if (uncovered.Count > 0)
+        {
+            var items = uncovered.Select(c => Describe(c, book)).ToList();
+            Log($"Esegui subito: ordini bloccati per possibile wash trading contro offerte aperte ({string.Join("; ", items)})");
+            Dialogs.ErrorBold(this, WashTrade.Headline, WashTrade.Body(WashTrade.OpenMessage(items)), Lang.T("Esegui subito", "Send now"));
+            return (true, null);
+        }
+        var items2 = conflicts.Select(c => Describe(c, book)).ToList();
+        Log($"Esegui subito: offerte aperte proprie di segno opposto, ma book con offerte di altri operatori sufficienti ({string.Join("; ", items2)})");
+        var advice = WashTrade.CoveredWarning + "\n\n" + string.Join("\n", items2.Select(i => "• " + i));
+        return (false, advice);
+    }
+}

@@ -1,0 +1,12 @@
+using System.Runtime.CompilerServices;
+using App.Text;
+
+namespace DaldaRia.Core.Orders;
+
+// One user order line. A=Acquisto (buy), V=Vendita (sell); empty price → market order
+// priced from the book. Row is the 1-based source line (0 = none).
+public sealed record OrderLine(string Company, string Product, char Type, decimal Quantity, decimal? Price, int Row = 0)
+{
+    public bool IsMarket => Price is null;
+    public string TypeText => Type is 'A' ? StringTable.CachedText327() : StringTable.CachedText326();
+}

@@ -1,0 +1,24 @@
+namespace DaldaRia.Core;
+
+/// Lingua dell'interfaccia: italiano o inglese.
+public static class Lang
+{
+    public const string Italian = "it";
+    public const string English = "en";
+
+    static bool _english;
+
+    public static bool IsEnglish
+    {
+        get => _english;
+        private set => _english = value;
+    }
+
+    public static void Set(string code) =>
+        IsEnglish = string.Equals(code, English, StringComparison.OrdinalIgnoreCase);
+
+    public static string T(string it, string en) => IsEnglish ? en : it;
+
+    public static System.Globalization.CultureInfo Culture =>
+        System.Globalization.CultureInfo.GetCultureInfo(IsEnglish ? "en-GB" : "it-IT");
+}

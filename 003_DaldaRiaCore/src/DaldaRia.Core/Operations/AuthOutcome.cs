@@ -1,0 +1,16 @@
+namespace DaldaRia.Core.Operations;
+
+/// <summary>
+/// The result of one authorization step for a single project.
+/// </summary>
+public enum AuthOutcome
+{
+    /// <summary>The app was already registered.</summary>
+    AlreadyRegistered,
+
+    /// <summary>The app was already authorized.</summary>
+    AlreadyAuthorized,
+
+    /// <summary>The app has been authorized.</summary>
+    Authorized,
+}

@@ -1,0 +1,169 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using DaldaRia.Core.Logging;
+using DaldaRia.Core.Orders;
+
+namespace DaldaRia.Core.Setup;
+
+/// <summary>
+/// A meglévő <c>logs/</c>, <c>archive/</c> és <c>work/</c> fájlokat
+/// cégenkénti almappákba osztja. Dry-run esetén csak naplózza, mit tenne.
+/// </summary>
+public static class HistorySplit
+{
+    private static readonly string[] SystemNoiseOrders =
+    {
+
+        "rendszer@mail.example",
+        "gep1@mail.example",
+        "gep2@mail.example",
+        "gep3@mail.example",
+        "ertesito@mail.example",
+        "gep4@mail.example",
+        "gep5@mail.example"
+    };
+
+    private static readonly string[] WorkPrefixes =
+    {
+        "[-_]\\d{4}_FINAL$",
+        "[-_]\\d{4}_FINAL - Refactorization Task Pack$",
+        "[-_]\\d+\\.\\d+_FINAL",
+    };
+
+    public static void Run(bool dryRun, FileLog log)
+    {
+        var folders = CompanyFolders.Load();
+        if (folders.Count == 0)
+        {
+            throw new System.InvalidOperationException(
+                "nincs config/cegek.csv — ehhez szükséges.");
+        }
+
+        log.Write(
+            $"hist-split: {(dryRun ? "SZIMULÁCIÓ (DRY-RUN)" : "MÉGIS VÉGREHAJT")}, céglista: "
+            + string.Join(", ", folders.Values));
+
+        var rules =
+            folders
+            .Select(kv =>
+                (Work: kv.Value, Re: new Regex(
+                    $@"(^|[^A-Za-z0-9])({Regex.Escape(kv.Key)}|{Regex.Escape(Normalize(kv.Value))})([^A-Za-z0-9]|$)",
+                    RegexOptions.IgnoreCase)))
+            .ToList();
+
+        // ---- 1) logs/*.log → logs/<cég>/ ----
+
+        int LogHit = 0, LogFile = 0;
+        foreach (var path in Directory.GetFiles(AppPaths.Logs, "*.log").Order())
+        {
+            string fileName = Path.GetFileName(path);
+            if (SystemNoiseOrders.Any(e =>
+                    fileName.StartsWith(e + "_", System.StringComparison.OrdinalIgnoreCase)))
+            {
+                continue;
+            }
+            var lines = File.ReadAllLines(path, Encoding.UTF8);
+            var orderParts = lines
+                .Select(line => rules
+                    .Where(p => p.Re.IsMatch(line))
+                    .Select(p => p.Work)
+                    .ToList())
+                .ToList();
+            var candidates =
+                orderParts.SelectMany(p => p).Distinct().ToList();
+            if (candidates.Count == 0)
+            {
+                continue;
+            }
+            LogHit++;
+            foreach (var work in candidates)
+            {
+            string dest = Path.Combine(
+                CompanyFolders.LogDir(work), fileName);
+            if (File.Exists(dest))
+            {
+            continue;
+            }
+            var writeLines = lines
+            .Where((_, ln) =>
+                orderParts[ln].Count != 1 ||
+                orderParts[ln][0] == work)
+            .ToList();
+            LogFile++;
+            log.Write(
+                $"  log: {fileName} → {work}/  " +
+                $"(áttöltve {writeLines.Count}/{lines.Length} sor)");
+            if (!dryRun)
+            {
+            Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+            File.WriteAllLines(dest, writeLines, new UTF8Encoding(true));
+            }
+            }
+        }
+
+        // ---- 2) archive/*.csv → archive/<cég>/ ----
+
+        int ArchHit = 0;
+        foreach (var path in Directory.GetFiles(
+            AppPaths.Archive, "*.csv").Order())
+        {
+        var work = OrderFile.ReadRawLines(path)
+        .Select(line => CompanyFolders.NameFor(
+            line.Split(';', ',')[0].Trim().Trim('"')))
+        .Distinct()
+        .ToList();
+        log.Write(
+        $"  archív: {Path.GetFileName(path)} → "
+        + (work.Count == 0 ? "(egy sem)" : string.Join(", ", work)));
+        if (work.Count != 0)
+        {
+        ArchHit++;
+        if (!dryRun)
+        {
+        CompanyFolders.ArchiveOrders(
+        path, Path.GetFileNameWithoutExtension(path), null);
+        }
+        }
+        }
+
+        // ---- 3) work/* → work/<cég>/ ----
+
+        int WorkHit = 0;
+        foreach (var path in Directory.GetFiles(
+            AppPaths.Work).Order())
+        {
+            string fileName = Path.GetFileName(path);
+            string? prefix = WorkPrefixes.FirstOrDefault(
+                    p => fileName.StartsWith(p, System.StringComparison.Ordinal));
+            if (prefix == null)
+            {
+                continue;
+            }
+            string key = fileName.Substring(prefix.Length).Split('_')[0];
+            if (!folders.TryGetValue(key, out var work))
+            {
+                log.Write(
+                    $"  work: {fileName} — ismeretlen cégkód: {key}, kihagyva.");
+                continue;
+            }
+            WorkHit++;
+            string dest = Path.Combine(
+                CompanyFolders.WorkDir(work), fileName);
+            if (!dryRun && !File.Exists(dest))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+                File.Move(path, dest);
+            }
+        }
+
+        log.Write(
+            $"hist-split: {LogFile} sor / {LogHit} log-fájl, "
+            + $"{ArchHit} archívum-fájl, {WorkHit} work-fájl.");
+    }
+
+    private static string Normalize(string s) =>
+        Regex.Replace(s.Trim(), @"[\s_-]+", " ", RegexOptions.IgnoreCase)
+            .Trim();
+}
