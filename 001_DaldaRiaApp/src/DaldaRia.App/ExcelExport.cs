@@ -1,3 +1,4 @@
+using System.IO;
 using ClosedXML.Excel;
 using DaldaRia.Core;
 using DaldaRia.Core.Caldera;

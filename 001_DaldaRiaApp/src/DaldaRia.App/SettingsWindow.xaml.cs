@@ -35,12 +35,12 @@ public partial class SettingsWindow : Window
     /// folder, so it could not create the tasks without replacing the real program's.
     /// </summary>
     private static bool IsTestInstance =>
-        !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DALDARIA_DATA"));
+        !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DALDARIA_HOME"));
 
     public SettingsWindow(bool firstRun)
     {
         InitializeComponent();
-        TxtVersion.Text = Lang.T("Versione in uso: ", "Version in use: ") + Updates.UpdateService.CurrentVersion();
+        TxtVersion.Text = Lang.T("Versione in uso: ", "Version in use: ") + Core.Updates.UpdateService.CurrentVersion();
         _firstRun = firstRun;
         _cfg = ConfigStore.Load();
         if (firstRun)
@@ -389,7 +389,7 @@ public partial class SettingsWindow : Window
         BtnUpdates.IsEnabled = false;
         try
         {
-            await Updater.CheckAndOfferAsync(this, manual: true, blocked: Updater.BlockReason,
+            await Updater.CheckAndOfferAsync(this, manual: true, mayInstallNow: Updater.BlockReason,
                 log: m =>
                 {
                     if (Application.Current.MainWindow is MainWindow main)

@@ -44,7 +44,7 @@ public partial class MainWindow : Window
             }
             catch (Exception ex) when (ex is CalderaException or HttpRequestException or TaskCanceledException)
             {
-                open.AddRange(_live.Snapshot.Open.Where(o => o.Company == code));
+                open.AddRange(_live.Snapshot.Open.Where(o => o.OperatorCode == code));
                 Log($"Transazioni aperte di {op.Name} non rilette ({ex.Message}): controllo sull'ultima lettura");
             }
         }
@@ -54,14 +54,23 @@ public partial class MainWindow : Window
         var uncovered = conflicts.Where(c => !c.Covered).ToList();
         if (uncovered.Count > 0)
         {
-            var items = uncovered.Select(c => Describe(c, book)).ToList();
+            var items = uncovered.Select(Describe).ToList();
             Log($"Esegui subito: ordini bloccati per possibile wash trading contro offerte aperte ({string.Join("; ", items)})");
             Dialogs.ErrorBold(this, WashTrade.Headline, WashTrade.Body(WashTrade.OpenMessage(items)), Lang.T("Esegui subito", "Send now"));
             return (true, null);
         }
-        var items2 = conflicts.Select(c => Describe(c, book)).ToList();
+        var items2 = conflicts.Select(Describe).ToList();
         Log($"Esegui subito: offerte aperte proprie di segno opposto, ma book con offerte di altri operatori sufficienti ({string.Join("; ", items2)})");
         var advice = WashTrade.CoveredWarning + "\n\n" + string.Join("\n", items2.Select(i => "• " + i));
         return (false, advice);
     }
+
+    /// <summary>Prezzo con cui l'ordine entrerebbe: quello fisso, altrimenti il miglior prezzo del book letto ± delta.</summary>
+    private decimal? ReferencePrice(OrderLine l, List<BookRow> book) =>
+        l.Price ?? (book.FirstOrDefault(b => b.Product == l.Product) is { } row ? (l.Type == 'A' ? row.AskPrice + Delta : row.BidPrice - Delta) : null);
+
+    /// <summary>Un ordine contro un'offerta aperta propria di segno opposto, con le offerte di altri operatori nel book.</summary>
+    private string Describe(WashTrade.OpenConflict f) =>
+        Lang.T($"{CompanyName(f.Company)}: {(f.NewType == 'A' ? "ACQUISTO" : "VENDITA")} {ItNumber.Format(f.NewQty)} MW di {f.Product} a {ItNumber.Format(f.NewPrice)} - propria offerta aperta {f.OfferId} in {(f.NewType == 'A' ? "vendita" : "acquisto")} a {ItNumber.Format(f.OpenPrice)} - nel book {ItNumber.Format(f.OthersQty)} MW di altri operatori in {(f.NewType == 'A' ? "vendita" : "acquisto")}{(f.BestPrice.HasValue && f.OthersQty > 0 ? " a " + ItNumber.Format(f.BestPrice.Value) : "")}",
+               $"{CompanyName(f.Company)}: {(f.NewType == 'A' ? "BUY" : "SELL")} {ItNumber.Format(f.NewQty)} MW of {f.Product} at {ItNumber.Format(f.NewPrice)} - own open {(f.NewType == 'A' ? "sell" : "buy")} offer {f.OfferId} at {ItNumber.Format(f.OpenPrice)} - in the book {ItNumber.Format(f.OthersQty)} MW of other operators on the {(f.NewType == 'A' ? "sell" : "buy")} side{(f.BestPrice.HasValue && f.OthersQty > 0 ? " at " + ItNumber.Format(f.BestPrice.Value) : "")}");
 }

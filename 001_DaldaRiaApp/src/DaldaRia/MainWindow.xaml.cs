@@ -49,7 +49,7 @@ public partial class MainWindow : Window
         _updatingAct = false;
         UpdateDeltaView();
 
-        if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DALDARIA_DATA")))
+        if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DALDARIA_HOME")))
         {
             TxtPreview.Text = Lang.T(
                 $"PROVA: cartella dati {AppPaths.Root}. Gli invii immediati, le modifiche e le revoche vanno davvero al GME; gli ordini programmati restano in questa cartella e nessuna attività pianificata li invia.",
@@ -252,15 +252,15 @@ public partial class MainWindow : Window
         {
             //la variazione e' dei prezzi; se cambia solo la quantita' resta la freccia precedente
             var had = _bookPrev.TryGetValue(b.Product, out var prev);
-            var bd = had ? Trend(b.BidPrice, prev.bid, prev.bidDir) : "";
-            var ad = had ? Trend(b.AskPrice, prev.ask, prev.askDir) : "";
+            var bd = had ? DirAgainst(b.BidPrice, prev.bid, prev.bidDir) : "";
+            var ad = had ? DirAgainst(b.AskPrice, prev.ask, prev.askDir) : "";
             _bookPrev[b.Product] = (b.BidPrice, b.AskPrice, bd, ad);
 
             yield return new BookRowVm
             {
                 Prodotto = b.Product,
-                QtaAcq = Money(b.BidQty), PrezzoAcq = Money(b.BidPrice),
-                PrezzoVend = Money(b.AskPrice), QtaVend = Money(b.AskQty),
+                QtaAcq = F(b.BidQty), PrezzoAcq = F(b.BidPrice),
+                PrezzoVend = F(b.AskPrice), QtaVend = F(b.AskQty),
                 AcqDir = bd, VendDir = ad,
             };
         }
@@ -285,14 +285,15 @@ public partial class MainWindow : Window
         return type == 'A' ? row.AskPrice + Delta : row.BidPrice - Delta;
     }
 
-    /// <summary>Esposizione di garanzia per società degli ordini programmati ancora in coda.</summary>
-    private Dictionary<string, decimal> ScheduledExposure((string societa, ISet<string> prodotti)? replacing = null)
+    /// <summary>Esposizione di garanzia per società degli ordini programmati ancora in coda; con
+    /// <paramref name="replacing"/> senza le righe di quelle società in quel file, che si stanno sostituendo.</summary>
+    private Dictionary<string, decimal> ScheduledExposure((string file, ISet<string> societa)? replacing = null)
     {
         var exp = new Dictionary<string, decimal>();
         if (_live == null) return exp;
         var calc = Calculator();
-        foreach (var text in Scheduled.Files().SelectMany(f => f.Orders)
-                     .Where(o => replacing == null || o.prodotti.Contains(replacing.Value.societa + ";" + Caldera.ProductGroup(o.prodotti))).Select(o => o.text))
+        foreach (var text in Scheduled.Files().SelectMany(f => f.Orders
+                     .Where(o => replacing == null || f.Path != replacing.Value.file || !replacing.Value.societa.Contains(o.Split(';')[0]))))
         {
             try
             {

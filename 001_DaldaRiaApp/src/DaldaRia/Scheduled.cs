@@ -11,7 +11,11 @@ namespace DaldaRia.App;
 /// standard e i personalizzati ordini_yyyyMMdd_*.csv, ordinati per orario.</summary>
 internal static class Scheduled
 {
-    public sealed record File(string Path, string Time, bool Standard);
+    public sealed record File(string Path, string Time, bool Standard)
+    {
+        /// <summary>Le righe degli ordini del file (senza intestazione), come sono scritte.</summary>
+        public List<string> Orders => OrderFile.ReadRawLines(Path);
+    }
 
     public static List<File> Files()
     {

@@ -24,8 +24,8 @@ public partial class MainWindow : Window
         GridGuar.ItemsSource = s.Guarantees.Where(g => cod.Contains(g.OperatorCode)).Select(g =>
         {
             var residual = sched.GetValueOrDefault(g.OperatorCode);
-            return new GuaranteeVm(g.OperatorName, FormatAmount(g.Guarantee), FormatAmount(g.Exposure), FormatAmount(g.Capacity), FormatAmount(residual),
-                FormatAmount(g.Capacity - residual)); // the GME summary remains as it is: Scheduled is our impegno
+            return new GuaranteeVm(g.OperatorName, P1(g.Guarantee), P1(g.Exposure), P1(g.Capacity), P1(residual),
+                P1(g.Capacity - residual)); // the GME summary remains as it is: Scheduled is our impegno
         }).ToList();
         var short_ = s.GuaranteeTime?.ToString("HH:mm:ss") ?? "-";
         TxtGuar.Foreground = s.GuaranteeError is not null ? System.Windows.Media.Brushes.Red : System.Windows.Media.Brushes.Gray;
@@ -110,17 +110,17 @@ public partial class MainWindow : Window
     private void GridOrders_RowEditEnding(object sender, DataGridRowEditEndingEventArgs e)
     {
         if (_rowMessage || e.EditAction != DataGridEditAction.Commit || e.Row.Item is not OrderRowVm row) return;
-        var mine = ToOrderLine(row);
+        var mine = ToLine(row);
         if (mine is null) return;
         var rejected = Lang.T("La riga non è stata accettata: correggerla (prezzo, quantità, operazione o prodotto) oppure premere Esc per annullare la modifica.",
                               "The row was not accepted: correct it (price, quantity, side or product) or press Esc to undo the change.");
         // 1) CHECK 0.8.0: opposite orders with equal price and quantity in the same table.
-        var others = _orders.Where(w => !ReferenceEquals(w, row)).Select(ToOrderLine).OfType<OrderLine>().ToList();
+        var others = _orders.Where(w => !ReferenceEquals(w, row)).Select(ToLine).OfType<OrderLine>().ToList();
         var conflicts = WashTrade.Find([mine, .. others]).Where(c => WashTrade.Involves(c, mine)).ToList();
         if (conflicts.Count > 0)
         {
             e.Cancel = true;
-            var text = Lang.WashTea(WashTrade.Message(conflicts.Select(c => $"{c.Company}: {c.Product}, {WashTrade.Prices(c)}")));
+            var text = WashTrade.Message(conflicts.Select(c => $"{c.Company}: {c.Product}, {WashTrade.Prices(c)}"));
             Log($"Riga ordine rifiutata per possibile wash trading: {mine.Company} {mine.Product} ({string.Join("; ", conflicts.Select(WashTrade.Prices))})");
             ShowRowMessage(() => MessageBox.Show(this, text + "\n\n" + rejected, "Anglais"));
             return;
@@ -136,7 +136,7 @@ public partial class MainWindow : Window
             return;
         }
         if (_live is null) return;
-        var own = _companies.FirstOrDefault(c => c.Name == row.Company);
+        var own = _companies.FirstOrDefault(c => c.Name == row.Societa);
         if (own is null || !ItNumber.TryParse(row.Quantita, out var qty) || qty <= 0) return;
         // 3) CHECK 0.9.8: wash trading against the operator's own open offers.
         var snap = _live.Snapshot;
@@ -145,8 +145,7 @@ public partial class MainWindow : Window
             [(candidate, EstimatedPrice(candidate.Type, candidate.Product, candidate.Price))], snap.Open, snap.Book);
         if (findings.Count == 0) return;
         var f = findings[0];
-        var item = Lang.T($"{own.Name}: {(f.NewType == 'A' ? "ACQUISTO" : "VENDITA")} {ItNumber.Format(f.NewQty)} MW di {f.Product} a {ItNumber.Format(f.NewPrice)} - propria offerta aperta {f.OfferId} in {(f.NewType == 'A' ? "vendita" : "acquisto")} a {ItNumber.Format(f.OpenPrice)} - nel book {ItNumber.Format(f.OthersQty)} MW di altri operatori in {(f.NewType == 'A' ? "vendita" : "acquisto")}{(f.BestPrice.HasValue && f.OthersQty > 0 ? " a " + ItNumber.Format(f.BestPrice.Value) : "")}",
-                          $"{own.Name}: {(f.NewType == 'A' ? "BUY" : "SELL")} {ItNumber.Format(f.NewQty)} MW of {f.Product} at {ItNumber.Format(f.NewPrice)} - own open {(f.NewType == 'A' ? "sell" : "buy")} offer {f.OfferId} at {ItNumber.Format(f.OpenPrice)} - in the book {ItNumber.Format(f.OthersQty)} MW of other operators on the {(f.NewType == 'A' ? "sell" : "buy")} side{(f.BestPrice.HasValue && f.OthersQty > 0 ? " at " + ItNumber.Format(f.BestPrice.Value) : "")}");
+        var item = Describe(f);
         if (!f.Covered)
         {
             e.Cancel = true;

@@ -18,6 +18,15 @@ public static class AppPaths
     public static string StandardOrdersFile => Path.Combine(Orders, "Ordini_Standard.txt");
     public static string ScheduledOrders => Path.Combine(Orders, "Programmati");
 
+    // Cartelle della versione autonoma (Orders\pending_orders.json, Orders\Scheduled\*.json)
+    public const string OrdersDirName = "Orders";
+    public const string OrdersFileName = "pending_orders.json";
+    public const string ScheduledOrdersDirName = "Scheduled";
+    // Cartelle dati copiate nel nuovo Root con i nomi che il programma legge
+    public const string AktLogDirName = "Logs";
+    public const string OrderArchiveDirName = "Archive";
+    public const string CommentLogDirName = "Work";
+
     /// Il dato sta in ProgramData, dove gli utenti comuni non possono scrivere.
     static bool RoamingData() =>
         Root.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)

@@ -128,6 +128,14 @@ public sealed class LiveData
         RefreshNow();
     }
 
+    /// <summary>Prezzi di controllo, lista prodotti e garanzie riletti al prossimo giro: dopo la
+    /// connessione, quando i controlli di CALDERA risultano leggibili.</summary>
+    public void Resync()
+    {
+        _lastParams = DateTime.MinValue;
+        ForceGuarantees();
+    }
+
     /// <summary>Lista delle transazioni abbinate al prossimo giro invece di aspettare i 30 secondi.</summary>
     public void ForceMatches()
     {

@@ -6,9 +6,7 @@ using DaldaRia.Core.Licensing;
 using DaldaRia.Core.Logging;
 using DaldaRia.Core.Caldera;
 using DaldaRia.Core.Orders;
-using DaldaRia.Core.Security;
 using DaldaRia.Core.SmartCard;
-using DaldaRia.Core.Update;
 using ScottPlot;
 using System.Collections;
 using System.Collections.ObjectModel;
@@ -21,7 +19,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Action = DaldaRia.Core.Orders.Action;
 using Application = System.Windows.Application;
 using Brushes = System.Windows.Media.Brushes;
 using Clipboard = System.Windows.Clipboard;
@@ -36,12 +33,12 @@ namespace DaldaRia.App;
 public partial class MainWindow : Window
 {
     private readonly LicenseResult _license;
-    private readonly FileLog _guiLog;
+    private readonly FileLog _guiLog = new("caldera_gui");
     private readonly ObservableCollection<OrderRowVm> _orders = new();
     private readonly ObservableCollection<CompanyVm> _companies = new();
-    private readonly Dictionary<string, (decimal? Bid, decimal? Ask, string FromRow, string ToRow)> _bookPrev = new();
+    private readonly Dictionary<string, (decimal? bid, decimal? ask, string bidDir, string askDir)> _bookPrev = new();
     private readonly CancellationTokenSource _cts = new();
-    private readonly DispatcherTimer _timer;
+    private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(1) };
     private CalderaConnection? _connection;
     private CalderaClient? _client;
     private LiveData? _live;
@@ -161,9 +158,9 @@ public partial class MainWindow : Window
     {
         List<WashTrade.Conflict> conflicts = WashTrade.FindInLines(csvLines);
         if (conflicts.Count == 0) return false;
-        string detail = WashTrade.Message(conflicts.Select(c => $"{ei(c.Company)}: {c.Product}, {WashTrade.Prices(c)}"));
+        string detail = WashTrade.Message(conflicts.Select(c => $"{CompanyName(c.Company)}: {c.Product}, {WashTrade.Prices(c)}"));
         Log(title + ": ordini bloccati per possibile wash trading (" +
-            string.Join("; ", conflicts.Select(c => $"{ei(c.Company)} {c.Product} {WashTrade.Prices(c)}")) + ")");
+            string.Join("; ", conflicts.Select(c => $"{CompanyName(c.Company)} {c.Product} {WashTrade.Prices(c)}")) + ")");
         Dialogs.ErrorBold(this, WashTrade.Headline, WashTrade.Body(detail), title);
         return true;
     }

@@ -12,7 +12,6 @@ using DaldaRia.Core.Logging;
 using DaldaRia.Core.Caldera;
 using DaldaRia.Core.Operations;
 using DaldaRia.Core.SmartCard;
-using DaldaRia.Core.Trouble;
 
 namespace DaldaRia.App;
 
@@ -154,10 +153,10 @@ public partial class MainWindow : Window
                 p.Order.Product,
                 p.Order.Quantity,
                 p.Order.Price,
-                Eo(p.Decision.Psv),
-                Eo(p.Decision.Limit),
-                Eo(p.Decision.Best),
-                p.Decision.Modify ? Eo(p.Decision.NewPrice) : "-",
+                N(p.Decision.Psv),
+                N(p.Decision.Limit),
+                N(p.Decision.Best),
+                p.Decision.Modify ? N(p.Decision.NewPrice) : "-",
                 p.Decision.Reason
             }
         }).ToList();

@@ -55,7 +55,7 @@ public partial class MainWindow : Window
         var v = ValidateOrders(title);
         if (v is null || WashTradeBlocked(v.Csv, title))
             return;
-        var (blocked, openWarning) = await OpenOrdersCheckAsync(v.Csv);
+        var (blocked, openWarning) = await WashTradeConflictAsync(v.Csv);
         if (blocked)
             return;
         var (lines, insufficient) = GuaranteeCheck(v.Items, null);

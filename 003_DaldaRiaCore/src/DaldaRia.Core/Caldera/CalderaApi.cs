@@ -14,7 +14,7 @@ public static partial class CalderaApi
     /// <summary>Lista dei libri, una riga per libro; la colonna 8 (se presente) e' MarketArea.</summary>
     public static async Task<List<BookRow>> GetBookAsync(CalderaSession s, CancellationToken ct = default)
     {
-        using var j = await s.PostGridAsync("  ORDER BY Book ASC", 200, ", ,  , ,  ,  ,  ,  ,  ,  ,  ,",
+        using var j = await s.PostGridAsync(Endpoints.Book + "  ORDER BY Book ASC", 200, ", ,  , ,  ,  ,  ,  ,  ,  ,  ,",
             "",
             TimeSpan.FromSeconds(10), ct);
         var list = new List<BookRow>();
@@ -42,7 +42,7 @@ public static partial class CalderaApi
         DateTime from, DateTime to, CancellationToken ct = default)
     {
         using var j = await s.PostGridAsync(
-            $" AND TimeProtectionStart >= '{from:dd/MM/yyyy}' AND EndDate='{to:dd/MM/yyyy}' ORDER BY TimeProtectionStart ASC",
+            Endpoints.Matches + $" AND TimeProtectionStart >= '{from:dd/MM/yyyy}' AND EndDate='{to:dd/MM/yyyy}' ORDER BY TimeProtectionStart ASC",
             20000, ", ,  , ,  ,  ,  ,  ,  ,  ,  ,",
             "",
             TimeSpan.FromSeconds(30), ct);
@@ -62,7 +62,7 @@ public static partial class CalderaApi
     public static async Task<List<GasDayInfo>> GetGasDayInfoAsync(CalderaSession s,
         CancellationToken ct = default)
     {
-        using var j = await s.PostGridAsync("", 500, ", ,  , ,  ,  ,  ,  ,  ,  ,  ,",
+        using var j = await s.PostGridAsync(Endpoints.GasDays, 500, ", ,  , ,  ,  ,  ,  ,  ,  ,  ,",
             "", TimeSpan.FromSeconds(15), ct);
         return j.RootElement.GetProperty("rows").EnumerateArray().Select(Flatten)
             .Select(r => new GasDayInfo(r[0], OrDefaultText(r[2]), OrDefaultText(r[3]), OrDefaultText(r[4]), OrDefaultText(r[5])))
@@ -74,7 +74,7 @@ public static partial class CalderaApi
         DateTime marketDate, CancellationToken ct = default)
     {
         using var j = await s.PostGridAsync(
-            $" AND MarketDate='{marketDate:dd/MM/yyyy}",
+            Endpoints.Products + $" AND MarketDate='{marketDate:dd/MM/yyyy}",
             500, ", ,  , ,  ,  ,  ,  ,  ,  ,  ,",
             "", TimeSpan.FromSeconds(30), ct);
         var res = new Dictionary<string, ProductInfo>();
@@ -93,7 +93,7 @@ public static partial class CalderaApi
     public static async Task<(Dictionary<string, decimal> buy, Dictionary<string, decimal> sell)> GetWarrantyVectorsAsync(CalderaSession s,
         CancellationToken ct = default)
     {
-        using var j = await s.PostGridAsync(" ORDER BY Book ASC",
+        using var j = await s.PostGridAsync(Endpoints.WarrantyVectors + " ORDER BY Book ASC",
             5000, ", ,  , ,  ,  ,  ,  ,  ,  ,  ,",
             "", TimeSpan.FromSeconds(30), ct);
         var buy = new Dictionary<string, decimal>();
@@ -110,7 +110,7 @@ public static partial class CalderaApi
     public static async Task<List<OpenOrder>> GetOpenOrdersAsync(CalderaSession s, Operator op,
         CancellationToken ct = default)
     {
-        using var j = await s.PostGridAsync("", 500, ", ,  , ,  ,  ,  ,  ,  ,  ,  ,",
+        using var j = await s.PostGridAsync(Endpoints.OpenOrders, 500, ", ,  , ,  ,  ,  ,  ,  ,  ,  ,",
             "", TimeSpan.FromSeconds(15), ct);
         return j.RootElement.GetProperty("rows").EnumerateArray().Select(Row)
             .Select(r => new OpenOrder(op.Code, op.Name,
@@ -129,7 +129,7 @@ public static partial class CalderaApi
         string df = from.ToString("dd/MM/yyyy"), dt = to.ToString("dd/MM/yyyy");
         // the wider window needs a larger client timeout
         using var j = await s.PostGridAsync(
-            $" AND StartDate='{df}' AND EndDate='{dt}' AND MarketArea='GAS'  ORDER BY ActivityDate ASC",
+            Endpoints.Activity + $" AND StartDate='{df}' AND EndDate='{dt}' AND MarketArea='GAS'  ORDER BY ActivityDate ASC",
             from == to ? 500 : 20000, ", ,  , ,  ,  ,  ,  ,  ,  ,  ,  ,  ,  ",
             "",
             TimeSpan.FromSeconds(from == to ? 15 : 60), ct);
@@ -154,7 +154,7 @@ public static partial class CalderaApi
     public static async Task<GuaranteeSummary> GetGuaranteeAsync(CalderaSession s, Operator op,
         CancellationToken ct = default)
     {
-        using var j = await s.PostGridAsync("", 500, ", ,  , ,  ,  ,  ,  ,  ,  ,  ,",
+        using var j = await s.PostGridAsync(Endpoints.Guarantee, 500, ", ,  , ,  ,  ,  ,  ,  ,  ,  ,",
             "", TimeSpan.FromSeconds(15), ct);
         var f = new Dictionary<string, string>();
         foreach (var r in j.RootElement.GetProperty("rows").EnumerateArray().Select(Flatten))
@@ -172,7 +172,7 @@ public static partial class CalderaApi
     {
         string d = day.ToString("dd/MM/yyyy");
         using var j = await s.PostGridAsync(
-            " AND StartModificationDateTime='" + d + "' AND EndModificationDateTime='" + d,
+            Endpoints.Messages + " AND StartModificationDateTime='" + d + "' AND EndModificationDateTime='" + d,
             200, ", ,  , ,  ,  ,  ,  ,  ,  ,  ,  ,  ,  ", "()", TimeSpan.FromSeconds(20), ct);
         return j.RootElement.GetProperty("rows").EnumerateArray().Select(Flatten)
             .Select(r => new CalderaMessage(MsdId().Match(r[0]).Groups[1].Value,
@@ -200,7 +200,7 @@ public static partial class CalderaApi
     /// <summary>Operator records, one row each.</summary>
     public static async Task<List<AuthRow>> GetAuthRowsAsync(CalderaSession s, CancellationToken ct = default)
     {
-        using var j = await s.PostGridAsync("", 50, ", ,  , ,  ,  ,  ,  ,  ,  ,  ,",
+        using var j = await s.PostGridAsync(Endpoints.AuthRows, 50, ", ,  , ,  ,  ,  ,  ,  ,  ,  ,",
             "", default, ct);
         return j.RootElement.GetProperty("rows").EnumerateArray().Select(Flatten)
             .Select(r => new AuthRow(r[0], DateTime.ParseExact(r[1], "dd/MM/yyyy HH:mm:ss", It), r[2], r[3]))
@@ -219,11 +219,11 @@ public static partial class CalderaApi
         }
         catch (Exception e) when (IsNetworkTransportFailure(e))
         {
-            return new UploadResult(fileName, "", false, "Errore di rete: " + e.Message, NoHttpResponse: true);
+            return new UploadResult(fileName, "", false, "Errore di rete: " + e.Message, NotSent: true);
         }
         catch (Exception e) when (e is CalderaException or HttpRequestException or IOException)
         {
-            return new UploadResult(fileName, "", false, "Risposta del server non letta (errore di apertura della risposta): " + e.Message + ". L'upload potrebbe essere gia' avanzato alla coda; controllare ack/messaggi.", NoHttpResponse: false);
+            return new UploadResult(fileName, "", false, "Risposta del server non letta (errore di apertura della risposta): " + e.Message + ". L'upload potrebbe essere gia' avanzato alla coda; controllare ack/messaggi.", NotSent: false);
         }
         return ParseUploadResponse(x, fileName);
     }
@@ -279,7 +279,7 @@ public static partial class CalderaApi
         for (int i = 0; i < 200 && offsets.Count < changes; i++)
         {
             var sent = DateTimeOffset.Now;
-            using (await s.PostGridAsync("  ORDER BY Book ASC", 1, ", ,  , ,  ,  ,  ,  ,  ,  ,  ,",
+            using (await s.PostGridAsync(Endpoints.Book + "  ORDER BY Book ASC", 1, ", ,  , ,  ,  ,  ,  ,  ,  ,  ,",
                 "", TimeSpan.FromSeconds(10), ct)) { }
             var received = DateTimeOffset.Now;
             var serverDate = s.LastServerDate;

@@ -83,7 +83,7 @@ public sealed class CalderaClient : IDisposable
             {
                 // Re-select the operator silently; if that fails the cached
                 // session is dropped and a fresh one is created.
-                try { await s.SelectOperatorAsync(code, silent: true, ct); return s; }
+                try { await s.SelectOperatorAsync(code, force: true, ct); return s; }
                 catch (CalderaException) { s.Dispose(); _sessions.Remove(code); }
             }
 
@@ -91,7 +91,7 @@ public sealed class CalderaClient : IDisposable
             try
             {
                 await fresh.LoginAsync(ct);
-                await fresh.SelectOperatorAsync(code, silent: false, ct);
+                await fresh.SelectOperatorAsync(code, force: false, ct);
             }
             catch
             {
@@ -114,7 +114,7 @@ public sealed class CalderaClient : IDisposable
         try
         {
             await s.LoginAsync(ct);
-            await s.SelectOperatorAsync(code, silent: false, ct);
+            await s.SelectOperatorAsync(code, force: false, ct);
         }
         catch
         {
@@ -122,6 +122,16 @@ public sealed class CalderaClient : IDisposable
             throw;
         }
         return s;
+    }
+
+    /// <summary>Control prices and alphas (the warranty vectors) read on a new session of the given
+    /// connection, so the reading does not queue behind the sessions in use.</summary>
+    public async Task<(Dictionary<string, decimal> ControlPrices, Dictionary<string, decimal> Alphas)> GetControlsViaSignerAsync(
+        CalderaConnection connection, CancellationToken ct = default)
+    {
+        using var s = connection.NewSession();
+        await s.LoginAsync(ct);
+        return await CalderaApi.GetWarrantyVectorsAsync(s, ct);
     }
 
     public void Dispose()

@@ -32,7 +32,7 @@ public static partial class AuthorizationService
             DateTime sessionDay = System.DateTime.ParseExact(session, StringTable.GetString377(), CultureInfo.InvariantCulture);
             string marketDay = sessionDay.ToString(StringTable.CachedText93());
             log.Write(StringTable.GetString708() + marketDay + StringTable.GetString709());
-            return (AuthOutcome.SessionAlreadyAuthorized, Lang.IsEnglish ? [StringTable.GetString713() + marketDay + StringTable.GetString714(), StringTable.GetString715()] : [StringTable.GetString710() + marketDay + StringTable.GetString711(), StringTable.GetString712()]);
+            return (AuthOutcome.AlreadyAuthorized, Lang.IsEnglish ? [StringTable.GetString713() + marketDay + StringTable.GetString714(), StringTable.GetString715()] : [StringTable.GetString710() + marketDay + StringTable.GetString711(), StringTable.GetString712()]);
         }
 
         CalderaSession main = client.Main;
@@ -59,7 +59,7 @@ public static partial class AuthorizationService
             log.Write(StringTable.GetString722());
             ConfigStore.Update(c => c.AuthSession = sessionToken);
             AuthRow active = rows.Where(row => row.System == StringTable.GetString705() && row.Action == StringTable.GetString706()).OrderByDescending(row => row.SendDate).First();
-            return (AuthOutcome.AlreadyActive, Lang.IsEnglish
+            return (AuthOutcome.AlreadyRegistered, Lang.IsEnglish
                 ? [StringTable.GetString730() + active.User + StringTable.GetString731() + match.Groups[1].Value + StringTable.GetString732() + match.Groups[2].Value + StringTable.GetString726(),
                    StringTable.GetString733() + active.SendDate.ToString(StringTable.GetString525()) + StringTable.GetString734() + active.System + StringTable.CachedText91() + active.Action + StringTable.CachedText64(),
                    StringTable.GetString735()]
@@ -128,7 +128,7 @@ public static partial class AuthorizationService
         }
         log.Write(StringTable.CachedText764() + row.User + StringTable.CachedText114() + row.SendDate.ToString(StringTable.GetString525()) + StringTable.CachedText114() + row.System + StringTable.CachedText114() + row.Action);
         ConfigStore.Update(c => c.AuthSession = sessionToken);
-        return (AuthOutcome.Sent, Lang.IsEnglish
+        return (AuthOutcome.Authorized, Lang.IsEnglish
             ? [StringTable.GetString730() + row.User + StringTable.CachedText768() + match.Groups[1].Value + StringTable.GetString732() + match.Groups[2].Value + StringTable.GetString726(),
                StringTable.CachedText769() + row.SendDate.ToString(StringTable.GetString525()) + StringTable.GetString734() + row.System + StringTable.CachedText91() + row.Action + StringTable.CachedText64(),
                StringTable.CachedText770()]

@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using App.Text;
 using DaldaRia.Core.Logging;
 using DaldaRia.Core.Orders;
 
@@ -25,11 +26,10 @@ public static class HistorySplit
         "gep5@mail.example"
     };
 
+    // I file di lavoro si chiamano <prefisso><codice operatore>_...: offerte, modifiche, revoche, autorizzazioni.
     private static readonly string[] WorkPrefixes =
     {
-        "[-_]\\d{4}_FINAL$",
-        "[-_]\\d{4}_FINAL - Refactorization Task Pack$",
-        "[-_]\\d+\\.\\d+_FINAL",
+        StringTable.CachedText168(), StringTable.CachedText166(), StringTable.CachedText167(), StringTable.CachedText754(),
     };
 
     public static void Run(bool dryRun, FileLog log)

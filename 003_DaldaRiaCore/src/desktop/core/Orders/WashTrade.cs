@@ -21,6 +21,10 @@ public static class WashTrade
         return conflicts;
     }
 
+    /// <summary>The conflict is on the order's company and product.</summary>
+    public static bool Involves(Conflict c, OrderLine order) =>
+        SameText(c.Company, order.Company) && SameText(c.Product, order.Product);
+
     public static string Prices(Conflict c) =>
         Lang.T("Buy " + (c.BuyPrice is { } b ? ItNumber.Format(b) : "at market") +
             " vs sell " + (c.SellPrice is { } s ? ItNumber.Format(s) : "at market"),
@@ -29,7 +33,7 @@ public static class WashTrade
 
     public static List<Conflict> FindInLines(IEnumerable<string> csvLines)
     {
-        var lines = new List<string> { OrderFile.MagicLine };
+        var lines = new List<string> { OrderFile.Header };
         lines.AddRange(csvLines);
         return Find(OrderFile.Parse(lines));
     }

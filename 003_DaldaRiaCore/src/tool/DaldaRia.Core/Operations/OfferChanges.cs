@@ -101,7 +101,7 @@ public sealed class OfferChanges(Caldera.CalderaClient client, SmartCard.SignerH
             body.Add("");
             body.Add(Lang.T("Offer modification/cancellation, no personal data handled.", "OFFER MODIFICATION/CANCELLATION. NO PERSONAL DATA."));
             var emailed = await Notifications.Mailer.SendAsync(Config.ConfigStore.Load().Mail,
-                subject, string.Join("\r\n", body), log.CurrentFile, ct);
+                subject, string.Join("\r\n", body), [log.CurrentFile], ct);
             log.Write($"  E-mail: {emailed}");
         }
         return failures == 0;
@@ -188,7 +188,7 @@ public sealed class OfferChanges(Caldera.CalderaClient client, SmartCard.SignerH
                     "OFFER MODIFICATION/CANCELLATION. NO PERSONAL DATA.");
             var emailed = await Notifications.Mailer.SendAsync(Config.ConfigStore.Load().Mail,
                 Lang.T($"[CALDERA] {offerId} {DateTime.Now:dd/MM/yyyy HH:mm} - {status}", $"[CALDERA] {offerId} {DateTime.Now:dd/MM/yyyy HH:mm} - {OfferResult.StatusEnglish(status)}"),
-                body, log.CurrentFile, ct);
+                body, [log.CurrentFile], ct);
             log.Write($"  E-mail: {emailed}");
         }
         return status == "OK";
