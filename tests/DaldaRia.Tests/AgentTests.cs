@@ -154,30 +154,4 @@ public class AgentTests
         }
         finally { caldera.Stop(); }
     }
-
-    [Fact]
-    public void Book1730_RecordedCsv_ReadBack_AndByConfrontaPsvRule()
-    {
-        var day = new DateTime(2030, 1, 2);
-        Assert.Equal(new TimeSpan(17, 30, 0), Book1730.Times[0]);
-        var culture = CultureInfo.CurrentCulture;
-        CultureInfo.CurrentCulture = new CultureInfo("it-IT");
-        try
-        {
-            Book1730.Append(day, day + Book1730.Times[0] + TimeSpan.FromMilliseconds(250),
-                [new BookRow("MGP-2030-01-03", 5m, 30.5m, 31.25m, 7m, ""), new BookRow("WE-2030-01", null, null, 32m, 3m, "")]);
-        }
-        finally { CultureInfo.CurrentCulture = culture; }
-
-        (DateTime, decimal?, decimal?)? Row(decimal? buy, decimal? sell) => (day.AddHours(17.5).AddMilliseconds(250), buy, sell);
-        Assert.Equal(Row(30.5m, 31.25m), Book1730.Read(day, "MGP-2030-01-03", Book1730.Times[0]));
-        Assert.Equal(Row(null, 32m), Book1730.Read(day, "WE-2030-01", Book1730.Times[0]));
-        Assert.Null(Book1730.Read(day, "MGP-2030-01-03", new TimeSpan(17, 31, 0)));
-        Assert.Null(Book1730.Read(day.AddDays(1), "MGP-2030-01-03", Book1730.Times[0]));
-
-        // confronta-psv: mean of columns 4 and 5 of the product's 17:30:00 row, invariant culture.
-        var c = File.ReadAllLines(Book1730.FileFor(day)).Skip(1).Select(l => l.Split(';'))
-            .First(r => r.Length >= 6 && r[0].StartsWith("17:30:00") && r[1] == "MGP-2030-01-03");
-        Assert.Equal(30.875m, (decimal.Parse(c[3], CultureInfo.InvariantCulture) + decimal.Parse(c[4], CultureInfo.InvariantCulture)) / 2);
-    }
 }

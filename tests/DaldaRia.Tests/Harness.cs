@@ -10,7 +10,7 @@ internal static class Harness
     public static (int Code, string Output) Agent(string home, params string[] args) =>
         Run("CalderaAgent.dll", home, null, args);
 
-    public static (int Code, string Output) Agent(string home, string cardHome, params string[] args) =>
+    public static (int Code, string Output) AgentWithCard(string home, string cardHome, params string[] args) =>
         Run("CalderaAgent.dll", home, cardHome, args);
 
     /// <summary>A new card with its PIN, its certificates in cardHome's store and its thumbprints
@@ -69,7 +69,11 @@ internal sealed class CalderaStandIn : IDisposable
         _process = Process.Start(Harness.Start("CalderaServer.dll", TestHome.NewFolder(), null, "--port", "0", "--seed", seed))!;
         _process.StandardInput.Close();
         var first = _process.StandardOutput.ReadLineAsync();
-        Assert.True(first.Wait(60_000) && first.Result is not null, "CALDERA stand-in did not start: " + _process.StandardError.ReadToEnd());
+        if (!first.Wait(60_000) || first.Result is null)
+        {
+            _process.Kill(true);   // stderr is read only once it has ended
+            Assert.Fail("CALDERA stand-in did not start: " + _process.StandardError.ReadToEnd());
+        }
         BaseUrl = first.Result![(first.Result!.IndexOf("http", StringComparison.Ordinal))..].Trim();
         _ = _process.StandardOutput.ReadToEndAsync();
         _ = _process.StandardError.ReadToEndAsync();

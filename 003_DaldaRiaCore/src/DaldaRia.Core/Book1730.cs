@@ -50,7 +50,7 @@ public static class Book1730
     }
 
     /// <summary>Accoda al CSV del giorno una riga per prodotto del book letto all'istante dato.</summary>
-    public static void Append(DateTime day, DateTime read, IEnumerable<BookRow> book)
+    private static void Append(DateTime day, DateTime read, IEnumerable<BookRow> book)
     {
         var path = FileFor(day);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
