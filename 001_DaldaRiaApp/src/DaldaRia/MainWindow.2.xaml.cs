@@ -65,9 +65,8 @@ public partial class MainWindow : Window
         return (false, advice);
     }
 
-    /// <summary>Prezzo con cui l'ordine entrerebbe: quello fisso, altrimenti il miglior prezzo del book letto ± delta.</summary>
-    private decimal? ReferencePrice(OrderLine l, List<BookRow> book) =>
-        l.Price ?? (book.FirstOrDefault(b => b.Product == l.Product) is { } row ? (l.Type == 'A' ? row.AskPrice + Delta : row.BidPrice - Delta) : null);
+    /// <summary>Prezzo con cui l'ordine entrerebbe, sul book appena riletto.</summary>
+    private decimal? ReferencePrice(OrderLine l, List<BookRow> book) => EstimatedPrice(l.Type, l.Product, l.Price, book);
 
     /// <summary>Un ordine contro un'offerta aperta propria di segno opposto, con le offerte di altri operatori nel book.</summary>
     private string Describe(WashTrade.OpenConflict f) =>

@@ -277,10 +277,10 @@ public partial class MainWindow : Window
 
     /// <summary>Prezzo stimato per quanto resta in coda: quello fisso dell'ordine,
     /// od il miglior prezzo del book con il delta della Configurazione.</summary>
-    private decimal? EstimatedPrice(char type, string product, decimal? fixedPrice)
+    private decimal? EstimatedPrice(char type, string product, decimal? fixedPrice, IEnumerable<BookRow>? book = null)
     {
         if (fixedPrice is not null) return fixedPrice;
-        var row = _live?.Snapshot.Book.FirstOrDefault(x => x.Product == product);
+        var row = (book ?? _live?.Snapshot.Book)?.FirstOrDefault(x => x.Product == product);
         if (row is null) return null;
         return type == 'A' ? row.AskPrice + Delta : row.BidPrice - Delta;
     }
