@@ -1,10 +1,13 @@
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
+using System.Xml;
+using System.Xml.Linq;
 using DaldaRia.Core;
 using DaldaRia.Core.Caldera;
 using DaldaRia.Core.Config;
 using DaldaRia.Core.Orders;
+using DaldaRia.Core.Setup;
 
 namespace DaldaRia.Tests;
 
@@ -33,6 +36,21 @@ public class AgentTests
         Assert.Equal(2, code);
         Assert.Contains("Uso: CalderaAgent <comando>", output);
         Assert.Contains("invia [--file F]", output);
+    }
+
+    [Fact]
+    public void ScheduledTasks_StartTheAgentWithItsCommands()
+    {
+        XNamespace ns = "http://schemas.microsoft.com/windows/2004/02/mit/task";
+        var (_, usage) = Run(TestHome.NewFolder(), "sconosciuto");
+        var tasks = ScheduledTasks.Definitions.ToDictionary(t => t.Name,
+            t => XDocument.Parse(ScheduledTasks.BuildXml(t, "/opt/daldaria/CalderaAgent.exe", "utente")));
+        string Value(string task, string element) => tasks[task].Descendants(ns + element).Single().Value;
+
+        Assert.Equal(new[] { "autorizza", "invia", "programmati", "backup" }, tasks.Keys.Select(k => Value(k, "Arguments")));
+        Assert.All(tasks.Keys, k => Assert.Contains("  " + Value(k, "Arguments") + " ", usage));
+        Assert.Equal("PT1M", Value("Ordini programmati", "Interval"));
+        Assert.True(XmlConvert.ToTimeSpan(Value("Offerte 17-29-58", "ExecutionTimeLimit")) > TimeSpan.FromMinutes(30));
     }
 
     [Fact]

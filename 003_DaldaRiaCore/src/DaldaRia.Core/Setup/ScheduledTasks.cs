@@ -17,21 +17,24 @@ public static class ScheduledTasks
 
     public static IReadOnlyList<TaskDefinition> Definitions => new[]
     {
-        new TaskDefinition("CALDERA_Critical", Lang.T("CALDERA_Critical","CALDERA_Critical"), "每 10 分鐘",
-            Lang.T("CALDERA Critical 最高9 10m","CALDERA Critical auto (alarms/comms/TX/uptime)"),
+        new TaskDefinition("Autorizzazione",
+            Lang.T("Autorizzazione giornaliera su CALDERA","Daily authorisation on CALDERA"),
+            Lang.T("ogni giorno alle 10:00","daily at 10:00"), "autorizza",
             TimeSpan.FromMinutes(10), true,
             t => new[] { XDaily(t, new TimeSpan(10,0,0)) }),  // 10:00
-        new TaskDefinition("CALDERA_Standard", Lang.T("CALDERA_Standard","CALDERA_Standard"), "每 30 分鐘",
-            Lang.T("CALDERA Standard 最高9 30m","CALDERA Standard auto (summary/OSC/file cleanup)"),
-            TimeSpan.FromMinutes(30), true,
+        new TaskDefinition("Offerte 17-29-58",
+            Lang.T("Invio delle offerte alle 17:29:58 e controllo degli abbinamenti","Offers sent at 17:29:58 and matches followed"),
+            Lang.T("ogni giorno alle 17:28","daily at 17:28"), "invia",
+            TimeSpan.FromMinutes(45), true,
             t => new[] { XDaily(t, new TimeSpan(17,28,0)) }), // 17:28
-        new TaskDefinition("CALDERA_Agent", Lang.T("CALDERA_Agent — Ops","CALDERA_Agent — Ops"),
-            "每 10 分鐘 + Daily",
-            Lang.T("CALDERA Agent 多觸發器 每10m Daily ALARM summary off","CALDERA Agent 多觸發器 每10m Daily ALARM summary off"),
+        new TaskDefinition("Ordini programmati",
+            Lang.T("Avvio degli ordini a orario libero in scadenza","Orders at a chosen time started when due"),
+            Lang.T("ogni minuto","every minute"), "programmati",
             TimeSpan.FromMinutes(10), true,
             t => new[] { XRepeat(t) }),
-        new TaskDefinition("CALDERA_Summary", Lang.T("每日工作摘要","CALDERA Daily Summary"), "每天 09:30",
-            Lang.T("每日工作摘要 (Excel, email off)","Daily work summary (Excel, email off)"),
+        new TaskDefinition("Backup",
+            Lang.T("Copia di log, messaggi e ordini nella cartella di backup","Logs, messages and orders copied to the backup folder"),
+            Lang.T("ogni giorno alle 09:30 e allo sblocco","daily at 09:30 and at unlock"), "backup",
             TimeSpan.FromMinutes(30), false,
             t => new[] { XDaily(t, new TimeSpan(9,30,0)), XLogon() }),
     };
@@ -47,7 +50,7 @@ public static class ScheduledTasks
     private static XElement XRepeat(DateTime td) =>
         new(Ns + "TimeTrigger",
             new XElement(Ns + "Repetition",
-                new XElement(Ns + "Interval","PT10M"),
+                new XElement(Ns + "Interval","PT1M"),
                 new XElement(Ns + "StopAtDurationEnd","false")),
             new XElement(Ns + "StartBoundary", td.Date.ToString("yyyy-MM-dd'T'HH:mm:ss")),
             new XElement(Ns + "Enabled","true"));
@@ -115,7 +118,7 @@ public static class ScheduledTasks
             {
                 if (string.IsNullOrEmpty(password))
                     throw new InvalidOperationException(
-                        "Password required (CALDERA_Critical 最高9:00)");
+                        Lang.T("Password necessaria per le attività pianificate", "Password required for the scheduled tasks"));
                 td.RegisterTask(t.Name, xml,
                     TaskCreateOrUpdate, userId, password, TaskLogonPassword, null);
             }

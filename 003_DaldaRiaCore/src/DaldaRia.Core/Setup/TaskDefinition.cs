@@ -2,7 +2,7 @@ using System.Xml.Linq;
 
 namespace DaldaRia.Core.Setup;
 
-public sealed record TaskDefinition(string Name, string Description, string Arguments, string Schedule,
+public sealed record TaskDefinition(string Name, string Description, string Schedule, string Arguments,
                                     TimeSpan TimeLimit, bool NeedsPassword, Func<DateTime, XElement[]> Triggers)
 {
     public bool NeedsPassword { get; set; } = NeedsPassword;
