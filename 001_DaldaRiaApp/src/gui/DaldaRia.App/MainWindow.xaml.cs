@@ -157,7 +157,7 @@ public partial class MainWindow : Window
         var codes = Checked.Select(c => c.Code).ToHashSet();
         var existing = OrderFile.ReadRawLines(path);
         var mine = existing.Where(l => codes.Contains(l.Split(';')[0])).ToList();
-        var others = existing.Except(mine).ToList();
+        var others = existing.Where(l => !codes.Contains(l.Split(';')[0])).ToList();
         var title = Lang.T("Programma " + timeLabel, "Schedule " + timeLabel);
         if (WashTradeBlocked(v.Csv, title))
             return false;
@@ -243,7 +243,7 @@ public partial class MainWindow : Window
             return;
         foreach (var (sched, lines) in found)
         {
-            var remaining = OrderFile.ReadRawLines(sched.Path).Except(lines).ToList();
+            var remaining = OrderFile.ReadRawLines(sched.Path).Where(l => !codes.Contains(l.Split(';')[0])).ToList();
             var name = $"{Path.GetFileNameWithoutExtension(sched.Path)}_{DateTime.Now:yyyyMMdd_HHmmss}_annullato";
             var archived = CompanyFolders.ArchiveLines(lines, name, null);
             if (remaining.Count > 0)
