@@ -13,9 +13,8 @@ namespace CalderaServer;
 
 public sealed class Market
 {
-    // What Core reads: OpenOrder.SideOf (StringTable.GetString541/542), ActivityRow.IsMatch
-    // (GetString553), the insert/closed words of OfferSender and PsvCloser (CachedText860/861),
-    // the authorisation rows (GetString705/706).
+    // What Core reads: the sides of OpenOrder.SideOf, the match word of ActivityRow.IsMatch,
+    // the insert/closed words of OfferSender and PsvCloser, the authorisation rows of AuthorizationService.
     const string Buy = "Acquisto", Sell = "Vendita";
     const string Inserted = "inserita", Matched = "abbinata", Modified = "modificata", Revoked = "revocata";
     const string AuthSystem = "MTGasWebSite", AuthAction = "Authorization";

@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
-using App.Text;
 using DaldaRia.Core.Config;
 using DaldaRia.Core.SmartCard;
 
@@ -79,11 +78,11 @@ public class CardTests
         // Card taken out of the reader: the signing certificate is on no inserted card.
         Assert.Equal(0, Harness.Run("InsertCard.dll", home, cardHome, "--rimuovi").Code);
         var removed = Harness.AgentWithCard(home, cardHome, "prova-firma", xml);
-        Assert.Equal((1, true), (removed.Code, removed.Output.Contains("ERRORE: " + StringTable.CachedText122())));
+        Assert.Equal((1, true), (removed.Code, removed.Output.Contains("ERRORE: Il certificato di firma non si trova su nessuna smart card inserita: inserire la chiavetta e riprovare.")));
 
         // No signing certificate chosen in the settings.
         var unset = Harness.AgentWithCard(TestHome.NewFolder(), cardHome, "prova-firma", xml);
-        Assert.Equal((1, true), (unset.Code, unset.Output.Contains("ERRORE: " + StringTable.CachedText134())));
+        Assert.Equal((1, true), (unset.Code, unset.Output.Contains("ERRORE: Certificato di firma non impostato: sceglierlo nelle impostazioni.")));
     }
 
     [Fact]
@@ -151,7 +150,7 @@ public class CardPinTests
         foreach (var stored in new[] { null, "non base64!", Convert.ToBase64String(altered) })
         {
             var ex = Assert.Throws<InvalidOperationException>(() => Secrets.RequirePin(new AppConfig { PinProtected = stored }));
-            Assert.Equal(StringTable.GetString674() + Environment.UserName + StringTable.GetString675(), ex.Message);
+            Assert.Equal("PIN della smart card non salvato per l'utente " + Environment.UserName + ": inserirlo nelle impostazioni di DaldaRia.", ex.Message);
         }
     }
 }

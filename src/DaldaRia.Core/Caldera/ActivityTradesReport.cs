@@ -1,5 +1,4 @@
 using System.Globalization;
-using App.Text;
 
 namespace DaldaRia.Core.Caldera;
 
@@ -22,24 +21,24 @@ public sealed record ActivityRow(
     string MatchId,
     string User)
 {
-    public string OtcMarketPlayerName { get; init; } = StringTable.CachedText62();
-    public string OfferMode { get; init; } = StringTable.CachedText62();
-    public string Volumes { get; init; } = StringTable.CachedText62();
-    public string Code { get; init; } = StringTable.CachedText62();
-    public string Notes { get; init; } = StringTable.CachedText62();
-    public string CancellationNotes { get; init; } = StringTable.CachedText62();
-    public string Cancellation { get; init; } = StringTable.CachedText62();
-    public string Action { get; init; } = StringTable.CachedText62();
+    public string OtcMarketPlayerName { get; init; } = "";
+    public string OfferMode { get; init; } = "";
+    public string Volumes { get; init; } = "";
+    public string Code { get; init; } = "";
+    public string Notes { get; init; } = "";
+    public string CancellationNotes { get; init; } = "";
+    public string Cancellation { get; init; } = "";
+    public string Action { get; init; } = "";
 
     public bool InAuction { get; init; }
 
     /// <summary>Parsed <see cref="Time"/>, or <see cref="DateTime.MinValue"/> when it does not parse.</summary>
     public DateTime When =>
-        DateTime.TryParseExact(Time, StringTable.GetString525(), CultureInfo.InvariantCulture, DateTimeStyles.None, out var when)
+        DateTime.TryParseExact(Time, "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var when)
             ? when
             : DateTime.MinValue;
 
-    public bool IsMatch => Operation.Equals(StringTable.GetString553(), StringComparison.OrdinalIgnoreCase);
+    public bool IsMatch => Operation.Equals("abbinata", StringComparison.OrdinalIgnoreCase);
 
     public char Side => OpenOrder.SideOf(Type);
 

@@ -1,4 +1,3 @@
-using App.Text;
 
 namespace DaldaRia.Core.Caldera;
 
@@ -41,8 +40,8 @@ public sealed record OpenOrder(
     public static char SideOf(string type)
     {
         var t = type.TrimStart();
-        if (t.StartsWith(StringTable.GetString541(), StringComparison.OrdinalIgnoreCase)) return 'A';
-        if (t.StartsWith(StringTable.GetString542(), StringComparison.OrdinalIgnoreCase)) return 'V';
+        if (t.StartsWith("Acquisto", StringComparison.OrdinalIgnoreCase)) return 'A';
+        if (t.StartsWith("Vendita", StringComparison.OrdinalIgnoreCase)) return 'V';
         return '\0';
     }
 }

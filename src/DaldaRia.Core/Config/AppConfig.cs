@@ -1,13 +1,12 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using App.Text;
 
 namespace DaldaRia.Core.Config;
 
 public sealed class AppConfig
 {
     [JsonPropertyName("base_url")]
-    public string BaseUrl { get; set; } = StringTable.GetString669();
+    public string BaseUrl { get; set; } = "https://caldera.mercatoelettrico.org";
 
     [JsonPropertyName("auth_cert_thumbprint")]
     public string? AuthCertThumbprint { get; set; }
@@ -92,7 +91,7 @@ public sealed class AppConfig
 public sealed class MailSettings
 {
     [JsonPropertyName("provider")]
-    public string Provider { get; set; } = StringTable.CachedText177();
+    public string Provider { get; set; } = "none";
 
     [JsonPropertyName("mittente")]
     public string? From { get; set; }
@@ -107,7 +106,7 @@ public sealed class MailSettings
     public int SmtpPort { get; set; } = 587;
 
     [JsonPropertyName("smtp_sicurezza")]
-    public string SmtpSecurity { get; set; } = StringTable.GetString670();
+    public string SmtpSecurity { get; set; } = "starttls";
 
     [JsonPropertyName("smtp_utente")]
     public string? SmtpUser { get; set; }

@@ -1,7 +1,6 @@
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using App.Text;
 
 namespace DaldaRia.Core.Config;
 
@@ -23,7 +22,7 @@ public sealed class FlexibleDecimalConverter : JsonConverter<decimal?>
                     : decimal.Parse(s.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Number,
                         System.Globalization.CultureInfo.InvariantCulture);
             default:
-                throw new JsonException($"{StringTable.GetString671()}{reader.TokenType}{StringTable.CachedText67()}");
+                throw new JsonException($"Valore numerico non valido nel file di configurazione (token JSON {reader.TokenType})");
         }
     }
 
@@ -64,7 +63,7 @@ public static class ConfigStore
             json = reader.ReadToEnd();
         }
         var config = JsonSerializer.Deserialize<AppConfig>(json, JsonOptions) ?? new AppConfig();
-        config.Extra?.Remove(StringTable.GetString672());
+        config.Extra?.Remove("pin");
         return config;
     }
 
@@ -74,12 +73,12 @@ public static class ConfigStore
     {
         path ??= AppPaths.ConfigFile;
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        using (var sem = AcquireLock(path + StringTable.GetString673()))
+        using (var sem = AcquireLock(path + ".lock"))
         {
             var cfg = Load(path);
             change(cfg);
             // scrittura su tmp + replace: niente file troncato se il processo muore a metà
-            var tmp = path + StringTable.CachedText49();
+            var tmp = path + ".tmp";
             File.WriteAllText(tmp,
                 JsonSerializer.Serialize(cfg, JsonOptions), new System.Text.UTF8Encoding(false));
             File.Move(tmp, path, overwrite: true);

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using App.Text;
 
 namespace DaldaRia.Core.Config;
 
@@ -9,7 +8,7 @@ namespace DaldaRia.Core.Config;
 /// </summary>
 public static class Secrets
 {
-    private static readonly byte[] Entropy = Encoding.UTF8.GetBytes(StringTable.GetString676());
+    private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("DaldaRia.Secrets");
 
     public static string? Protect(string plain) => Protect(plain, Entropy);
     public static string? Unprotect(string? b64) => Unprotect(b64, Entropy);
@@ -18,7 +17,7 @@ public static class Secrets
     internal static string? ProtectWithFallbackEntropy(string plain) => Protect(plain, FallbackEntropy);
     internal static string? UnprotectWithFallbackEntropy(string? b64) => Unprotect(b64, FallbackEntropy);
 
-    private static readonly byte[] FallbackEntropy = Encoding.UTF8.GetBytes(StringTable.GetString677());
+    private static readonly byte[] FallbackEntropy = Encoding.UTF8.GetBytes("DaldaRia.Secrets.Fallback");
 
     private static string? Protect(string plain, byte[]? entropy)
     {
@@ -46,7 +45,7 @@ public static class Secrets
     public static string RequirePin(AppConfig cfg)
     {
         return Unprotect(cfg.PinProtected)
-               ?? throw new InvalidOperationException(StringTable.GetString674()
-                   + Environment.UserName + StringTable.GetString675());
+               ?? throw new InvalidOperationException("PIN della smart card non salvato per l'utente "
+                   + Environment.UserName + ": inserirlo nelle impostazioni di DaldaRia.");
     }
 }

@@ -1,6 +1,5 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using App.Text;
 using MailKit.Net.Smtp;
 using MailKit.Security;
 using DaldaRia.Core.Config;
@@ -11,26 +10,26 @@ namespace DaldaRia.Core.Notifications;
 public static class Mailer
 {
     public static bool IsEnabled(MailSettings m)
-        => m.Provider == StringTable.GetString501() || m.Provider == StringTable.CachedText212();
+        => m.Provider == "smtp" || m.Provider == "graph";
 
     public static bool IsSent(string outcome)
-        => outcome.StartsWith(StringTable.GetString502(), StringComparison.Ordinal);
+        => outcome.StartsWith("Inviata", StringComparison.Ordinal);
 
     /// <summary>Sends the mail and returns a short outcome text.</summary>
     public static async Task<string> SendAsync(MailSettings m, string subject, string body,
         IEnumerable<string>? attachments = null, CancellationToken ct = default)
     {
-        if (!IsEnabled(m)) return StringTable.CachedText1036();
-        var to = (m.To ?? StringTable.CachedText62()).Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        if (to.Length == 0 || string.IsNullOrWhiteSpace(m.From)) return StringTable.CachedText1037();
+        if (!IsEnabled(m)) return "Non inviata: notifiche e-mail disattivate";
+        var to = (m.To ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        if (to.Length == 0 || string.IsNullOrWhiteSpace(m.From)) return "Non inviata: mittente o destinatari mancanti";
         var files = (attachments ?? []).Where(File.Exists).ToList();
         try
         {
-            if (m.Provider == StringTable.GetString501()) await SendSmtpAsync(m, to!, subject, body, files, ct);
+            if (m.Provider == "smtp") await SendSmtpAsync(m, to!, subject, body, files, ct);
             else await SendGraphAsync(m, to!, subject, body, files, ct);
-            return StringTable.CachedText1038() + string.Join(StringTable.CachedText345(), to);
+            return "Inviata a " + string.Join(";", to);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException) { return StringTable.CachedText1039() + ex.Message; }
+        catch (Exception ex) when (ex is not OperationCanceledException) { return "Non inviata: " + ex.Message; }
     }
 
     // ---- Graph: secret → token → send ---------------------------------------
@@ -39,43 +38,43 @@ public static class Mailer
     {
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
         var secret = Secrets.Unprotect(m.GraphSecretProtected)
-            ?? throw new InvalidOperationException(StringTable.CachedText1040());
-        using var tokenResp = await http.PostAsync(StringTable.CachedText1041() + m.GraphTenantId + StringTable.CachedText1042(),
+            ?? throw new InvalidOperationException("Secret dell'applicazione Microsoft Graph mancante o non leggibile: reinserirlo nelle impostazioni.");
+        using var tokenResp = await http.PostAsync("https://login.microsoftonline.com/" + m.GraphTenantId + "/oauth2/v2.0/token",
             new FormUrlEncodedContent(new Dictionary<string, string>
             {
-                [StringTable.CachedText1043()] = m.GraphClientId ?? StringTable.CachedText62(),
-                [StringTable.CachedText1044()] = secret,
-                [StringTable.CachedText1045()] = StringTable.CachedText1046(),
-                [StringTable.CachedText1047()] = StringTable.CachedText1048(),
+                ["client_id"] = m.GraphClientId ?? "",
+                ["client_secret"] = secret,
+                ["scope"] = "https://graph.microsoft.com/.default",
+                ["grant_type"] = "client_credentials",
             }), ct);
         var tok = await tokenResp.Content.ReadFromJsonAsync<System.Text.Json.JsonElement>(ct);
-        if (!tok.TryGetProperty(StringTable.CachedText1049(), out var accessToken))
-            throw new InvalidOperationException(StringTable.CachedText1050()
-                + (tok.TryGetProperty(StringTable.CachedText1051(), out var e) ? e.GetString() : (object)tokenResp.StatusCode));
+        if (!tok.TryGetProperty("access_token", out var accessToken))
+            throw new InvalidOperationException("Token Microsoft Graph non ottenuto: "
+                + (tok.TryGetProperty("error_description", out var e) ? e.GetString() : (object)tokenResp.StatusCode));
 
         var payload = new Dictionary<string, object?>
         {
-            [StringTable.CachedText1052()] = new Dictionary<string, object?>
+            ["message"] = new Dictionary<string, object?>
             {
-                [StringTable.CachedText1053()] = subject,
-                [StringTable.CachedText1054()] = new Dictionary<string, string> { [StringTable.CachedText1033()] = StringTable.CachedText1055(), [StringTable.CachedText1056()] = body },
-                [StringTable.CachedText1057()] = to.Select(a => new Dictionary<string, object> { [StringTable.CachedText1028()] = new Dictionary<string, string> { [StringTable.CachedText1029()] = a } }).ToList(),
-                [StringTable.CachedText1058()] = files.Select(f => new Dictionary<string, object>
+                ["subject"] = subject,
+                ["body"] = new Dictionary<string, string> { ["contentType"] = "Text", ["content"] = body },
+                ["toRecipients"] = to.Select(a => new Dictionary<string, object> { ["emailAddress"] = new Dictionary<string, string> { ["address"] = a } }).ToList(),
+                ["attachments"] = files.Select(f => new Dictionary<string, object>
                 {
-                    [StringTable.CachedText1030()] = StringTable.CachedText1031(),
-                    [StringTable.CachedText1032()] = Path.GetFileName(f),
-                    [StringTable.CachedText1033()] = StringTable.CachedText1034(),
-                    [StringTable.CachedText1035()] = Convert.ToBase64String(ReadFileShared(f)),
+                    ["@odata.type"] = "#microsoft.graph.fileAttachment",
+                    ["name"] = Path.GetFileName(f),
+                    ["contentType"] = "application/octet-stream",
+                    ["contentBytes"] = Convert.ToBase64String(ReadFileShared(f)),
                 }).ToList(),
             },
-            [StringTable.CachedText1059()] = true,
+            ["saveToSentItems"] = true,
         };
-        using var req = new HttpRequestMessage(HttpMethod.Post, StringTable.CachedText1060() + m.From + StringTable.CachedText1061());
-        req.Headers.Authorization = new AuthenticationHeaderValue(StringTable.CachedText1062(), accessToken.GetString());
+        using var req = new HttpRequestMessage(HttpMethod.Post, "https://graph.microsoft.com/v1.0/users/" + m.From + "/sendMail");
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken.GetString());
         req.Content = JsonContent.Create(payload);
         using var resp = await http.SendAsync(req, ct);
         if (!resp.IsSuccessStatusCode)
-            throw new InvalidOperationException(string.Format(StringTable.CachedText1063(), (int)resp.StatusCode,
+            throw new InvalidOperationException(string.Format("Microsoft Graph ha rifiutato l'invio: HTTP {0} {1}", (int)resp.StatusCode,
                 await resp.Content.ReadAsStringAsync(ct)));
     }
 
@@ -88,17 +87,17 @@ public static class Mailer
         foreach (var a in to) msg.To.Add(MailboxAddress.Parse(a));
         msg.Subject = subject;
         var bb = new BodyBuilder { TextBody = body };
-        foreach (var f in files) bb.Attachments.Add(f, ReadFileShared(f), ContentType.Parse(StringTable.CachedText1034()));
+        foreach (var f in files) bb.Attachments.Add(f, ReadFileShared(f), ContentType.Parse("application/octet-stream"));
         msg.Body = bb.ToMessageBody();
         using var client = new SmtpClient { Timeout = 60000 };
-        var secure = m.SmtpSecurity == StringTable.CachedText1064() ? SecureSocketOptions.SslOnConnect
-            : m.SmtpSecurity == StringTable.CachedText1065() ? SecureSocketOptions.None
+        var secure = m.SmtpSecurity == "ssl" ? SecureSocketOptions.SslOnConnect
+            : m.SmtpSecurity == "nessuna" ? SecureSocketOptions.None
             : SecureSocketOptions.StartTls; // StartTLS (default)
         if (string.IsNullOrWhiteSpace(m.SmtpHost))
-            throw new InvalidOperationException(StringTable.CachedText1066());
+            throw new InvalidOperationException("Server SMTP non impostato nelle impostazioni e-mail.");
         await client.ConnectAsync(m.SmtpHost, m.SmtpPort, secure, ct);
         if (!string.IsNullOrWhiteSpace(m.SmtpUser))
-            await client.AuthenticateAsync(m.SmtpUser, Secrets.Unprotect(m.SmtpPasswordProtected) ?? StringTable.CachedText62(), ct);
+            await client.AuthenticateAsync(m.SmtpUser, Secrets.Unprotect(m.SmtpPasswordProtected) ?? "", ct);
         await client.SendAsync(msg, ct);
         await client.DisconnectAsync(true, ct);
     }

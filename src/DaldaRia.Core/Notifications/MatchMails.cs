@@ -1,4 +1,3 @@
-using App.Text;
 using DaldaRia.Core.Config;
 using DaldaRia.Core.Caldera;
 using System;
@@ -17,8 +16,8 @@ namespace DaldaRia.Core.Notifications;
 /// </summary>
 public static class MatchMails
 {
-    static string ClaimFile() => Path.Combine(AppPaths.Work, StringTable.GetString503() + DateTime.Today.ToString(StringTable.CachedText355()) + StringTable.GetString504());
-    static string Key(ActivityRow r) => r.OperatorName + StringTable.GetString505() + r.OfferId + StringTable.GetString505() + r.MatchId + StringTable.GetString505() + r.Time + StringTable.GetString505() + r.Quantity + StringTable.GetString505() + r.Price;
+    static string ClaimFile() => Path.Combine(AppPaths.Work, "abbinamenti_notificati_" + DateTime.Today.ToString("yyyyMMdd") + ".txt");
+    static string Key(ActivityRow r) => r.OperatorName + "|" + r.OfferId + "|" + r.MatchId + "|" + r.Time + "|" + r.Quantity + "|" + r.Price;
 
     /// <summary>Vrátí párování, která ještě nejsou v denním souboru, a zapíše je do něj.
     /// Při prvním volání dne se soubor <b>zakládá</b>.</summary>
@@ -51,18 +50,18 @@ public static class MatchMails
             var executed = rows.Sum(r => r.Qty ?? 0);
             var price = executed > 0 ? rows.Sum(r => (r.Qty ?? 0) * (r.PriceValue ?? 0)) / executed
                               : rows.Average(r => r.PriceValue ?? 0);
-            var dir = g.Key.Side == 'A' ? Lang.T(StringTable.GetString410(), StringTable.GetString415()) : g.Key.Side == 'V' ? Lang.T(StringTable.GetString409(), StringTable.GetString414()) : rows[0].Type.ToUpperInvariant();
+            var dir = g.Key.Side == 'A' ? Lang.T("ACQUISTO", "BUY") : g.Key.Side == 'V' ? Lang.T("VENDITA", "SELL") : rows[0].Type.ToUpperInvariant();
             var q = ItNumber.Format(Math.Round(price, 3));
-            var subj = Lang.T(StringTable.CachedText1067() + g.Key.OperatorName + StringTable.CachedText114() + dir + StringTable.CachedText114() + g.Key.Product + StringTable.CachedText114() + ItNumber.Format(executed) + StringTable.CachedText1068() + q,
-                                            StringTable.CachedText1069() + g.Key.OperatorName + StringTable.CachedText114() + dir + StringTable.CachedText114() + g.Key.Product + StringTable.CachedText114() + ItNumber.Format(executed) + StringTable.CachedText1070() + q);
-            List<string> body = !Lang.IsEnglish ? new() { StringTable.CachedText1071() + DateTime.Now.ToString(StringTable.CachedText93()) + StringTable.CachedText819(), StringTable.CachedText62(), StringTable.CachedText1072() + g.Key.OperatorName, StringTable.CachedText1073() + dir + StringTable.CachedText114() + g.Key.Product + StringTable.GetString498() + g.Key.OfferId + StringTable.CachedText67(), StringTable.CachedText62() }
-                    : new() { StringTable.CachedText1074() + DateTime.Now.ToString(StringTable.CachedText93()) + StringTable.CachedText819(), StringTable.CachedText62(), StringTable.CachedText1075() + g.Key.OperatorName, StringTable.CachedText1076() + dir + StringTable.CachedText114() + g.Key.Product + StringTable.GetString498() + g.Key.OfferId + StringTable.CachedText67(), StringTable.CachedText62() };
+            var subj = Lang.T("[CALDERA] Abbinamento - " + g.Key.OperatorName + " " + dir + " " + g.Key.Product + " " + ItNumber.Format(executed) + " MW, prezzo medio " + q,
+                                            "[CALDERA] Match - " + g.Key.OperatorName + " " + dir + " " + g.Key.Product + " " + ItNumber.Format(executed) + " MW, average price " + q);
+            List<string> body = !Lang.IsEnglish ? new() { "Abbinamento su CALDERA del " + DateTime.Now.ToString("dd/MM/yyyy") + " - DaldaRia", "", "Società: " + g.Key.OperatorName, "Offerta: " + dir + " " + g.Key.Product + " (OfferId " + g.Key.OfferId + ")", "" }
+                    : new() { "Match on CALDERA of " + DateTime.Now.ToString("dd/MM/yyyy") + " - DaldaRia", "", "Company: " + g.Key.OperatorName, "Offer: " + dir + " " + g.Key.Product + " (OfferId " + g.Key.OfferId + ")", "" };
             foreach (var r in rows)
-                body.Add(Lang.T(StringTable.CachedText205() + r.Time + StringTable.CachedText1077() + r.Quantity + StringTable.CachedText1078() + r.Price + StringTable.CachedText1079() + r.Value + StringTable.CachedText1080() + r.MatchId + StringTable.CachedText67(),
-                                StringTable.CachedText205() + r.Time + StringTable.CachedText1081() + r.Quantity + StringTable.CachedText1082() + r.Price + StringTable.CachedText1083() + r.Value + StringTable.CachedText1084() + r.MatchId + StringTable.CachedText67()));
-            if (rows.Count > 1) body.AddRange([StringTable.CachedText62(), Lang.T(StringTable.CachedText1085() + ItNumber.Format(executed) + StringTable.CachedText1086() + q, StringTable.CachedText1087() + ItNumber.Format(executed) + StringTable.CachedText1088() + q)]);
-            body.AddRange([StringTable.CachedText62(), Lang.T(StringTable.CachedText1089(), StringTable.CachedText1090())]);
-            sent.Add(StringTable.CachedText1091() + g.Key.OperatorName + StringTable.CachedText114() + dir + StringTable.CachedText114() + g.Key.Product + StringTable.CachedText114() + ItNumber.Format(executed) + StringTable.CachedText1068() + ItNumber.Format(Math.Round(price, 3)) + StringTable.CachedText140() + await Mailer.SendAsync(cfg.Mail, subj, string.Join(StringTable.GetString514(), body), ct: ct));
+                body.Add(Lang.T("  " + r.Time + " - " + r.Quantity + " MW al prezzo " + r.Price + " EUR/MWh (controvalore " + r.Value + " EUR, abbinamento n. " + r.MatchId + ")",
+                                "  " + r.Time + " - " + r.Quantity + " MW at price " + r.Price + " EUR/MWh (value " + r.Value + " EUR, match no. " + r.MatchId + ")"));
+            if (rows.Count > 1) body.AddRange(["", Lang.T("Totale abbinato: " + ItNumber.Format(executed) + " MW, prezzo medio ponderato " + q, "Total matched: " + ItNumber.Format(executed) + " MW, weighted average price " + q)]);
+            body.AddRange(["", Lang.T("Mail automatica di DaldaRia: abbinamento letto dall'attività giornaliera di CALDERA.", "Automatic e-mail from DaldaRia: match read from the CALDERA daily activity.")]);
+            sent.Add("Mail abbinamento " + g.Key.OperatorName + " " + dir + " " + g.Key.Product + " " + ItNumber.Format(executed) + " MW, prezzo medio " + ItNumber.Format(Math.Round(price, 3)) + ": " + await Mailer.SendAsync(cfg.Mail, subj, string.Join("\r\n", body), ct: ct));
         }
         return sent;
     }

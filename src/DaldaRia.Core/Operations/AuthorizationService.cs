@@ -3,7 +3,6 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using App.Text;
 using DaldaRia.Core.Config;
 using DaldaRia.Core.Logging;
 using DaldaRia.Core.Caldera;
@@ -29,10 +28,10 @@ public static partial class AuthorizationService
         string session = Schedule.MarketSession(DateTime.Now);
         if (!force && config.AuthSession == session)
         {
-            DateTime sessionDay = System.DateTime.ParseExact(session, StringTable.GetString377(), CultureInfo.InvariantCulture);
-            string marketDay = sessionDay.ToString(StringTable.CachedText93());
-            log.Write(StringTable.GetString708() + marketDay + StringTable.GetString709());
-            return (AuthOutcome.AlreadyAuthorized, Lang.IsEnglish ? [StringTable.GetString713() + marketDay + StringTable.GetString714(), StringTable.GetString715()] : [StringTable.GetString710() + marketDay + StringTable.GetString711(), StringTable.GetString712()]);
+            DateTime sessionDay = System.DateTime.ParseExact(session, "yyyyMMdd", CultureInfo.InvariantCulture);
+            string marketDay = sessionDay.ToString("dd/MM/yyyy");
+            log.Write("Autorizzazione già registrata per la sessione di mercato del " + marketDay + ": nessun accesso al GME.");
+            return (AuthOutcome.AlreadyAuthorized, Lang.IsEnglish ? ["User already enabled for the market session of " + marketDay + ": authorisation already sent from this PC.", "GME was not contacted; to repeat it run autorizza --forza."] : ["Utente già abilitato per la sessione di mercato del " + marketDay + ": autorizzazione già inviata da questo PC.", "Nessun accesso al GME; per ripeterla lanciare autorizza --forza."]);
         }
 
         CalderaSession main = client.Main;
@@ -40,48 +39,48 @@ public static partial class AuthorizationService
         if (!string.IsNullOrWhiteSpace(config.OperatorCode) && main.SelectedOperator != config.OperatorCode)
         {
             await main.SelectOperatorAsync(config.OperatorCode, false, ct);
-            log.Write(StringTable.GetString716() + config.OperatorCode);
+            log.Write("Selezionato l'operatore " + config.OperatorCode);
         }
 
-        string bntp3cp = await main.GetTextAsync(StringTable.GetString717(), ct);
+        string bntp3cp = await main.GetTextAsync("/Pages/Authorizations/LastLogin.aspx", ct);
         Match match = LastLogAt().Match(bntp3cp);
         if (!match.Success)
         {
-            throw new CalderaException(StringTable.GetString718());
+            throw new CalderaException("Data dell'ultimo accesso non trovata nella pagina GME.");
         }
-        DateTime cutoff = System.DateTime.ParseExact(match.Groups[1].Value + StringTable.CachedText114() + match.Groups[2].Value, StringTable.GetString719(), CultureInfo.InvariantCulture);
-        log.Write(StringTable.GetString720() + match.Groups[1].Value + StringTable.GetString721() + match.Groups[2].Value);
-        string sessionToken = cutoff.ToString(StringTable.GetString377());
+        DateTime cutoff = System.DateTime.ParseExact(match.Groups[1].Value + " " + match.Groups[2].Value, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
+        log.Write("Ultimo accesso GME: " + match.Groups[1].Value + " ore " + match.Groups[2].Value);
+        string sessionToken = cutoff.ToString("yyyyMMdd");
 
         List<AuthRow> rows = await CalderaApi.GetAuthRowsAsync(main, ct);
-        if (!force && rows.Any(row => row.System == StringTable.GetString705() && row.Action == StringTable.GetString706() && row.SendDate >= cutoff))
+        if (!force && rows.Any(row => row.System == "MTGasWebSite" && row.Action == "Authorization" && row.SendDate >= cutoff))
         {
-            log.Write(StringTable.GetString722());
+            log.Write("Autorizzazione già inviata dopo l'ultimo accesso: nessun nuovo invio.");
             ConfigStore.Update(c => c.AuthSession = sessionToken);
-            AuthRow active = rows.Where(row => row.System == StringTable.GetString705() && row.Action == StringTable.GetString706()).OrderByDescending(row => row.SendDate).First();
+            AuthRow active = rows.Where(row => row.System == "MTGasWebSite" && row.Action == "Authorization").OrderByDescending(row => row.SendDate).First();
             return (AuthOutcome.AlreadyRegistered, Lang.IsEnglish
-                ? [StringTable.GetString730() + active.User + StringTable.GetString731() + match.Groups[1].Value + StringTable.GetString732() + match.Groups[2].Value + StringTable.GetString726(),
-                   StringTable.GetString733() + active.SendDate.ToString(StringTable.GetString525()) + StringTable.GetString734() + active.System + StringTable.CachedText91() + active.Action + StringTable.CachedText64(),
-                   StringTable.GetString735()]
-                : [StringTable.GetString723() + active.User + StringTable.GetString724() + match.Groups[1].Value + StringTable.GetString725() + match.Groups[2].Value + StringTable.GetString726(),
-                   StringTable.GetString727() + active.SendDate.ToString(StringTable.GetString525()) + StringTable.GetString728() + active.System + StringTable.CachedText91() + active.Action + StringTable.CachedText64(),
-                   StringTable.GetString729()]);
+                ? ["User " + active.User + " already enabled after the last login (" + match.Groups[1].Value + " at " + match.Groups[2].Value + ").",
+                   "Authorisation already present, sent on " + active.SendDate.ToString("dd/MM/yyyy HH:mm:ss") + " for " + active.System + " - " + active.Action + ").",
+                   "No new authorisation sent."]
+                : ["Utente " + active.User + " già abilitato dopo l'ultimo accesso (" + match.Groups[1].Value + " alle " + match.Groups[2].Value + ").",
+                   "Autorizzazione già presente, inviata il " + active.SendDate.ToString("dd/MM/yyyy HH:mm:ss") + " per " + active.System + " - " + active.Action + ").",
+                   "Nessuna nuova autorizzazione inviata."]);
         }
 
         Dictionary<string, string> inputData = new()
         {
-            [StringTable.GetString737()] = StringTable.GetString705(),
-            [StringTable.GetString738()] = StringTable.CachedText268(),
-            [StringTable.GetString739()] = StringTable.CachedText268(),
-            [StringTable.GetString740()] = StringTable.CachedText62(),
-            [StringTable.GetString741()] = StringTable.CachedText62(),
-            [StringTable.GetString742()] = StringTable.CachedText62(),
-            [StringTable.GetString743()] = StringTable.CachedText62(),
-            [StringTable.GetString744()] = StringTable.CachedText62(),
-            [StringTable.GetString745()] = StringTable.CachedText62()
+            ["System"] = "MTGasWebSite",
+            ["ShortTerm"] = "true",
+            ["Confirm"] = "true",
+            ["StartDate"] = "",
+            ["StartTime"] = "",
+            ["EndDate"] = "",
+            ["EndTime"] = "",
+            ["Reference"] = "",
+            ["Notes"] = ""
         };
 
-        string bntp2Html = await main.PostFormAsync(StringTable.GetString736(), inputData, ct: ct);
+        string bntp2Html = await main.PostFormAsync("/Pages/Authorizations/NewRequest.aspx", inputData, ct: ct);
         List<KeyValuePair<string, string>> hidden = [];
         foreach (Match m in HiddenInput().Matches(bntp2Html))
         {
@@ -91,49 +90,49 @@ public static partial class AuthorizationService
             }
         }
 
-        string code = hidden.FirstOrDefault(kv => kv.Key == StringTable.GetString707()).Value;
+        string code = hidden.FirstOrDefault(kv => kv.Key == "RequestCode").Value;
         if (string.IsNullOrEmpty(code))
         {
-            throw new CalderaException(StringTable.GetString746());
+            throw new CalderaException("Codice della richiesta di autorizzazione non trovato nella risposta GME.");
         }
-        log.Write(StringTable.GetString747() + code + StringTable.CachedText67());
+        log.Write("Richiesta di autorizzazione creata (codice " + code + ")");
 
-        string bntp1Raw = await main.GetTextAsync(StringTable.GetString748() + code + StringTable.CachedText749() + StringTable.GetString705() + StringTable.CachedText750() + StringTable.CachedText751(), ct);
+        string bntp1Raw = await main.GetTextAsync("/Pages/Authorizations/Payload.aspx?RequestCode=" + code + "&System=MTGasWebSite&Format=xml", ct);
         using JsonDocument json = JsonDocument.Parse(bntp1Raw);
-        string? payload = json.RootElement.GetProperty(StringTable.CachedText752()).GetString();
+        string? payload = json.RootElement.GetProperty("Payload").GetString();
         if (string.IsNullOrEmpty(payload))
         {
-            throw new CalderaException(StringTable.CachedText753());
+            throw new CalderaException("La risposta GME non contiene il payload dell'autorizzazione.");
         }
 
         Directory.CreateDirectory(AppPaths.Work);
-        string payloadPath = Path.Combine(AppPaths.Work, StringTable.CachedText754() + config.OperatorCode + StringTable.CachedText755() + DateTime.Now.ToString(StringTable.CachedText357()) + StringTable.CachedText756());
+        string payloadPath = Path.Combine(AppPaths.Work, "autorizzazione_" + config.OperatorCode + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".xml");
         File.WriteAllText(payloadPath, payload, new UTF8Encoding(false));
-        log.Write(StringTable.CachedText757() + payloadPath);
+        log.Write("Payload dell'autorizzazione salvato in " + payloadPath);
         byte[] data = signer.SignFile(payloadPath);
-        log.Write(StringTable.CachedText758() + payloadPath + StringTable.CachedText759() + data.Length + StringTable.CachedText760());
-        UploadResult result = await CalderaApi.UploadSignedAsync(main, Path.GetFileName(payloadPath) + StringTable.CachedText136(), data, hidden, ct);
-        log.Write(StringTable.CachedText761() + (result.Confirmed ? result.Esito : StringTable.CachedText762() + result.Esito));
+        log.Write("Firmato " + payloadPath + " (" + data.Length + " byte)");
+        UploadResult result = await CalderaApi.UploadSignedAsync(main, Path.GetFileName(payloadPath) + ".p7m", data, hidden, ct);
+        log.Write("Upload autorizzazione: " + (result.Confirmed ? result.Esito : "esito non confermato: " + result.Esito));
 
         AuthRow? row = null;
         for (int i = 0; i < 6 && row == null; i++)
         {
             await Task.Delay(5000, ct);
-            row = (await CalderaApi.GetAuthRowsAsync(main, ct)).Where(r => r.System == StringTable.GetString705() && r.Action == StringTable.GetString706() && r.SendDate >= sendTime.AddMinutes(-2)).OrderByDescending(r => r.SendDate).FirstOrDefault();
+            row = (await CalderaApi.GetAuthRowsAsync(main, ct)).Where(r => r.System == "MTGasWebSite" && r.Action == "Authorization" && r.SendDate >= sendTime.AddMinutes(-2)).OrderByDescending(r => r.SendDate).FirstOrDefault();
         }
 
         if (row == null)
         {
-            throw new CalderaException(StringTable.CachedText763());
+            throw new CalderaException("L'autorizzazione inviata non compare fra le autorizzazioni GME dopo 30 secondi.");
         }
-        log.Write(StringTable.CachedText764() + row.User + StringTable.CachedText114() + row.SendDate.ToString(StringTable.GetString525()) + StringTable.CachedText114() + row.System + StringTable.CachedText114() + row.Action);
+        log.Write("Autorizzazione registrata: " + row.User + " " + row.SendDate.ToString("dd/MM/yyyy HH:mm:ss") + " " + row.System + " " + row.Action);
         ConfigStore.Update(c => c.AuthSession = sessionToken);
         return (AuthOutcome.Authorized, Lang.IsEnglish
-            ? [StringTable.GetString730() + row.User + StringTable.CachedText768() + match.Groups[1].Value + StringTable.GetString732() + match.Groups[2].Value + StringTable.GetString726(),
-               StringTable.CachedText769() + row.SendDate.ToString(StringTable.GetString525()) + StringTable.GetString734() + row.System + StringTable.CachedText91() + row.Action + StringTable.CachedText64(),
-               StringTable.CachedText770()]
-            : [StringTable.GetString723() + row.User + StringTable.CachedText765() + match.Groups[1].Value + StringTable.GetString725() + match.Groups[2].Value + StringTable.GetString726(),
-               StringTable.CachedText766() + row.SendDate.ToString(StringTable.GetString525()) + StringTable.GetString728() + row.System + StringTable.CachedText91() + row.Action + StringTable.CachedText64(),
-               StringTable.CachedText767()]);
+            ? ["User " + row.User + " enabled after the last login (" + match.Groups[1].Value + " at " + match.Groups[2].Value + ").",
+               "Authorisation sent on " + row.SendDate.ToString("dd/MM/yyyy HH:mm:ss") + " for " + row.System + " - " + row.Action + ").",
+               "The session's offers can now be sent."]
+            : ["Utente " + row.User + " abilitato dopo l'ultimo accesso (" + match.Groups[1].Value + " alle " + match.Groups[2].Value + ").",
+               "Autorizzazione inviata il " + row.SendDate.ToString("dd/MM/yyyy HH:mm:ss") + " per " + row.System + " - " + row.Action + ").",
+               "Le offerte della sessione possono essere inviate."]);
     }
 }

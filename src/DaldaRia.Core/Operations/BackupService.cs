@@ -1,4 +1,3 @@
-using App.Text;
 using DaldaRia.Core.Config;
 using DaldaRia.Core.Logging;
 using DaldaRia.Core.Notifications;
@@ -10,7 +9,7 @@ public static class BackupService
 {
     private static readonly (string Root, string Sub)[] Pairs =
     {
-        (StringTable.CachedText40(), StringTable.GetString404()), (StringTable.CachedText41(), StringTable.GetString405()), (StringTable.CachedText42(), StringTable.GetString406()),
+        ("Logs", "Log"), ("Work", "Messaggi"), ("Archive", "Ordini"),
     };
 
     /// <summary>Ścieżka folderu w postaci potrzebnej do sprawdzenia, czy folder firmy nie wskazuje «Folderu backupu».</summary>
@@ -19,7 +18,7 @@ public static class BackupService
     /// <param name="noMail">true = nie wysyłaj maila o błędach</param>
     public static async Task<bool> RunAsync(bool noMail = false, CancellationToken ct = default)
     {
-        var log = new FileLog(StringTable.CachedText160());
+        var log = new FileLog("caldera_backup");
         var cfg = ConfigStore.Load();
         log.Write("Backup — start");
         var map = CompanyFolders.Load();
@@ -32,9 +31,9 @@ public static class BackupService
                 await WaitUnlockedAsync(dir, log, ct);
                 var safe = CompanyFolders.SafeName(name);
                 foreach (var (root, sub) in Pairs)
-                { var src = Path.Combine(AppPaths.Root, root, safe); if (Directory.Exists(src)) log.WriteFor(name, $"{StringTable.CachedText205()}{name}: {root}\\{safe} → {sub}\\{safe}: skopiowano {CopyNew(src, Path.Combine(dir, sub, safe))} plików"); }
+                { var src = Path.Combine(AppPaths.Root, root, safe); if (Directory.Exists(src)) log.WriteFor(name, $"  {name}: {root}\\{safe} → {sub}\\{safe}: skopiowano {CopyNew(src, Path.Combine(dir, sub, safe))} plików"); }
             }
-            catch (Exception ex) when (ex is not OperationCanceledException) { log.WriteFor(name, $"{StringTable.CachedText205()}{name}  !! {ex.Message}"); errors.Add($"{name}: {ex.Message}"); }
+            catch (Exception ex) when (ex is not OperationCanceledException) { log.WriteFor(name, $"  {name}  !! {ex.Message}"); errors.Add($"{name}: {ex.Message}"); }
         if (!string.IsNullOrWhiteSpace(cfg.BackupDir) && companies.Any(c => NormalizePath(c.Dir).Equals(NormalizePath(cfg.BackupDir), StringComparison.OrdinalIgnoreCase)))
             log.Write("Pominięto — katalog firmy wskazuje ten sam folder co «Folder backupu» (podfoldery firm).");
         else if (!string.IsNullOrWhiteSpace(cfg.BackupDir))
@@ -64,14 +63,14 @@ public static class BackupService
     /// <summary>Czeka do ~10 min (20 × 30 s), aż folder docelowy stanie się dostępny; potem zgłasza błąd.</summary>
     private static async Task WaitUnlockedAsync(string dir, FileLog log, CancellationToken ct)
     {
-        for (int attempt = 0; attempt < 20 && !Directory.Exists(dir); attempt++) { if (attempt == 0) log.Write($"{StringTable.CachedText205()}{dir} tymczasowo niedostępny (synchronizacja w chmurze?) — czekam…"); await Task.Delay(30000, ct); }
+        for (int attempt = 0; attempt < 20 && !Directory.Exists(dir); attempt++) { if (attempt == 0) log.Write($"  {dir} tymczasowo niedostępny (synchronizacja w chmurze?) — czekam…"); await Task.Delay(30000, ct); }
         if (!Directory.Exists(dir)) throw new IOException("Folder nadal niedostępny: " + dir);
     }
 
     private static int CopyNew(string sourceDir, string targetDir)
     {
         int copied = 0;
-        foreach (var src in Directory.EnumerateFiles(sourceDir, StringTable.CachedText217(), SearchOption.AllDirectories))
+        foreach (var src in Directory.EnumerateFiles(sourceDir, "*", SearchOption.AllDirectories))
         {
             var dst = Path.Combine(targetDir, Path.GetRelativePath(sourceDir, src));
             var s = new FileInfo(src); var d = new FileInfo(dst);

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using App.Text;
 using DaldaRia.Core.Logging;
 
 namespace DaldaRia.Core.Operations;
@@ -21,7 +20,7 @@ public sealed class OfferChanges(Caldera.CalderaClient client, SmartCard.SignerH
     public async Task<bool> RevokeAsync(string operatorCode, IReadOnlyList<string> offerIds,
         bool noMail = false, Action<string>? onLog = null, CancellationToken ct = default)
     {
-        var log = new FileLog(StringTable.CachedText832());
+        var log = new FileLog("caldera_revoke");
         if (onLog is not null) log.LineWritten += onLog;
         var op = _client.Operator(operatorCode);
         log.SetCompanies(op.Name);
@@ -39,12 +38,12 @@ public sealed class OfferChanges(Caldera.CalderaClient client, SmartCard.SignerH
                 try
                 {
                     var dir = CompanyFolders.WorkDir(op.Name);
-                    var xmlFile = Path.Combine(dir, $"{StringTable.CachedText167()}{op.Code}_{offerId}_{DateTime.Now:yyMMddHHmmssfff}{StringTable.CachedText756()}");
+                    var xmlFile = Path.Combine(dir, $"REV_{op.Code}_{offerId}_{DateTime.Now:yyMMddHHmmssfff}.xml");
                     Directory.CreateDirectory(CompanyFolders.WorkDir(op.Name));
                     await File.WriteAllBytesAsync(xmlFile, Caldera.CalderaXml.Revoke(op.Code, offerId), ct);
                     var p7m = _signer.SignFile(xmlFile);
                     var res = await Caldera.CalderaApi.UploadSignedAsync(session,
-                        Path.GetFileName(xmlFile) + StringTable.CachedText136(), p7m, ct: ct);
+                        Path.GetFileName(xmlFile) + ".p7m", p7m, ct: ct);
                     if (res.NotSent)
                     {
                         res = await Caldera.CalderaApi.UploadSignedAsync(session, res.FileName, p7m, ct: ct);
@@ -55,7 +54,7 @@ public sealed class OfferChanges(Caldera.CalderaClient client, SmartCard.SignerH
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
-                    var detail = Lang.T($"Offer {offerId}: {ex.Message}", $"Offer {offerId}{StringTable.CachedText837()}{ex.Message}");
+                    var detail = Lang.T($"Offer {offerId}: {ex.Message}", $"Offer {offerId} - ERROR: {ex.Message}");
                     log.Write($"  {detail}");
                     details.Add($"  {detail}");
                     failures++;
@@ -89,12 +88,12 @@ public sealed class OfferChanges(Caldera.CalderaClient client, SmartCard.SignerH
         {
             var total = offerIds.Count;
             var subject = Lang.T(
-                $"[CALDERA] {DateTime.Now:dd/MM/yyyy HH:mm} - {op.Name}: {(failures == 0 ? $"{StringTable.CachedText850()}{total} of {total}{StringTable.CachedText851()}" : StringTable.CachedText849())}",
-                $"[CALDERA] {DateTime.Now:dd/MM/yyyy HH:mm} - {op.Name}: {(failures == 0 ? $"{StringTable.CachedText850()}{total} of {total}{StringTable.CachedText854()}" : StringTable.CachedText853())}");
+                $"[CALDERA] {DateTime.Now:dd/MM/yyyy HH:mm} - {op.Name}: {(failures == 0 ? $"OK {total} of {total} revoche accettate" : "revoca con errori")}",
+                $"[CALDERA] {DateTime.Now:dd/MM/yyyy HH:mm} - {op.Name}: {(failures == 0 ? $"OK {total} of {total} CANCELLATIONS ACCEPTED" : "CANCELLATION WITH ERRORS")}");
             var body = new List<string>
             {
-                Lang.T($"{StringTable.CachedText855()}{DateTime.Now:dd/MM/yyyy HH:mm}{StringTable.CachedText856()}{op.Name} ({op.Code}{StringTable.CachedText857()}",
-                       $"{StringTable.CachedText858()}{DateTime.Now:dd/MM/yyyy HH:mm}{StringTable.CachedText859()}{op.Name} ({op.Code}{StringTable.CachedText857()}"),
+                Lang.T($"Revoca offerte - {DateTime.Now:dd/MM/yyyy HH:mm} - società {op.Name} ({op.Code}):",
+                       $"OFFER CANCELLATION - {DateTime.Now:dd/MM/yyyy HH:mm} - COMPANY {op.Name} ({op.Code}):"),
                 ""
             };
             body.AddRange(details);
@@ -122,7 +121,7 @@ public sealed class OfferChanges(Caldera.CalderaClient client, SmartCard.SignerH
         decimal quantity, decimal price, bool noMail = false,
         Action<string>? onLog = null, CancellationToken ct = default)
     {
-        var log = new FileLog(StringTable.CachedText796());
+        var log = new FileLog("caldera_modify");
         if (onLog is not null) log.LineWritten += onLog;
         var op = _client.Operator(operatorCode);
         log.SetCompanies(op.Name);
@@ -134,13 +133,13 @@ public sealed class OfferChanges(Caldera.CalderaClient client, SmartCard.SignerH
         {
             var session = await _client.SessionForAsync(op.Code, ct);
             var dir = CompanyFolders.WorkDir(op.Name);
-            var xmlFile = Path.Combine(dir, $"{StringTable.CachedText166()}{op.Code}_{DateTime.Now:yyMMddHHmmssfff}{StringTable.CachedText756()}");
+            var xmlFile = Path.Combine(dir, $"MOD_{op.Code}_{DateTime.Now:yyMMddHHmmssfff}.xml");
             Directory.CreateDirectory(CompanyFolders.WorkDir(op.Name));
             await File.WriteAllBytesAsync(xmlFile,
                 Caldera.CalderaXml.Offer(op.Code, type, product, quantity, price, DateTime.Today, offerId), ct);
             var p7m = _signer.SignFile(xmlFile);
             var res = await Caldera.CalderaApi.UploadSignedAsync(session,
-                Path.GetFileName(xmlFile) + StringTable.CachedText136(), p7m, ct: ct);
+                Path.GetFileName(xmlFile) + ".p7m", p7m, ct: ct);
             if (res.NotSent)
             {
                 res = await Caldera.CalderaApi.UploadSignedAsync(session, res.FileName, p7m, ct: ct);
@@ -167,7 +166,7 @@ public sealed class OfferChanges(Caldera.CalderaClient client, SmartCard.SignerH
         {
             var body = !Lang.IsEnglish
                 ? string.Join("\r\n",
-                    $"Time:     {DateTime.Now:dd/MM/yyyy HH:mm}{StringTable.CachedText819()}",
+                    $"Time:     {DateTime.Now:dd/MM/yyyy HH:mm} - DaldaRia",
                     "",
                     $"Company:  {op.Name} ({op.Code})",
                     $"Request:  {offerId}",
@@ -177,7 +176,7 @@ public sealed class OfferChanges(Caldera.CalderaClient client, SmartCard.SignerH
                     "",
                     "Offer modification/cancellation, no personal data handled.")
                 : string.Join("\r\n",
-                    $"TIME:     {DateTime.Now:dd/MM/yyyy HH:mm}{StringTable.CachedText819()}",
+                    $"TIME:     {DateTime.Now:dd/MM/yyyy HH:mm} - DaldaRia",
                     "",
                     $"COMPANY:  {op.Name} ({op.Code})",
                     $"Request:  {offerId}",

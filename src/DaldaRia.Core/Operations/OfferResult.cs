@@ -1,4 +1,3 @@
-using App.Text;
 using DaldaRia.Core.Caldera;
 using DaldaRia.Core.Orders;
 using System.Threading.Tasks;
@@ -17,9 +16,9 @@ public sealed class OfferResult(OrderLine order, Operator op)
     public Operator Operator { get; } = op;
     public decimal? Price { get; set; }
     public decimal? Reference { get; set; }
-    public string Status { get; set; } = StringTable.GetString407();
-    public string OfferId { get; set; } = StringTable.CachedText62();
-    public string Note { get; set; } = StringTable.CachedText62();
+    public string Status { get; set; } = "NON INVIATA";
+    public string OfferId { get; set; } = "";
+    public string Note { get; set; } = "";
     public DateTime? SentAt { get; set; }
 
     internal string? StatusDetail { get => _statusDetail; set => _statusDetail = value; }
@@ -34,67 +33,67 @@ public sealed class OfferResult(OrderLine order, Operator op)
         {
             return string.Format(
                 ItNumber.Culture,
-                StringTable.GetString408(),
+                "{0}: {1} {2} {3} MW a {4} (rif. book {5}) -> {6}{7}{8}",
                 Operator.Name,
-                Order.Type == 'A' ? StringTable.GetString410() : StringTable.GetString409(),
+                Order.Type == 'A' ? "ACQUISTO" : "VENDITA",
                 Order.Product,
                 ItNumber.Format(Order.Quantity),
-                Price.HasValue ? ItNumber.Format(Price.Value) : StringTable.CachedText367(),
-                Reference.HasValue ? ItNumber.Format(Reference.Value) : StringTable.CachedText367(),
+                Price.HasValue ? ItNumber.Format(Price.Value) : "n.d.",
+                Reference.HasValue ? ItNumber.Format(Reference.Value) : "n.d.",
                 Status,
-                OfferId.Length > 0 ? StringTable.GetString411() + OfferId : StringTable.CachedText62(),
-                Note.Length > 0 ? StringTable.GetString412() + Note : StringTable.CachedText62());
+                OfferId.Length > 0 ? " - OfferId " + OfferId : "",
+                Note.Length > 0 ? " - " + Note : "");
         }
 
         return string.Format(
             ItNumber.Culture,
-            StringTable.GetString413(),
+            "{0}: {1} {2} {3} MW at {4} (book ref. {5}) -> {6}{7}{8}",
             Operator.Name,
-            Order.Type == 'A' ? StringTable.GetString415() : StringTable.GetString414(),
+            Order.Type == 'A' ? "BUY" : "SELL",
             Order.Product,
             ItNumber.Format(Order.Quantity),
-            Price.HasValue ? ItNumber.Format(Price.Value) : StringTable.CachedText367(),
-            Reference.HasValue ? ItNumber.Format(Reference.Value) : StringTable.CachedText367(),
+            Price.HasValue ? ItNumber.Format(Price.Value) : "n.d.",
+            Reference.HasValue ? ItNumber.Format(Reference.Value) : "n.d.",
             StatusEnglish(Status),
-            OfferId.Length > 0 ? StringTable.GetString411() + OfferId : StringTable.CachedText62(),
-            Note.Length > 0 ? StringTable.GetString412() + Note : StringTable.CachedText62());
+            OfferId.Length > 0 ? " - OfferId " + OfferId : "",
+            Note.Length > 0 ? " - " + Note : "");
     }
 
     public static string StatusEnglish(string status)
     {
-        if (status == StringTable.GetString407() || status == StringTable.GetString416())
+        if (status == "NON INVIATA" || status == "TRATTENUTA")
         {
-            return StringTable.GetString423();
+            return "NOT SENT";
         }
 
-        if (status == StringTable.GetString417())
+        if (status == "IN INVIO")
         {
-            return StringTable.GetString424();
+            return "SENDING";
         }
 
-        if (status == StringTable.GetString419())
+        if (status == "ERRORE")
         {
-            return StringTable.GetString425();
+            return "ERROR";
         }
 
-        if (status == StringTable.GetString418())
+        if (status == "INVIATA")
         {
-            return StringTable.GetString426();
+            return "SENT";
         }
 
-        if (status == StringTable.GetString420())
+        if (status == "SENZA ESITO")
         {
-            return StringTable.GetString427();
+            return "NO RESULT";
         }
 
-        if (status == StringTable.GetString421())
+        if (status == "ACCETTATA")
         {
-            return StringTable.GetString428();
+            return "ACCEPTED";
         }
 
-        if (status == StringTable.GetString422())
+        if (status == "RIFIUTATA")
         {
-            return StringTable.GetString429();
+            return "REJECTED";
         }
 
         return status;

@@ -6,7 +6,6 @@ using DaldaRia.Core.Orders;
 using DaldaRia.Core.SmartCard;
 using DaldaRia.Core.Logging;
 using DaldaRia.Core;
-using static App.Text.StringTable;
 
 namespace DaldaRia.Core.Operations;
 
@@ -36,12 +35,12 @@ public sealed class OfferSender
 
         try
         {
-            _log.Write(CachedText863() + ItNumber.Format(delta) + CachedText864());
+            _log.Write("=== Invio offerte: delta per gli ordini a mercato " + ItNumber.Format(delta) + " EUR/MWh ===");
 
             if (!opt.DryRun)
             {
                 var (outcome, log) = await AuthorizationService.EnsureAsync(_caldera, _signer, _log, false, ct);
-                if (outcome == AuthOutcome.Authorized) _log.Write(CachedText865());
+                if (outcome == AuthOutcome.Authorized) _log.Write("Autorizzazione giornaliera CALDERA inviata prima delle offerte");
             }
 
             var pairs = orders.Select(g => (g, op: OrderFile.ResolveCompany(g.Company, _caldera.Operators, g.Row))).ToList();
@@ -57,23 +56,23 @@ public sealed class OfferSender
             }));
             if (conflicts.Count > 0)
                 throw new CalderaException(WashTrade.Message(conflicts.Select(c =>
-                    $"{pairs.First(x => x.op.Code == c.Company).op.Name}{CachedText140()}{c.Product}{CachedText141()}{WashTrade.Prices(c)}"))
-                    .Replace(GetString386(), GetString389()));
+                    $"{pairs.First(x => x.op.Code == c.Company).op.Name}: {c.Product}, {WashTrade.Prices(c)}"))
+                    .Replace("Skipped — ", "Sending stopped — "));
 
             foreach (var (g, op) in pairs)
-                _log.WriteFor(op.Name, $"{CachedText866()}{g.Row}{CachedText140()}{op.Name}{CachedText26()}{op.Code}{CachedText835()}" +
-                                       $"{(g.Type == 'A' ? GetString410() : GetString409())}{CachedText114()}{g.Product}{CachedText114()}{ItNumber.Format(g.Quantity)}{CachedText114()}{GetString446()}" +
-                                       $"{(g.Price is decimal p ? CachedText868() + ItNumber.Format(p) : CachedText867())}");
+                _log.WriteFor(op.Name, $"Ordine riga {g.Row}: {op.Name} ({op.Code}): " +
+                                       $"{(g.Type == 'A' ? "ACQUISTO" : "VENDITA")} {g.Product} {ItNumber.Format(g.Quantity)} MW a " +
+                                       $"{(g.Price is decimal p ? "prezzo limite " + ItNumber.Format(p) : "prezzo di mercato")}");
 
             var book = (await CalderaApi.GetBookAsync(_caldera.Main, ct)).ToDictionary(b => b.Product);
             var badProducts = pairs.Select(x => x.g.Product).Distinct().Where(p => !book.ContainsKey(p)).ToList();
             if (badProducts.Count > 0)
-                throw new CalderaException(CachedText869() + string.Join(CachedText141(), badProducts));
+                throw new CalderaException("Prodotti non presenti nel book CALDERA: " + string.Join(", ", badProducts));
 
             var products = pairs.Select(x => x.g.Product).Distinct().ToList();
             var sendAt = opt.SendAt is { } at ? (DateTime.Today + at) : DateTime.Now;   // ora di oggi
             if (opt.SendAt.HasValue && DateTime.Now > sendAt.AddMinutes(2))
-                throw new CalderaException(CachedText870() + opt.SendAt.Value.ToString(CachedText360()) + CachedText871());
+                throw new CalderaException("Orario di invio " + opt.SendAt.Value.ToString(@"hh\:mm\:ss") + " già passato da più di 2 minuti: offerte non inviate");
 
             if (!opt.DryRun)
             {
@@ -85,10 +84,10 @@ public sealed class OfferSender
                     results.Add(new OfferResult(g, op) { Session = session });
                 }
                 _log.Write(opt.ReuseSessions
-                    ? $"{CachedText872()}{results.Select(r => r.Operator.Code).Distinct().Count()}{CachedText874()}"
-                    : $"{CachedText872()}{results.Count}{CachedText873()}");
+                    ? $"Connessioni CALDERA aperte: {results.Select(r => r.Operator.Code).Distinct().Count()} (una per operatore)"
+                    : $"Connessioni CALDERA aperte: {results.Count} (una per offerta)");
                 long certTime = _signer.Open();
-                _log.Write(certTime <= 0 ? CachedText875() : $"{CachedText876()}{certTime}{CachedText877()}");
+                _log.Write(certTime <= 0 ? "Smart card di firma già aperta" : $"Smart card di firma aperta in {certTime} ms");
             }
             else results.AddRange(pairs.Select(x => new OfferResult(x.g, x.op)));   // nessuna connessione eseguita
 
@@ -99,15 +98,15 @@ public sealed class OfferSender
                 {
                     int offset = await CalderaApi.MeasureClockOffsetAsync(_caldera.Main, 3, ct);   // ms
                     if (Math.Abs(offset) > 120_000)
-                        throw new CalderaException($"{CachedText878()}{offset / 1000}{CachedText879()}");
+                        throw new CalderaException($"Scarto dell'orologio del PC di {offset / 1000} s, oltre il massimo di 120 s");
                     sendAt = sendAt.AddMilliseconds(offset);
-                    _log.Write(string.Format(ItNumber.Culture, CachedText880(),
-                        offset >= 0 ? CachedText882() : CachedText881(), Math.Abs(offset) / 1000d, opt.SendAt, sendAt));
+                    _log.Write(string.Format(ItNumber.Culture, "Orologio del PC {0} di {1:0.000} s rispetto a CALDERA: le {2} di CALDERA sono le {3:HH:mm:ss.fff} del PC",
+                        offset >= 0 ? "avanti" : "indietro", Math.Abs(offset) / 1000d, opt.SendAt, sendAt));
                 }
                 catch (Exception ex) when (ex is CalderaException or HttpRequestException)
-                { _log.Write(CachedText883() + ex.Message + CachedText884()); }
+                { _log.Write("Sincronizzazione con l'ora di CALDERA non riuscita (" + ex.Message + "): si usa l'ora del PC"); }
             }
-            _log.Write(CachedText885() + sendAt.ToString(CachedText886()) + CachedText887());
+            _log.Write("Invio delle offerte alle " + sendAt.ToString("HH:mm:ss.fff") + " (ora del PC)");
 
             // Attesa fino all'ora X rileggendo il libro a ogni giro
             while (DateTime.Now < sendAt)
@@ -116,23 +115,23 @@ public sealed class OfferSender
                 {
                     book = (await CalderaApi.GetBookAsync(_caldera.Main, ct)).ToDictionary(b => b.Product);
                     foreach (var product in products)
-                        _log.Write(CachedText888() + product + CachedText140() + BookText(book.GetValueOrDefault(product)));
+                        _log.Write("Book " + product + ": " + BookText(book.GetValueOrDefault(product)));
                 }
                 catch (Exception ex) when (ex is CalderaException or HttpRequestException)
-                { _log.Write(CachedText889() + ex.Message + CachedText890()); }
+                { _log.Write("Lettura del book non riuscita: " + ex.Message + " (nuovo tentativo al prossimo giro)"); }
                 double poll = opt.PollSeconds * 1000d;
                 var wait = sendAt - DateTime.Now;
                 var delay = Math.Min(poll, wait.TotalMilliseconds);
                 if (delay > 0) await Task.Delay(TimeSpan.FromMilliseconds(delay), ct);
             }
-            _log.Write(CachedText891());
+            _log.Write("Ora di invio raggiunta: firma e invio delle offerte");
 
             var stopwatch = Stopwatch.StartNew();   // il cronometro parte con l'invio delle offerte
             if (results.Any(r => r.Order.IsMarket))
             {
                 book = (await CalderaApi.GetBookAsync(_caldera.Main, ct)).ToDictionary(b => b.Product);   // serve per il riferimento
                 foreach (var product in products)
-                    _log.Write($"{CachedText888()}{product}{CachedText140()}{BookText(book.GetValueOrDefault(product))}{CachedText892()}{stopwatch.ElapsedMilliseconds}{CachedText893()}");
+                    _log.Write($"Book {product}: {BookText(book.GetValueOrDefault(product))} (letto in {stopwatch.ElapsedMilliseconds} ms)");
             }
 
             // Prima gli acquisti, poi le vendite; i market prima dei limiti
@@ -154,14 +153,14 @@ public sealed class OfferSender
                     var (price, reference) = Pricing.PriceFor(offer.Order, book.GetValueOrDefault(offer.Order.Product), delta);
                     offer.Price = price;
                     offer.Reference = reference;
-                    if (offer.Order.Price.HasValue) offer.Note = Lang.T(CachedText907(), CachedText908());
+                    if (offer.Order.Price.HasValue) offer.Note = Lang.T("prezzo limite indicato", "limit price given");
                     Directory.CreateDirectory(CompanyFolders.WorkDir(offer.Operator.Name));
                     offer.StatusDetail = Path.Combine(CompanyFolders.WorkDir(offer.Operator.Name),
-                        $"{CachedText168()}{offer.Operator.Code}{CachedText58()}{DateTime.Now.ToString(CachedText803())}{CachedText756()}");
+                        $"OFF_{offer.Operator.Code}_{DateTime.Now.ToString("yyMMddHHmmssfff")}.xml");
                     await File.WriteAllBytesAsync(offer.StatusDetail,
                         CalderaXml.Offer(offer.Operator.Code, offer.Order.Type, offer.Order.Product, offer.Order.Quantity,
                                       offer.Price.Value, DateTime.Today), ct);
-                    if (opt.DryRun) offer.Status = CachedText916();   // nessuna firma, nessun invio
+                    if (opt.DryRun) offer.Status = "SIMULATA";   // nessuna firma, nessun invio
                     else
                     {
                         long signStart = stopwatch.ElapsedMilliseconds;
@@ -169,19 +168,19 @@ public sealed class OfferSender
                         long signEnd = stopwatch.ElapsedMilliseconds;
                         offer.SentAt = DateTime.Now;
                         offer.UploadTask = CalderaApi.UploadSignedAsync(offer.Session,
-                            Path.GetFileName(offer.StatusDetail) + CachedText136(), offer.Payload, null, ct);
-                        offer.Status = GetString417();
-                        offer.Note = $"{Lq()}{signEnd - signStart}{LR()}";
+                            Path.GetFileName(offer.StatusDetail) + ".p7m", offer.Payload, null, ct);
+                        offer.Status = "IN INVIO";
+                        offer.Note = $"firma in {signEnd - signStart} ms";
                     }
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
-                    offer.Status = GetString419();
+                    offer.Status = "ERRORE";
                     offer.Note = ex.Message;
                 }
                 _log.WriteFor(offer.Operator.Name,
-                    $"{CachedText205()}{DescribeOffer(offer)}{CachedText145()}{(offer.Status == GetString417() ? Lr() : offer.Status)}{CachedText912()}" +
-                    $"{stopwatch.Elapsed.TotalSeconds.ToString(CachedText814(), ItNumber.Culture)}{CachedText902()}{offer.Note}");
+                    $"  {DescribeOffer(offer)} -> {(offer.Status == "IN INVIO" ? "firmata, invio in corso" : offer.Status)}, t+" +
+                    $"{stopwatch.Elapsed.TotalSeconds.ToString("0.000", ItNumber.Culture)} s  {offer.Note}");
             }
 
             var crossSells = offers.Where(HasCrossingOffers).ToList();
@@ -191,14 +190,14 @@ public sealed class OfferSender
             // Una vendita che incrocerebbe acquisti di altri operatori parte solo a via libera
             foreach (var sell in crossSells)
             {
-                var sent = FindCrossingOffers(sell).Where(o => o.Status == GetString417()).ToList();
+                var sent = FindCrossingOffers(sell).Where(o => o.Status == "IN INVIO").ToList();
                 if (!opt.DryRun && sent.Count > 0)
                 {
                     _log.WriteFor(sell.Operator.Name,
-                        $"{CachedText205()}{sell.Operator.Name}{CachedText894()}{sell.Order.Product}{CachedText895()}" +
-                        $"{string.Join(CachedText141(), sent.Select(o => o.Operator.Name).Distinct())}{CachedText114()}" + CachedText896());
+                        $"  {sell.Operator.Name}: vendita {sell.Order.Product} in attesa degli acquisti già inviati di " +
+                        $"{string.Join(", ", sent.Select(o => o.Operator.Name).Distinct())} (via libera atteso al massimo 3 s)");
                     var deadline = DateTime.Now.AddSeconds(3);
-                    (bool Free, string Reason, BookRow? Book) check = (false, CachedText62(), null);
+                    (bool Free, string Reason, BookRow? Book) check = (false, "", null);
                     while (true)
                     {
                         try { check = await CheckSellPathAsync(sell, sent, delta, ct); }
@@ -209,50 +208,50 @@ public sealed class OfferSender
                     }
                     if (!check.Free)
                     {
-                        sell.Status = GetString416();
-                        sell.Note = Lang.T(CachedText897() + check.Reason + CachedText898(), CachedText899() + check.Reason + CachedText900());
+                        sell.Status = "TRATTENUTA";
+                        sell.Note = Lang.T("Vendita non inviata: " + check.Reason + " (incrocerebbe acquisti di società proprie, ORD088)", "Sell not sent: " + check.Reason + " (it would cross buys of own companies, ORD088)");
                         _log.WriteFor(sell.Operator.Name,
-                            $"{CachedText205()}{DescribeOffer(sell)}{CachedText901()}{stopwatch.Elapsed.TotalSeconds.ToString(CachedText814(), ItNumber.Culture)}{CachedText902()}{sell.Note}");
+                            $"  {DescribeOffer(sell)} -> non inviata, t+{stopwatch.Elapsed.TotalSeconds.ToString("0.000", ItNumber.Culture)} s  {sell.Note}");
                         continue;
                     }
                     if (check.Book is not null) book[sell.Order.Product] = check.Book;
                     _log.WriteFor(sell.Operator.Name,
-                        $"{CachedText205()}{sell.Operator.Name}{CachedText894()}{sell.Order.Product}{CachedText903()}" +
-                        $"{stopwatch.Elapsed.TotalSeconds.ToString(CachedText814(), ItNumber.Culture)}{CachedText904()}{CachedText905()}{BookText(book.GetValueOrDefault(sell.Order.Product))}");
+                        $"  {sell.Operator.Name}: vendita {sell.Order.Product} via libera a t+" +
+                        $"{stopwatch.Elapsed.TotalSeconds.ToString("0.000", ItNumber.Culture)} s, book {BookText(book.GetValueOrDefault(sell.Order.Product))}");
                 }
                 await PrepareOfferAsync(sell);
             }
 
             // Esito degli invii: un file non inviato si ritenta una volta
-            foreach (var offer in results.Where(r => r.Status == GetString417()))
+            foreach (var offer in results.Where(r => r.Status == "IN INVIO"))
             {
                 var upload = await offer.UploadTask;
                 if (upload.NotSent)
                 {
-                    _log.WriteFor(offer.Operator.Name, $"{CachedText205()}{offer.Operator.Name}{CachedText140()}{upload.Esito}{CachedText906()}");
+                    _log.WriteFor(offer.Operator.Name, $"  {offer.Operator.Name}: {upload.Esito} - file non ricevuto da CALDERA, nuovo invio");
                     upload = await CalderaApi.UploadSignedAsync(offer.Session, upload.FileName, offer.Payload, null, ct);
                     if (upload.NotSent)
                     {
-                        offer.Status = GetString419();
+                        offer.Status = "ERRORE";
                         offer.Note = upload.Esito;
                         continue;
                     }
                 }
-                offer.Status = GetString418();
-                offer.Note = offer.Order.Price.HasValue ? Lang.T(CachedText907(), CachedText908()) : CachedText62();
+                offer.Status = "INVIATA";
+                offer.Note = offer.Order.Price.HasValue ? Lang.T("prezzo limite indicato", "limit price given") : "";
                 if (!upload.Confirmed)
-                    offer.Note = string.Join(CachedText909(), new[] { offer.Note, upload.Esito }.Where(t => t.Length > 0));
+                    offer.Note = string.Join("; ", new[] { offer.Note, upload.Esito }.Where(t => t.Length > 0));
                 offer.PendingOutcome = new PendingResult(upload.MessageId, upload.FileName);
                 _log.WriteFor(offer.Operator.Name,
-                    $"{CachedText205()}{DescribeOffer(offer)}{CachedText910()}{upload.FileName}{CachedText911()}" +
-                    $"{(upload.MessageId.Length > 0 ? upload.MessageId : CachedText367())}{CachedText912()}" +
-                    $"{stopwatch.Elapsed.TotalSeconds.ToString(CachedText814(), ItNumber.Culture)}{CachedText902()}{offer.Note}");
+                    $"  {DescribeOffer(offer)} -> caricata come {upload.FileName}, messaggio " +
+                    $"{(upload.MessageId.Length > 0 ? upload.MessageId : "n.d.")}, t+" +
+                    $"{stopwatch.Elapsed.TotalSeconds.ToString("0.000", ItNumber.Culture)} s  {offer.Note}");
             }
 
             if (!opt.DryRun)
             {
                 ArchiveOrdersFile(opt.OrdersFile, nameFor);
-                foreach (var group in results.Where(r => r.Status == GetString418()).GroupBy(r => r.Operator.Code))
+                foreach (var group in results.Where(r => r.Status == "INVIATA").GroupBy(r => r.Operator.Code))
                 {
                     var pending = group.Select(r => r.PendingOutcome).ToList();
                     await GmeResults.WaitAsync(group.First().Session, pending, _log,
@@ -262,18 +261,18 @@ public sealed class OfferSender
                         var ws = r.PendingOutcome.Response;
                         if (ws is null)
                         {
-                            r.Status = GetString420();
-                            r.Note = string.Join(CachedText909(), new[] { r.Note, Lang.T(CachedText913(), CachedText914()) }.Where(t => t.Length > 0));
+                            r.Status = "SENZA ESITO";
+                            r.Note = string.Join("; ", new[] { r.Note, Lang.T("nessuna risposta dal GME", "no response from GME") }.Where(t => t.Length > 0));
                         }
                         else if (ws.Accepted)
                         {
-                            r.Status = GetString421();
+                            r.Status = "ACCETTATA";
                             r.OfferId = ws.RefId;
                         }
                         else
                         {
-                            r.Status = GetString422();
-                            r.Note = (ws.Reason + CachedText114() + ws.ReasonText).Trim();
+                            r.Status = "RIFIUTATA";
+                            r.Note = (ws.Reason + " " + ws.ReasonText).Trim();
                         }
                     }
                 }
@@ -281,47 +280,47 @@ public sealed class OfferSender
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            _log.Write(CachedText816() + ex.Message);
+            _log.Write("ERRORE: " + ex.Message);
             runError = ex.Message;
         }
         finally { foreach (var session in sessions) session.Dispose(); }
 
-        _log.Write(CachedText915());
+        _log.Write("=== Esito delle offerte ===");
         var lines = results.Select(r => r.Line(true)).ToList();
         foreach (var r in results)
-            _log.WriteFor(r.Operator.Name, CachedText205() + r.Line(false));
-        var finalStatus = opt.DryRun ? CachedText916() : GetString421();
+            _log.WriteFor(r.Operator.Name, "  " + r.Line(false));
+        var finalStatus = opt.DryRun ? "SIMULATA" : "ACCETTATA";
         int measured = results.Count(r => r.Status == finalStatus);
         bool ok = runError is null && results.Count > 0 && measured == results.Count;
         if (opt.NoMail || opt.DryRun)
         {
-            _log.Write(CachedText917() + (opt.DryRun ? CachedText919() : CachedText918()) + CachedText67());
+            _log.Write("Mail non inviata (" + (opt.DryRun ? "simulazione, nessuna offerta inviata" : "opzione --no-mail") + ")");
             return (ok, results);
         }
 
         var subject = Lang.T(
-            $"{CachedText920()}{DateTime.Now.ToString(CachedText93())}{CachedText140()}" +
-            (ok ? $"{CachedText850()}{measured}{GetString532()}{results.Count}{CachedText922()}"
-                : $"{CachedText921()}{measured}{GetString532()}{results.Count}{CachedText922()}"),
-            $"{CachedText923()}{DateTime.Now.ToString(CachedText93())}{CachedText140()}" +
-            (ok ? $"{CachedText850()}{measured}{GetString532()}{results.Count}{CachedText925()}"
-                : $"{CachedText924()}{measured}{GetString532()}{results.Count}{CachedText925()}"));
+            $"[CALDERA] Invio offerte del {DateTime.Now.ToString("dd/MM/yyyy")}: " +
+            (ok ? $"OK {measured}/{results.Count} accettate"
+                : $"ATTENZIONE: {measured}/{results.Count} accettate"),
+            $"[CALDERA] Offers sent on {DateTime.Now.ToString("dd/MM/yyyy")}: " +
+            (ok ? $"OK {measured}/{results.Count} accepted"
+                : $"WARNING: {measured}/{results.Count} accepted"));
         var body = new List<string>
         {
-            Lang.T($"{CachedText926()}{DateTime.Now.ToString(CachedText93())}{CachedText26()}{opt.Description ?? CachedText927()}{CachedText857()}",
-                   $"{CachedText928()}{DateTime.Now.ToString(CachedText93())}{CachedText26()}{opt.Description ?? CachedText929()}{CachedText857()}"),
-            CachedText62()
+            Lang.T($"Invio offerte del {DateTime.Now.ToString("dd/MM/yyyy")} ({opt.Description ?? "ordini programmati"}):",
+                   $"Offers sent on {DateTime.Now.ToString("dd/MM/yyyy")} ({opt.Description ?? "scheduled orders"}):"),
+            ""
         };
         body.AddRange(lines);
         if (runError is not null)
-            body.AddRange([CachedText62(), Lang.T(CachedText816() + runError, CachedText817() + runError)]);
+            body.AddRange(["", Lang.T("ERRORE: " + runError, "ERROR: " + runError)]);
         body.AddRange([
-            CachedText62(),
-            Lang.T($"{CachedText930()}{ItNumber.Format(delta)}{CachedText909()}{CachedText931()}{ItNumber.Format(delta)}{CachedText64()}",
-                   $"{CachedText932()}{ItNumber.Format(delta)}{CachedText909()}{CachedText933()}{ItNumber.Format(delta)}{CachedText64()}"),
-            Lang.T(CachedText824(), CachedText829())]);
-        var mailResult = await Mailer.SendAsync(ConfigStore.Load().Mail, subject, string.Join(GetString514(), body), [_log.CurrentFile], ct);
-        _log.Write(CachedText790() + mailResult);
+            "",
+            Lang.T($"Ordini a prezzo di mercato, delta in EUR/MWh (acquisto = miglior vendita + {ItNumber.Format(delta)}; vendita = miglior acquisto - {ItNumber.Format(delta)}).",
+                   $"Market-price orders, delta in EUR/MWh (buy = best ask + {ItNumber.Format(delta)}; sell = best bid - {ItNumber.Format(delta)})."),
+            Lang.T("Log in allegato.", "Log attached.")]);
+        var mailResult = await Mailer.SendAsync(ConfigStore.Load().Mail, subject, string.Join("\r\n", body), [_log.CurrentFile], ct);
+        _log.Write("Mail: " + mailResult);
         return (ok, results);
     }
 
@@ -329,9 +328,9 @@ public sealed class OfferSender
     private void ArchiveOrdersFile(string? path, Func<string, string> nameFor)
     {
         if (path == null || !File.Exists(path)) return;
-        var archiveName = $"{Path.GetFileNameWithoutExtension(path)}{CachedText58()}{DateTime.Now.ToString(GetString437())}";
+        var archiveName = $"{Path.GetFileNameWithoutExtension(path)}_{DateTime.Now.ToString("yyyyMMdd_HHmmss")}";
         foreach (var archived in CompanyFolders.ArchiveOrders(path, archiveName, nameFor))
-            _log.WriteFor(Path.GetFileName(Path.GetDirectoryName(archived))!, GetString438() + archived);
+            _log.WriteFor(Path.GetFileName(Path.GetDirectoryName(archived))!, "Ordini archiviati in " + archived);
     }
 
     /// <summary>Vero se la vendita può incrociare l'acquisto: stesso prodotto e prezzi compatibili (o non indicati).</summary>
@@ -355,7 +354,7 @@ public sealed class OfferSender
         OfferResult offer, List<OfferResult> offers, decimal priceDelta, CancellationToken cancellation)
     {
         if (offers.Any(o => o.UploadTask is { IsCompleted: false }))
-            return (false, CachedText934(), null);
+            return (false, "acquisti propri ancora in caricamento", null);
         var bookRow = (await CalderaApi.GetBookAsync(_caldera.Main, cancellation)).FirstOrDefault(b => b.Product == offer.Order.Product);
         decimal sellPrice = Pricing.PriceFor(offer.Order, bookRow, priceDelta).Item1;
         var ownBuys = new List<(decimal, decimal)>();
@@ -364,29 +363,29 @@ public sealed class OfferSender
             var since = (other.SentAt ?? DateTime.Now).AddSeconds(-3);
             var activity = (await CalderaApi.GetDailyActivityAsync(other.Session, other.Operator, DateTime.Today, cancellation))
                 .Where(a => a.Product == other.Order.Product && a.Side == 'A' && a.When >= since).ToList();
-            var ordered = activity.Where(a => a.Operation.Equals(CachedText860(), StringComparison.OrdinalIgnoreCase)).Sum(a => a.Qty.GetValueOrDefault());
+            var ordered = activity.Where(a => a.Operation.Equals("inserita", StringComparison.OrdinalIgnoreCase)).Sum(a => a.Qty.GetValueOrDefault());
             if (ordered == 0m)
-                return (false, CachedText935() + other.Operator.Name + CachedText936(), bookRow);
+                return (false, "acquisto di " + other.Operator.Name + " non ancora registrato nell'attività di CALDERA", bookRow);
             var traded = activity.Where(a => a.IsMatch).Sum(a => a.Qty.GetValueOrDefault());
-            var closed = activity.Any(a => a.Operation.StartsWith(CachedText861(), StringComparison.OrdinalIgnoreCase) ||
-                                           a.Operation.StartsWith(CachedText862(), StringComparison.OrdinalIgnoreCase));
+            var closed = activity.Any(a => a.Operation.StartsWith("revocata", StringComparison.OrdinalIgnoreCase) ||
+                                           a.Operation.StartsWith("cancellata", StringComparison.OrdinalIgnoreCase));
             if (traded >= ordered || closed) continue;   // acquisto già eseguito o ritirato
             var openOrders = await CalderaApi.GetOpenOrdersAsync(other.Session, other.Operator, cancellation);
             ownBuys.AddRange(openOrders.Where(o => o.Product == other.Order.Product && o.Side == 'A' && o.PriceValue.HasValue)
                                        .Select(o => (o.PriceValue!.Value, o.Qty.GetValueOrDefault())));
         }
         return SellPathFree(sellPrice, offer.Order.Quantity, bookRow, ownBuys)
-            ? (true, CachedText62(), bookRow)
-            : (false, CachedText937() + string.Join(CachedText141(), ownBuys.Select(o => ItNumber.Format(o.Item1))) + CachedText938() + ItNumber.Format(sellPrice), bookRow);
+            ? (true, "", bookRow)
+            : (false, "acquisti propri aperti a " + string.Join(", ", ownBuys.Select(o => ItNumber.Format(o.Item1))) + ", pari o sopra il prezzo di vendita " + ItNumber.Format(sellPrice), bookRow);
     }
 
     private static string BookText(BookRow? b) => b is null
-        ? GetString442()
-        : $"{GetString439()}{FormatPrice(b.BidQty)}{GetString440()}{FormatPrice(b.BidPrice)}{GetString441()}{FormatPrice(b.AskPrice)}{GetString440()}{FormatPrice(b.AskQty)}";
+        ? "prodotto non presente nel book"
+        : $"bid {FormatPrice(b.BidQty)} x {FormatPrice(b.BidPrice)} / ask {FormatPrice(b.AskPrice)} x {FormatPrice(b.AskQty)}";
 
     private static string DescribeOffer(OfferResult r) =>
-        $"{r.Operator.Name}{CachedText114()}{(r.Order.Type == 'A' ? GetString444() : GetString443())}{CachedText114()}{r.Order.Product}" +
-        $"{GetString445()}{ItNumber.Format(r.Order.Quantity)}{CachedText114()}{GetString446()}{FormatPrice(r.Price)}{GetString447()}{FormatPrice(r.Reference)}{CachedText67()}";
+        $"{r.Operator.Name} {(r.Order.Type == 'A' ? "acquisto" : "vendita")} {r.Order.Product}" +
+        $": {ItNumber.Format(r.Order.Quantity)} MW a {FormatPrice(r.Price)} (rif. book {FormatPrice(r.Reference)})";
 
-    internal static string FormatPrice(decimal? value) => value is decimal v ? ItNumber.Format(v) : CachedText367();
+    internal static string FormatPrice(decimal? value) => value is decimal v ? ItNumber.Format(v) : "n.d.";
 }

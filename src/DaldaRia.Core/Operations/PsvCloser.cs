@@ -1,4 +1,3 @@
-using App.Text;
 using DaldaRia.Core.Config;
 using DaldaRia.Core.Logging;
 using DaldaRia.Core.Caldera;
@@ -25,26 +24,26 @@ public sealed class PsvCloser
     {
         if (psv is not { } p)
             return new PsvCloseDecision(false, null, null, null, null,
-                Lang.T(StringTable.GetString455(), StringTable.GetString456()));
+                Lang.T("PSV delle 17:30 non disponibile (nessuno scambio del prodotto)", "17:30 PSV not available (no trades of the product)"));
 
         var user = side == 'A' ? p + range : p - range;
         var name = side == 'A'
-            ? Lang.T(StringTable.GetString459(), StringTable.GetString460())
-            : Lang.T(StringTable.GetString457(), StringTable.GetString458());
+            ? Lang.T("limite acquisto", "buy limit")
+            : Lang.T("limite vendita", "sell limit");
         var opp = side == 'A'
-            ? Lang.T(StringTable.GetString463(), StringTable.GetString464())
-            : Lang.T(StringTable.GetString461(), StringTable.GetString462());
+            ? Lang.T("miglior vendita", "best ask")
+            : Lang.T("miglior acquisto", "best bid");
         var best = side == 'A' ? book?.AskPrice : book?.BidPrice;
         if (best is not { } b)
             return new PsvCloseDecision(false, null, p, user, null,
-                Lang.T(StringTable.GetString465() + opp + StringTable.GetString466(),
-                       StringTable.GetString467() + opp + StringTable.GetString468()));
+                Lang.T("Nessun prezzo di " + opp + " nel book",
+                       "No " + opp + " price in the book"));
 
         var inRange = side == 'A' ? b > user : b < user;
         if (inRange)
             return new PsvCloseDecision(false, null, p, user, b,
-                Lang.T($"{StringTable.GetString469()}{opp}{StringTable.CachedText114()}{ItNumber.Format(b)}{StringTable.GetString470()}{ItNumber.Format(p)}{StringTable.CachedText141()}{name}{StringTable.CachedText114()}{ItNumber.Format(user)}{StringTable.CachedText67()}",
-                       $"{StringTable.GetString471()}{opp}{StringTable.CachedText114()}{ItNumber.Format(b)}{StringTable.GetString472()}{ItNumber.Format(p)}{StringTable.CachedText141()}{name}{StringTable.CachedText114()}{ItNumber.Format(user)}{StringTable.CachedText67()}"));
+                Lang.T($"Book: {opp} {ItNumber.Format(b)} fuori dal range (PSV {ItNumber.Format(p)}, {name} {ItNumber.Format(user)})",
+                       $"Book: {opp} {ItNumber.Format(b)} outside the range (PSV {ItNumber.Format(p)}, {name} {ItNumber.Format(user)})"));
 
         var opposite = ownOpposite
             .Where(o => side == 'A' ? o.Price <= user : o.Price >= user)
@@ -52,17 +51,17 @@ public sealed class PsvCloser
 
         if (opposite.Count == 0)
             return new PsvCloseDecision(true, user, p, user, b,
-                Lang.T($"{StringTable.GetString469()}{opp}{StringTable.CachedText114()}{ItNumber.Format(b)}{StringTable.GetString473()}{ItNumber.Format(p)}{StringTable.CachedText141()}{name}{StringTable.CachedText114()}{ItNumber.Format(user)}{StringTable.CachedText67()}",
-                       $"{StringTable.GetString471()}{opp}{StringTable.CachedText114()}{ItNumber.Format(b)}{StringTable.GetString474()}{ItNumber.Format(p)}{StringTable.CachedText141()}{name}{StringTable.CachedText114()}{ItNumber.Format(user)}{StringTable.CachedText67()}"));
+                Lang.T($"Book: {opp} {ItNumber.Format(b)} entro il range (PSV {ItNumber.Format(p)}, {name} {ItNumber.Format(user)})",
+                       $"Book: {opp} {ItNumber.Format(b)} within the range (PSV {ItNumber.Format(p)}, {name} {ItNumber.Format(user)})"));
 
         if (opposite.Any(o => o.Price == b))
             return new PsvCloseDecision(false, null, p, user, b,
-                Lang.T(StringTable.GetString475() + ItNumber.Format(b) + StringTable.GetString476(),
-                       StringTable.GetString477() + ItNumber.Format(b) + StringTable.GetString478()));
+                Lang.T("Offerte di società dell'utente al miglior prezzo " + ItNumber.Format(b) + " (rischio di abbinamento tra società proprie)",
+                       "Offers of the user's companies at the best price " + ItNumber.Format(b) + " (risk of a match between own companies)"));
 
         return new PsvCloseDecision(true, b, p, user, b,
-            Lang.T($"{StringTable.GetString479()}{ItNumber.Format(b)}{StringTable.GetString480()}{ItNumber.Format(user)}{StringTable.GetString481()}{ItNumber.Format(p)}{StringTable.CachedText67()}",
-                   $"{StringTable.GetString482()}{ItNumber.Format(b)}{StringTable.GetString483()}{ItNumber.Format(user)}{StringTable.GetString484()}{ItNumber.Format(p)}{StringTable.CachedText67()}"));
+            Lang.T($"Al miglior prezzo del book {ItNumber.Format(b)} e non al limite {ItNumber.Format(user)}, per non abbinarsi con offerte proprie (PSV {ItNumber.Format(p)})",
+                   $"At the best book price {ItNumber.Format(b)} rather than the limit {ItNumber.Format(user)}, so as not to match own offers (PSV {ItNumber.Format(p)})"));
     }
 
     public async Task<List<(OpenOrder Order, PsvCloseDecision Decision)>> PlanAsync(
@@ -88,29 +87,29 @@ public sealed class PsvCloser
             if (d.Modify && o.Qty is { } q && o.Side != '\0')
             {
                 var np = d.NewPrice!.Value;
-                _log.WriteFor(o.OperatorName, $"{StringTable.CachedText205()}{Describe(o)}{StringTable.CachedText140()}{d.Reason}{StringTable.CachedText944()}{ItNumber.Format(np)}");
+                _log.WriteFor(o.OperatorName, $"  {Describe(o)}: {d.Reason} -> modifica al prezzo {ItNumber.Format(np)}");
                 var ok = await new OfferChanges(_client, _signer).ModifyAsync(o.OperatorCode, o.OfferId, o.Product,
-                    o.Side, q, np, true, msg => _log.WriteFor(o.OperatorName, StringTable.CachedText939() + msg), ct);
+                    o.Side, q, np, true, msg => _log.WriteFor(o.OperatorName, "    " + msg), ct);
                 if (ok)
                 {
-                    result = Lang.T($"{Describe(o)}{StringTable.CachedText945()}{ItNumber.Format(np)}{StringTable.CachedText91()}{d.Reason}",
-                                    $"{Describe(o)}{StringTable.CachedText946()}{ItNumber.Format(np)}{StringTable.CachedText91()}{d.Reason}");
+                    result = Lang.T($"{Describe(o)}: modificata a {ItNumber.Format(np)} - {d.Reason}",
+                                    $"{Describe(o)}: amended to {ItNumber.Format(np)} - {d.Reason}");
                 }
                 else
                 {
-                    result = Lang.T(Describe(o) + StringTable.CachedText947() + ItNumber.Format(np) + StringTable.CachedText948(),
-                                    Describe(o) + StringTable.CachedText949() + ItNumber.Format(np) + StringTable.CachedText950());
+                    result = Lang.T(Describe(o) + ": modifica a " + ItNumber.Format(np) + " NON riuscita. Chiudere a mano.",
+                                    Describe(o) + ": amendment to " + ItNumber.Format(np) + " FAILED. Close it by hand.");
                     manual++;
                 }
             }
             else
             {
-                result = Lang.T(Describe(o) + StringTable.CachedText940() + d.Reason + StringTable.CachedText941(),
-                                Describe(o) + StringTable.CachedText942() + d.Reason + StringTable.CachedText943());
+                result = Lang.T(Describe(o) + ": non modificata - " + d.Reason + ". Chiudere a mano.",
+                                Describe(o) + ": not amended - " + d.Reason + ". Close it by hand.");
                 manual++;
             }
-            _log.WriteFor(o.OperatorName, StringTable.CachedText205() + result);
-            log.Add(StringTable.CachedText205() + result);
+            _log.WriteFor(o.OperatorName, "  " + result);
+            log.Add("  " + result);
         }
         return (log, manual);
     }
@@ -129,7 +128,7 @@ public sealed class PsvCloser
     public async Task FollowAsync(IReadOnlyList<OfferResult> results, bool psvClose, DateTime until,
         bool noMail, CancellationToken ct = default)
     {
-        var offers = results.Where(r => r.Status == StringTable.GetString421() && r.OfferId.Length > 0).ToList();
+        var offers = results.Where(r => r.Status == "ACCETTATA" && r.OfferId.Length > 0).ToList();
         if (offers.Count == 0) return;
         var cfg = ConfigStore.Load();
         var enabled = cfg.EffectiveMatchMails && !noMail;
@@ -145,11 +144,11 @@ public sealed class PsvCloser
         var baseline = new Dictionary<string, decimal>();
         var counts = new Dictionary<string, decimal>();
 
-        var header = $"{StringTable.CachedText968()}{until.ToString(StringTable.CachedText969())}{(enabled ? StringTable.CachedText970() : StringTable.CachedText62())}";
+        var header = $"== Controllo abbinamenti fino alle {until.ToString("HH:mm:ss")}{(enabled ? ", con mail a ogni abbinamento" : "")}";
         var psvNote = modifiable.Count <= 0
-            ? StringTable.CachedText62()
-            : $"{StringTable.CachedText971()}{ItNumber.Format(range)}{StringTable.CachedText972()}{modifyUntil.ToString(StringTable.CachedText973())}{StringTable.CachedText974()}{modifiable.Count}{StringTable.CachedText975()}";
-        _log.Write(string.Concat(header, psvNote, StringTable.CachedText954()));
+            ? ""
+            : $"; chiusura nel range PSV ± {ItNumber.Format(range)} EUR/MWh dalle {modifyUntil.ToString("HH:mm:ss")} per {modifiable.Count} offerte a mercato";
+        _log.Write(string.Concat(header, psvNote, " =="));
 
         while (true)
         {
@@ -168,23 +167,23 @@ public sealed class PsvCloser
                     {
                         baseline[r.OfferId] = matches.Where(m => m.OfferId == r.OfferId).Sum(m => m.Qty ?? 0);
                         var last = activity
-                            .FirstOrDefault(m => m.OfferId == r.OfferId && m.Operation.Equals(StringTable.CachedText860(), StringComparison.OrdinalIgnoreCase))
+                            .FirstOrDefault(m => m.OfferId == r.OfferId && m.Operation.Equals("inserita", StringComparison.OrdinalIgnoreCase))
                             ?.Qty;
                         if (last is { } l) counts[r.OfferId] = l;
                     }
 
                     var deal = MatchMails.Claim(matches);
                     foreach (var m in deal)
-                        _log.WriteFor(op.Name, $"{StringTable.CachedText976()}{op.Name}{StringTable.CachedText114()}{m.Type}{StringTable.CachedText114()}{m.Product}{StringTable.GetString445()}{m.Quantity}{StringTable.CachedText977()}{m.Price}{StringTable.CachedText978()}{m.Time}{StringTable.GetString498()}{m.OfferId}{StringTable.CachedText67()}");
+                        _log.WriteFor(op.Name, $"  ABBINAMENTO {op.Name} {m.Type} {m.Product}: {m.Quantity} MW a {m.Price} il {m.Time} (OfferId {m.OfferId})");
 
                     if (enabled && deal.Count > 0)
                         foreach (var line in await MatchMails.SendAsync(deal, ct))
-                            _log.WriteFor(op.Name, StringTable.CachedText979() + line);
+                            _log.WriteFor(op.Name, "  " + line);
                 }
                 catch (Exception e) when (e is CalderaException or HttpRequestException)
                 {
                     allRead = false;
-                    _log.WriteFor(op.Name, $"{StringTable.CachedText980()}{op.Name}{StringTable.CachedText981()}{e.Message}{StringTable.CachedText890()}");
+                    _log.WriteFor(op.Name, $"  Attività di {op.Name} non letta: {e.Message} (nuovo tentativo al prossimo giro)");
                 }
             }
 
@@ -200,10 +199,10 @@ public sealed class PsvCloser
 
         var left = offers.Where(r => !IsFullyFilled(r, baseline, counts)).ToList();
         _log.Write(left.Count == 0
-            ? StringTable.CachedText984()
-            : $"{StringTable.CachedText982()}{DateTime.Now.ToString(StringTable.CachedText973())}{StringTable.CachedText140()}{left.Count}{StringTable.CachedText983()}"
-              + string.Join(StringTable.CachedText909(), left.Select(r => $"{r.Operator.Name}{StringTable.CachedText114()}{r.Order.Product}{StringTable.CachedText114()}{DescribeFill(r, baseline, counts)}"))
-              + StringTable.CachedText67());
+            ? "Fine controllo abbinamenti: tutte le offerte risultano abbinate per intero."
+            : $"Fine controllo abbinamenti alle {DateTime.Now.ToString("HH:mm:ss")}: {left.Count} offerte non abbinate per intero ("
+              + string.Join("; ", left.Select(r => $"{r.Operator.Name} {r.Order.Product} {DescribeFill(r, baseline, counts)}"))
+              + ")");
     }
 
     private static bool IsFullyFilled(OfferResult r, Dictionary<string, decimal> baseline, Dictionary<string, decimal> counts)
@@ -213,18 +212,18 @@ public sealed class PsvCloser
 
     private static string DescribeFill(OfferResult r, Dictionary<string, decimal> baseline, Dictionary<string, decimal> counts)
     {
-        return Lang.T(StringTable.GetString485() + ItNumber.Format(baseline.GetValueOrDefault(r.OfferId)) + StringTable.GetString486(),
-                      StringTable.GetString487() + ItNumber.Format(baseline.GetValueOrDefault(r.OfferId)) + StringTable.GetString488())
+        return Lang.T("abbinati " + ItNumber.Format(baseline.GetValueOrDefault(r.OfferId)) + " MW su ",
+                      "matched " + ItNumber.Format(baseline.GetValueOrDefault(r.OfferId)) + " MW of ")
                + (counts.TryGetValue(r.OfferId, out var total)
-                   ? ItNumber.Format(total) + StringTable.GetString490()
-                   : ItNumber.Format(r.Order.Quantity) + StringTable.GetString489());
+                   ? ItNumber.Format(total) + " MW"
+                   : ItNumber.Format(r.Order.Quantity) + " MW (ord.)");
     }
 
     private async Task CloseRemainingAsync(List<OfferResult> offers, Dictionary<string, decimal> baseline,
         Dictionary<string, decimal> counts, decimal range, bool skipReport, CancellationToken ct)
     {
         var behind = offers.Where(r => !IsFullyFilled(r, baseline, counts)).ToList();
-        _log.Write($"{StringTable.CachedText951()}{ItNumber.Format(range)}{StringTable.CachedText952()}{behind.Count}{StringTable.CachedText953()}{offers.Count}{StringTable.CachedText954()}");
+        _log.Write($"== Chiusura nel range PSV ± {ItNumber.Format(range)} EUR/MWh: {behind.Count} offerte a mercato non chiuse su {offers.Count} ==");
         if (behind.Count == 0) return;
 
         var lines = new List<string>();
@@ -243,10 +242,10 @@ public sealed class PsvCloser
                 else
                 {
                     var line = Lang.T(
-                        $"{r.Operator.Name}{StringTable.CachedText114()}{(r.Order.Type == 'A' ? StringTable.GetString410() : StringTable.GetString409())}{StringTable.CachedText114()}{r.Order.Product}{StringTable.GetString498()}{r.OfferId}{StringTable.CachedText955()}{StringTable.CachedText956()}{DescribeFill(r, baseline, counts)}{StringTable.CachedText957()}",
-                        $"{r.Operator.Name}{StringTable.CachedText114()}{(r.Order.Type == 'A' ? StringTable.GetString415() : StringTable.GetString414())}{StringTable.CachedText114()}{r.Order.Product}{StringTable.GetString498()}{r.OfferId}{StringTable.CachedText958()}{StringTable.CachedText956()}{DescribeFill(r, baseline, counts)}{StringTable.CachedText959()}");
-                    _log.WriteFor(r.Operator.Name, StringTable.CachedText205() + line);
-                    lines.Add(StringTable.CachedText205() + line);
+                        $"{r.Operator.Name} {(r.Order.Type == 'A' ? "ACQUISTO" : "VENDITA")} {r.Order.Product} (OfferId {r.OfferId}: non è più tra le offerte aperte; {DescribeFill(r, baseline, counts)}. Verificare a mano.",
+                        $"{r.Operator.Name} {(r.Order.Type == 'A' ? "BUY" : "SELL")} {r.Order.Product} (OfferId {r.OfferId}: no longer among the open offers; {DescribeFill(r, baseline, counts)}. Check it by hand.");
+                    _log.WriteFor(r.Operator.Name, "  " + line);
+                    lines.Add("  " + line);
                     manual++;
                 }
             }
@@ -258,14 +257,14 @@ public sealed class PsvCloser
         }
         catch (Exception e) when (e is CalderaException or HttpRequestException)
         {
-            _log.Write(StringTable.CachedText960() + e.Message + StringTable.CachedText961());
-            lines.Add(Lang.T(StringTable.CachedText962() + e.Message + StringTable.CachedText963(),
-                             StringTable.CachedText964() + e.Message + StringTable.CachedText965()));
+            _log.Write("Chiusura nel range PSV non eseguita, dati CALDERA non letti (" + e.Message + "): chiudere a mano.");
+            lines.Add(Lang.T("  Offerte aperte, book o lista scambi non letti (" + e.Message + "): chiudere a mano le offerte rimaste.",
+                             "  Open offers, book or trade list not read (" + e.Message + "): close the remaining offers by hand."));
             manual++;
         }
 
         if (!skipReport)
-            await ReportAsync(Lang.T(StringTable.CachedText966(), StringTable.CachedText967()), lines, manual, range, ct);
+            await ReportAsync(Lang.T("degli ordini programmati a mercato", "of the scheduled market orders"), lines, manual, range, ct);
     }
 
     public async Task ReportAsync(string what, IEnumerable<string> lines, int manual, decimal range,
@@ -273,28 +272,28 @@ public sealed class PsvCloser
     {
         var body = new List<string>
         {
-            Lang.T($"{StringTable.CachedText985()}{what}{StringTable.CachedText26()}{DateTime.Now.ToString(StringTable.GetString525())}{StringTable.CachedText986()}{ItNumber.Format(range)}{StringTable.CachedText987()}",
-                   $"{StringTable.CachedText988()}{what}{StringTable.CachedText26()}{DateTime.Now.ToString(StringTable.GetString525())}{StringTable.CachedText986()}{ItNumber.Format(range)}{StringTable.CachedText987()}"),
-            StringTable.CachedText62()
+            Lang.T($"Chiusura {what} ({DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss")}, range PSV ± {ItNumber.Format(range)} EUR/MWh)",
+                   $"Closing {what} ({DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss")}, range PSV ± {ItNumber.Format(range)} EUR/MWh)"),
+            ""
         };
         body.AddRange(lines);
-        body.AddRange([StringTable.CachedText62(), Rule(range), Lang.T(StringTable.CachedText824(), StringTable.CachedText829())]);
+        body.AddRange(["", Rule(range), Lang.T("Log in allegato.", "Log attached.")]);
 
         var subject = Lang.T(
-            $"{StringTable.CachedText989()}{DateTime.Now.ToString(StringTable.CachedText93())}{StringTable.CachedText140()}{(manual > 0 ? StringTable.CachedText990() : StringTable.GetString521())}",
-            $"{StringTable.CachedText991()}{DateTime.Now.ToString(StringTable.CachedText93())}{StringTable.CachedText140()}{(manual > 0 ? StringTable.CachedText992() : StringTable.GetString521())}");
+            $"[CALDERA] Chiusura nel range PSV del {DateTime.Now.ToString("dd/MM/yyyy")}: {(manual > 0 ? "OFFERTE DA CHIUDERE A MANO" : "OK")}",
+            $"[CALDERA] PSV range close of {DateTime.Now.ToString("dd/MM/yyyy")}: {(manual > 0 ? "OFFERS TO CLOSE BY HAND" : "OK")}");
 
         var log = _log;
-        var sent = await Mailer.SendAsync(ConfigStore.Load().Mail, subject, string.Join(StringTable.GetString514(), body),
+        var sent = await Mailer.SendAsync(ConfigStore.Load().Mail, subject, string.Join("\r\n", body),
             [_log.CurrentFile], ct);
-        log.Write(StringTable.CachedText790() + sent);
+        log.Write("Mail: " + sent);
     }
 
     public static string Rule(decimal range) =>
-        Lang.T($"{StringTable.GetString491()}{ItNumber.Format(range)}{StringTable.CachedText141()}{StringTable.GetString492()}{ItNumber.Format(range)}{StringTable.GetString493()}",
-               $"{StringTable.GetString494()}{ItNumber.Format(range)}{StringTable.CachedText141()}{StringTable.GetString495()}{ItNumber.Format(range)}{StringTable.GetString496()}");
+        Lang.T($"Regola: acquisto non sopra il PSV delle 17:30 + {ItNumber.Format(range)}, vendita non sotto il PSV delle 17:30 - {ItNumber.Format(range)} EUR/MWh.",
+               $"Rule: buy not above the 17:30 PSV + {ItNumber.Format(range)}, sell not below the 17:30 PSV - {ItNumber.Format(range)} EUR/MWh.");
 
     public static string Describe(OpenOrder o) =>
-        Lang.T($"{o.OperatorName}{StringTable.CachedText114()}{(o.Side == 'A' ? StringTable.GetString410() : o.Side == 'V' ? StringTable.GetString409() : o.Type)}{StringTable.CachedText114()}{o.Product}{StringTable.CachedText114()}{o.Quantity}{StringTable.GetString497()}{o.Price}{StringTable.GetString498()}{o.OfferId}{StringTable.CachedText67()}",
-               $"{o.OperatorName}{StringTable.CachedText114()}{(o.Side == 'A' ? StringTable.GetString415() : o.Side == 'V' ? StringTable.GetString414() : o.Type)}{StringTable.CachedText114()}{o.Product}{StringTable.CachedText114()}{o.Quantity}{StringTable.GetString499()}{o.Price}{StringTable.GetString498()}{o.OfferId}{StringTable.CachedText67()}");
+        Lang.T($"{o.OperatorName} {(o.Side == 'A' ? "ACQUISTO" : o.Side == 'V' ? "VENDITA" : o.Type)} {o.Product} {o.Quantity} MW a {o.Price} (OfferId {o.OfferId})",
+               $"{o.OperatorName} {(o.Side == 'A' ? "BUY" : o.Side == 'V' ? "SELL" : o.Type)} {o.Product} {o.Quantity} MW at {o.Price} (OfferId {o.OfferId})");
 }

@@ -1,4 +1,3 @@
-using App.Text;
 using DaldaRia.Core.Config;
 using DaldaRia.Core.Logging;
 using DaldaRia.Core.Notifications;
@@ -9,14 +8,14 @@ public static class ScheduledLauncher {
   public static async Task RunAsync(Func<string, TimeSpan, int> launch, bool dryRun = false, CancellationToken ct = default(CancellationToken)) {
     if (!Directory.Exists(AppPaths.ScheduledOrders))
     return;
-    FileLog log = new FileLog(StringTable.CachedText163());
+    FileLog log = new FileLog("caldera_programmati");
     DateTime now = DateTime.Now;
-    string[] files = Directory.GetFiles(AppPaths.ScheduledOrders, StringTable.CachedText197());
+    string[] files = Directory.GetFiles(AppPaths.ScheduledOrders, "ordini_*.csv");
     foreach (var file in files) {
       try {
         await ProcessFileAsync(file, now, launch, dryRun, log, ct);
       } catch (Exception ex) when (!(ex is OperationCanceledException)) {
-        log.Write(StringTable.CachedText1026() + Path.GetFileName(file) + StringTable.CachedText140() + ex.Message);
+        log.Write("Errore sul file programmato " + Path.GetFileName(file) + ": " + ex.Message);
       }
     }
   }
@@ -26,25 +25,25 @@ public static class ScheduledLauncher {
     return;
     DateTime due = parsed.GetValueOrDefault().Due;
     bool customTime = parsed.GetValueOrDefault().CustomTime;
-    string dueText = due.ToString(StringTable.CachedText973());
+    string dueText = due.ToString("HH:mm:ss");
     if (customTime) {
       if (runStart - due < CustomTimeGrace)
       return;
-      string archived = ArchiveOrder(filePath, StringTable.CachedText993());
-      log.Write(StringTable.CachedText994() + dueText + StringTable.CachedText995() + CustomTimeGrace.TotalMinutes.ToString(StringTable.GetString524()) + StringTable.CachedText996() + archived + StringTable.CachedText997());
+      string archived = ArchiveOrder(filePath, "non_concluso");
+      log.Write("Invio programmato delle " + dueText + " lanciato ma non concluso dopo " + CustomTimeGrace.TotalMinutes.ToString("0") + " minuti: file archiviato in " + archived + ". Controllare il log dell'invio e le offerte su CALDERA.");
       if (Lang.IsEnglish)
-      await NotifyAsync(log, dryRun, StringTable.CachedText998() + dueText + StringTable.CachedText999(), new string[4] {
-        StringTable.CachedText1000() + dueText + StringTable.CachedText1001(),
-        StringTable.CachedText62(),
-        StringTable.CachedText1002(),
-        StringTable.CachedText1003() + archived
+      await NotifyAsync(log, dryRun, "[CALDERA] Scheduled send at " + dueText + ": NOT completed", new string[4] {
+        "The scheduled send at " + dueText + " was started, but 10 minutes later its order file was still waiting: the send may not have taken place.",
+        "",
+        "Check the offers on CALDERA and the attached log before sending again.",
+        "File archived in: " + archived
       }, token);
       else
-      await NotifyAsync(log, dryRun, StringTable.CachedText1004() + dueText + StringTable.CachedText1005(), new string[4] {
-        StringTable.CachedText1006() + dueText + StringTable.CachedText1007(),
-        StringTable.CachedText62(),
-        StringTable.CachedText1008(),
-        StringTable.CachedText1009() + archived
+      await NotifyAsync(log, dryRun, "[CALDERA] Invio programmato delle " + dueText + ": NON concluso", new string[4] {
+        "L'invio programmato delle " + dueText + " è stato lanciato, ma dopo 10 minuti il file degli ordini era ancora in attesa: l'invio potrebbe non essere avvenuto.",
+        "",
+        "Controllare le offerte su CALDERA e il log allegato prima di inviare di nuovo.",
+        "File archiviato in: " + archived
       }, token);
       return;
     }
@@ -52,49 +51,49 @@ public static class ScheduledLauncher {
     TimeSpan untilDue = due - runStart;
     if (due.Date < runStart.Date || untilDue < Schedule.MinPrep) {
       List<string> orderLines = OrderFile.ReadRawLines(filePath);
-      string archived = ArchiveOrder(filePath, StringTable.CachedText1010());
-      log.Write(StringTable.CachedText994() + dueText + StringTable.CachedText1011() + due.ToString(StringTable.CachedText93()) + StringTable.CachedText1012() + archived);
+      string archived = ArchiveOrder(filePath, "scaduto");
+      log.Write("Invio programmato delle " + dueText + " del " + due.ToString("dd/MM/yyyy") + " non inviato (orario già passato): file archiviato in " + archived);
       if (Lang.IsEnglish)
-      await NotifyAsync(log, dryRun, StringTable.CachedText998() + dueText + StringTable.CachedText1013(), [
-        StringTable.CachedText1000() + dueText + StringTable.CachedText1014() + due.ToString(StringTable.CachedText93()) + StringTable.CachedText1015(),
-        StringTable.CachedText1016(),
-        StringTable.CachedText62(),
+      await NotifyAsync(log, dryRun, "[CALDERA] Scheduled send at " + dueText + ": NOT sent (time passed)", [
+        "The scheduled send at " + dueText + " on " + due.ToString("dd/MM/yyyy") + " was NOT carried out: the time had already passed (or was too close) when the scheduler checked it.",
+        "Orders in the file:",
+        "",
         .. orderLines,
-        StringTable.CachedText62(),
-        StringTable.CachedText1003() + archived
+        "",
+        "File archived in: " + archived
       ], token);
       else
-      await NotifyAsync(log, dryRun, StringTable.CachedText1004() + dueText + StringTable.CachedText1017(), [
-        StringTable.CachedText1006() + dueText + StringTable.CachedText1011() + due.ToString(StringTable.CachedText93()) + StringTable.CachedText1018(),
-        StringTable.CachedText1019(),
-        StringTable.CachedText62(),
+      await NotifyAsync(log, dryRun, "[CALDERA] Invio programmato delle " + dueText + ": NON inviato (orario passato)", [
+        "L'invio programmato delle " + dueText + " del " + due.ToString("dd/MM/yyyy") + " NON è stato eseguito: l'orario era già passato (o troppo vicino) al controllo dei programmati.",
+        "Ordini contenuti nel file:",
+        "",
         .. orderLines,
-        StringTable.CachedText62(),
-        StringTable.CachedText1009() + archived
+        "",
+        "File archiviato in: " + archived
       ], token);
       return;
     }
 
     if (untilDue > Schedule.LaunchLead)
     return;
-    string launchedPath = Path.Combine(Path.GetDirectoryName(filePath), Path.GetFileNameWithoutExtension(filePath) + StringTable.CachedText1020());
+    string launchedPath = Path.Combine(Path.GetDirectoryName(filePath), Path.GetFileNameWithoutExtension(filePath) + "_INVIO.csv");
     File.Move(filePath, launchedPath);
     int result = launch(launchedPath, due.TimeOfDay);
-    log.Write(StringTable.CachedText1021() + (dryRun ? StringTable.CachedText1022() : StringTable.CachedText62()) + StringTable.CachedText1023() + dueText + StringTable.CachedText1024() + launchedPath + StringTable.CachedText1025() + result + StringTable.CachedText67());
+    log.Write("Lanciato" + (dryRun ? " (prova)" : "") + " l'invio programmato delle " + dueText + " con il file " + launchedPath + " (PID " + result + ")");
   }
   private static string ArchiveOrder(string path, string label) {
-    string baseName = Path.GetFileNameWithoutExtension(path).Replace(StringTable.GetString500(), StringTable.CachedText62());
-    string separator = StringTable.CachedText58();
-    string folderName = baseName + separator + label + separator + DateTime.Now.ToString(StringTable.GetString437());
-    return string.Join(StringTable.CachedText141(), CompanyFolders.ArchiveOrders(path, folderName));
+    string baseName = Path.GetFileNameWithoutExtension(path).Replace("_INVIO", "");
+    string separator = "_";
+    string folderName = baseName + separator + label + separator + DateTime.Now.ToString("yyyyMMdd_HHmmss");
+    return string.Join(", ", CompanyFolders.ArchiveOrders(path, folderName));
   }
   private static async Task NotifyAsync(FileLog log, bool dryRun, string subject, IEnumerable<string> lines, CancellationToken token) {
     if (dryRun) {
-      log.Write(StringTable.CachedText1027() + subject);
+      log.Write("Prova, mail non inviata: " + subject);
       return;
     }
 
-    string text = await Mailer.SendAsync(ConfigStore.Load().Mail, subject, string.Join(StringTable.GetString514(), lines), [log.CurrentFile], token);
-    log.Write(StringTable.CachedText790() + text);
+    string text = await Mailer.SendAsync(ConfigStore.Load().Mail, subject, string.Join("\r\n", lines), [log.CurrentFile], token);
+    log.Write("Mail: " + text);
   }
 }

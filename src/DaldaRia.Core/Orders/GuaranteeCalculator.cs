@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
-using App.Text;
 using DaldaRia.Core.Caldera;
 
 namespace DaldaRia.Core.Orders;
@@ -54,8 +53,8 @@ public sealed partial class GuaranteeCalculator
     {
         if (_products.TryGetValue(product, out var p) && p.Days > 0) return (p.Days, p.DeliveryStart, p.ControlPrice);
         var d = DeliveryDays(product);
-        var prices = d.Select(x => x.ToString(StringTable.CachedText93())).Where(_controlPrices.ContainsKey).Select(x => _controlPrices[x]).Where(x => x > 0).ToList();
-        return (Math.Max(1, d.Count), d.Count > 0 ? d[0].ToString(StringTable.CachedText93()) : null, prices.Count > 0 ? prices.Average() : null);
+        var prices = d.Select(x => x.ToString("dd/MM/yyyy")).Where(_controlPrices.ContainsKey).Select(x => _controlPrices[x]).Where(x => x > 0).ToList();
+        return (Math.Max(1, d.Count), d.Count > 0 ? d[0].ToString("dd/MM/yyyy") : null, prices.Count > 0 ? prices.Average() : null);
     }
 
     // Calendar days a product covers:
@@ -68,7 +67,7 @@ public sealed partial class GuaranteeCalculator
         var wm = WeeklyRe().Match(product);
         if (!wm.Success) return new List<DateTime>(); // other products: no delivery days
         var monday = ISOWeek.ToDateTime(int.Parse(wm.Groups[2].Value), int.Parse(wm.Groups[3].Value), DayOfWeek.Monday);
-        return wm.Groups[1].Value == StringTable.CachedText353()
+        return wm.Groups[1].Value == "WE"
             ? [monday.AddDays(5), monday.AddDays(6)]
             : Enumerable.Range(0, 5).Select(i => monday.AddDays(i)).ToList();
     }

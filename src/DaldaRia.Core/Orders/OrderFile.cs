@@ -1,4 +1,3 @@
-using App.Text;
 using DaldaRia.Core.Caldera;
 
 namespace DaldaRia.Core.Orders;
@@ -24,16 +23,16 @@ public static class OrderFile
             var line = lines[i].TrimStart('\uFEFF');
             if (string.IsNullOrWhiteSpace(line) || line.TrimStart().StartsWith(delim)) continue;
             var cols = line.Split(delim).Select(c => c.Trim().Trim('"')).ToArray();
-            string Col(int n) => n < cols.Length ? cols[n] : StringTable.CachedText62();
+            string Col(int n) => n < cols.Length ? cols[n] : "";
             if (Col(0).Length == 0 && Col(1).Length == 0) continue;
             var t = Col(2).ToUpperInvariant();
-            var type = t.StartsWith('A') ? 'A' : t.StartsWith('V') ? 'V' : throw new FormatException(StringTable.CachedText337() + rowNumber + StringTable.CachedText338() + Col(2) + StringTable.CachedText339());
-            if (!ItNumber.TryParse(Col(3), out var quantity) || quantity <= 0) throw new FormatException(StringTable.CachedText337() + rowNumber + StringTable.CachedText340() + Col(3) + StringTable.CachedText341());
-            if (quantity != decimal.Truncate(quantity)) throw new FormatException(StringTable.CachedText337() + rowNumber + StringTable.CachedText340() + Col(3) + StringTable.CachedText342());
+            var type = t.StartsWith('A') ? 'A' : t.StartsWith('V') ? 'V' : throw new FormatException("Riga " + rowNumber + ": operazione '" + Col(2) + "' non valida (indicare A/Acquisto o V/Vendita)");
+            if (!ItNumber.TryParse(Col(3), out var quantity) || quantity <= 0) throw new FormatException("Riga " + rowNumber + ": quantità '" + Col(3) + "' non valida (indicare un numero maggiore di zero)");
+            if (quantity != decimal.Truncate(quantity)) throw new FormatException("Riga " + rowNumber + ": quantità '" + Col(3) + "' non intera (la quantità deve essere un numero intero di MW)");
             decimal? price = null;
             if (Col(4).Length > 0)
             {
-                if (!ItNumber.TryParse(Col(4), out var p) || p <= 0) throw new FormatException(StringTable.CachedText337() + rowNumber + StringTable.CachedText343() + Col(4) + StringTable.CachedText344());
+                if (!ItNumber.TryParse(Col(4), out var p) || p <= 0) throw new FormatException("Riga " + rowNumber + ": prezzo '" + Col(4) + "' non valido (indicare un numero maggiore di zero, oppure lasciarlo vuoto per il prezzo di mercato)");
                 price = p;
             }
             result.Add(new OrderLine(Col(0), Col(1), type, quantity, price, rowNumber));
@@ -44,14 +43,14 @@ public static class OrderFile
     // One order file line for the given operator code: company, product,
     // operation, quantity and price (empty for a market order).
     public static string FormatLine(string operatorCode, OrderLine o)
-        => $"{operatorCode}{StringTable.CachedText345()}{o.Product}{StringTable.CachedText345()}{o.TypeText}{StringTable.CachedText345()}{ItNumber.Format(o.Quantity)}{StringTable.CachedText345()}{(o.Price is decimal p ? ItNumber.Format(p) : StringTable.CachedText62())}";
+        => $"{operatorCode};{o.Product};{o.TypeText};{ItNumber.Format(o.Quantity)};{(o.Price is decimal p ? ItNumber.Format(p) : "")}";
 
     // Rewrites the order file: header line first, then the given lines as they
     // are, written as UTF-8 with a byte order mark.
     public static void Write(string path, IEnumerable<string> lines)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllLines(path, new[] { StringTable.CachedText346() }.Concat(lines), new System.Text.UTF8Encoding(true));
+        File.WriteAllLines(path, new[] { "Societa;Prodotto;Operazione;Quantita;Prezzo" }.Concat(lines), new System.Text.UTF8Encoding(true));
     }
 
     // Returns the data lines (excluding the header) verbatim, so callers can
@@ -74,6 +73,6 @@ public static class OrderFile
         if (exact.Count == 1) return exact[0];
         var fuzzy = operators.Where(o => o.Name.Contains(company, StringComparison.OrdinalIgnoreCase)).ToList();
         if (fuzzy.Count == 1) return fuzzy[0];
-        throw new FormatException($"{StringTable.CachedText337()}{row}{StringTable.CachedText347()}{company}{StringTable.CachedText348()}{string.Join(StringTable.CachedText141(), operators.Select(o => o.Name))}{StringTable.CachedText67()}");
+        throw new FormatException($"Riga {row}: società '{company}' non trovata o ambigua (operatori disponibili: {string.Join(", ", operators.Select(o => o.Name))})");
     }
 }

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using App.Text;
 
 namespace DaldaRia.Core.Orders;
 
@@ -9,7 +8,7 @@ public sealed record OrderLine(string Company, string Product, char Type, decima
 {
     public string Company { get; set; } = Company;
     public bool IsMarket => Price is null;
-    public string TypeText => Type is 'A' ? StringTable.CachedText327() : StringTable.CachedText326();
+    public string TypeText => Type is 'A' ? "Acquisto" : "Vendita";
 }
 
 public static class OrderLineCopy

@@ -1,4 +1,3 @@
-using App.Text;
 using DaldaRia.Core.Caldera;
 
 namespace DaldaRia.Core.Orders;
@@ -10,13 +9,13 @@ public static class Pricing
     public static (decimal Limit, decimal? ExactBook) PriceFor(OrderLine o, BookRow? book, decimal delta)
     {
         if (o.Price is decimal p) return (p, null); // user specified a limit price
-        if (book is null) throw new InvalidOperationException(StringTable.CachedText349() + o.Product + StringTable.CachedText350());
+        if (book is null) throw new InvalidOperationException("Prodotto " + o.Product + " non presente nel book: prezzo di mercato non calcolabile");
         if (o.Type == 'A')
         {
-            var ai = book.AskPrice ?? throw new InvalidOperationException(StringTable.CachedText351());
+            var ai = book.AskPrice ?? throw new InvalidOperationException("Nessuna offerta in vendita nel book: prezzo di acquisto a mercato non calcolabile");
             return (ai + delta, ai);
         }
-        var bi = book.BidPrice ?? throw new InvalidOperationException(StringTable.CachedText352());
+        var bi = book.BidPrice ?? throw new InvalidOperationException("Nessuna offerta in acquisto nel book: prezzo di vendita a mercato non calcolabile");
         return (bi - delta, bi);
     }
 }

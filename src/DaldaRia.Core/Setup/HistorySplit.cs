@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using App.Text;
 using DaldaRia.Core.Logging;
 using DaldaRia.Core.Orders;
 
@@ -29,7 +28,7 @@ public static class HistorySplit
     // I file di lavoro si chiamano <prefisso><codice operatore>_...: offerte, modifiche, revoche, autorizzazioni.
     private static readonly string[] WorkPrefixes =
     {
-        StringTable.CachedText168(), StringTable.CachedText166(), StringTable.CachedText167(), StringTable.CachedText754(),
+        "OFF_", "MOD_", "REV_", "autorizzazione_",
     };
 
     public static void Run(bool dryRun, FileLog log)

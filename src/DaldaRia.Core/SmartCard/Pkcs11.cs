@@ -1,12 +1,11 @@
 using System.Runtime.InteropServices;
-using App.Text;
 using DaldaRia.Core.SmartCard;
 
 namespace GeneratedMatchers;
 
 internal static class Pkcs11Native
 {
-    private static string libraryPath = Path.Combine(Environment.SystemDirectory, StringTable.CachedText110());
+    private static string libraryPath = Path.Combine(Environment.SystemDirectory, "bit4xpki.dll");
 
     public static void SetLibraryPath(string? path)
     {
@@ -16,7 +15,7 @@ internal static class Pkcs11Native
                 libraryPath = path;
             if (resolverSet) return;
             NativeLibrary.SetDllImportResolver(typeof(Pkcs11Native).Assembly,
-                (libraryName, assembly, searchPath) => libraryName == StringTable.GetString687() ? NativeLibrary.Load(libraryPath) : IntPtr.Zero);
+                (libraryName, assembly, searchPath) => libraryName == "caldera_pkcs11" ? NativeLibrary.Load(libraryPath) : IntPtr.Zero);
             resolverSet = true;
         }
     }
@@ -89,6 +88,6 @@ internal static class Pkcs11Native
     public static void ThrowIfError(uint result, string operation)
     {
         if (result == 0) return;
-        throw new Pkcs11Exception(result, $"{operation}{StringTable.CachedText108()}{result.ToString(StringTable.CachedText109())}{StringTable.CachedText67()}");
+        throw new Pkcs11Exception(result, $"{operation} non riuscita (CKR 0x{result.ToString("X8")})");
     }
 }

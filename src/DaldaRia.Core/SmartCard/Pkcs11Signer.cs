@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using App.Text;
 using GeneratedMatchers;
 
 namespace DaldaRia.Core.SmartCard;
@@ -44,37 +43,37 @@ public sealed class Pkcs11Signer : IDisposable
         Pkcs11Native.SetLibraryPath(libraryPath);
         uint rv;
         rv = Pkcs11Native.Initialize(IntPtr.Zero);
-        if (rv != 0u && rv != Pkcs11Native.ResultIgnorable) Pkcs11Native.ThrowIfError(rv, StringTable.CachedText111());
+        if (rv != 0u && rv != Pkcs11Native.ResultIgnorable) Pkcs11Native.ThrowIfError(rv, "C_Initialize");
 
         uint count = 0;
-        Pkcs11Native.ThrowIfError(Pkcs11Native.GetSlotList(1, null, ref count), StringTable.CachedText112());
+        Pkcs11Native.ThrowIfError(Pkcs11Native.GetSlotList(1, null, ref count), "C_GetSlotList");
         uint[] allSlots = new uint[count];
-        Pkcs11Native.ThrowIfError(Pkcs11Native.GetSlotList(1, allSlots, ref count), StringTable.CachedText112());
+        Pkcs11Native.ThrowIfError(Pkcs11Native.GetSlotList(1, allSlots, ref count), "C_GetSlotList");
 
         foreach (uint slot in allSlots.Take((int)count))
         {
             // CKF_SERIAL_SESSION | CKF_RW_SESSION
             Pkcs11Native.ThrowIfError(Pkcs11Native.OpenSession(slot, Pkcs11Native.FlagSerialSession | Pkcs11Native.FlagRwSession, IntPtr.Zero, IntPtr.Zero, out uint session),
-                StringTable.CachedText113());
+                "C_OpenSession");
             bool keep = false;
             try
             {
                 foreach (uint obj in FindObjects(session, (CKA_CLASS, BitConverter.GetBytes(CKO_CERTIFICATE))))
                 {
                     byte[] derCandidate = GetBytes(session, obj, CKA_VALUE);
-                    if (!Convert.ToHexString(SHA1.HashData(derCandidate)).Equals(thumbprint.Replace(StringTable.CachedText114(), StringTable.CachedText62()), StringComparison.OrdinalIgnoreCase))
+                    if (!Convert.ToHexString(SHA1.HashData(derCandidate)).Equals(thumbprint.Replace(" ", ""), StringComparison.OrdinalIgnoreCase))
                         continue;
                     byte[] idBytes = GetBytes(session, obj, CKA_ID);
                     var signer = new Pkcs11Signer(pin, X509CertificateLoader.LoadCertificate(derCandidate)) { session = session };
                     rv = Pkcs11Native.Login(session, Pkcs11Native.LoginUserType, signer.pin, (uint)signer.pin.Length);
                     if (rv == Pkcs11Native.ResultPinIncorrect || rv == Pkcs11Native.ResultPinLocked)
                         throw new CapiPin.PinRejectedException(
-                            Lang.T($"{StringTable.CachedText115()}{rv.ToString(StringTable.CachedText109())}{StringTable.CachedText116()}",
-                                $"{StringTable.CachedText117()}{rv.ToString(StringTable.CachedText109())}{StringTable.CachedText118()}"),
+                            Lang.T($"La smart card ha rifiutato il PIN (CKR 0x{rv.ToString("X8")}). Controllare il PIN salvato nelle impostazioni prima di riprovare: altri tentativi errati bloccano la carta.",
+                                $"The smart card rejected the PIN (CKR 0x{rv.ToString("X8")}). Check the PIN stored in the settings before trying again: further wrong attempts lock the card."),
                             null);
                     // CKR_USER_ALREADY_LOGGED_IN: oturum zaten açık — hata DEĞİL.
                     if (rv != 0u && rv != Pkcs11Native.ResultUserAlreadyLoggedIn)
-                        Pkcs11Native.ThrowIfError(rv, StringTable.CachedText119());
+                        Pkcs11Native.ThrowIfError(rv, "C_Login");
                     signer.loggedIn = true;
 
                     IReadOnlyList<uint> keys = FindObjects(session,
@@ -82,7 +81,7 @@ public sealed class Pkcs11Signer : IDisposable
                         (CKA_ID, idBytes));
                     if (keys.Count == 0)
                         throw new InvalidOperationException(
-                            Lang.T(StringTable.CachedText120(), StringTable.CachedText121()));
+                            Lang.T("Nessuna chiave privata associata al certificato di firma sulla smart card.", "No private key matching the signing certificate was found on the smart card."));
                     signer.keyObject = keys[0];
                     try
                     {
@@ -100,7 +99,7 @@ public sealed class Pkcs11Signer : IDisposable
             }
         }
         throw new CapiPin.CardNotAvailableException(
-            Lang.T(StringTable.CachedText122(), StringTable.CachedText123()), null);
+            Lang.T("Il certificato di firma non si trova su nessuna smart card inserita: inserire la chiavetta e riprovare.", "The signing certificate is not on any inserted smart card: plug in the smart card and try again."), null);
     }
 
     public byte[] SignData(byte[] data)
@@ -111,37 +110,37 @@ public sealed class Pkcs11Signer : IDisposable
         {
             ObjectDisposedException.ThrowIf(disposed, this);
             var mech = new Pkcs11Native.Pkcs11Mechanism { Mechanism = CKM_RSA_PKCS };
-            Pkcs11Native.ThrowIfError(Pkcs11Native.SignInit(session, ref mech, keyObject), StringTable.CachedText124());
+            Pkcs11Native.ThrowIfError(Pkcs11Native.SignInit(session, ref mech, keyObject), "C_SignInit");
             if (AlwaysAuthenticate)
             {
                 uint lr = Pkcs11Native.Login(session, CKU_CONTEXT_SPECIFIC, pin, (uint)pin.Length); // imza işlemi için PIN'i yeniden ver
                 if (lr != 0u)
                     throw new CapiPin.PinRejectedException(
-                        Lang.T($"{StringTable.CachedText125()}{lr.ToString(StringTable.CachedText109())}{StringTable.CachedText116()}",
-                            $"{StringTable.CachedText126()}{lr.ToString(StringTable.CachedText109())}{StringTable.CachedText118()}"),
+                        Lang.T($"La smart card ha rifiutato il PIN per la firma (CKR 0x{lr.ToString("X8")}). Controllare il PIN salvato nelle impostazioni prima di riprovare: altri tentativi errati bloccano la carta.",
+                            $"The smart card rejected the PIN for signing (CKR 0x{lr.ToString("X8")}). Check the PIN stored in the settings before trying again: further wrong attempts lock the card."),
                         null);
             }
             byte[] input = Pkcs1Sha256DigestInfoPrefix.Concat(digest).ToArray();
             uint len = 0;
             Pkcs11Native.ThrowIfError(Pkcs11Native.Sign(session, input, (uint)input.Length, null, ref len),
-                StringTable.CachedText127());
+                "C_Sign (lunghezza firma)");
             signature = new byte[len];
             Pkcs11Native.ThrowIfError(Pkcs11Native.Sign(session, input, (uint)input.Length, signature, ref len),
-                StringTable.CachedText128());
+                "C_Sign");
             if (len != signature.Length) Array.Resize(ref signature, (int)len);
         }
 
         // Mekanizma başarılı ≠ imza doğru: sertifikanın RSA genel anahtarıyla PKCS#1 v1.5 doğrula
         // (public op; karta tekrar round-trip yok).
         using RSA pub = Certificate.GetRSAPublicKey()
-            ?? throw new InvalidOperationException(StringTable.CachedText129());
+            ?? throw new InvalidOperationException("Il certificato di firma non contiene una chiave pubblica RSA.");
         if (!pub.VerifyHash(digest, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
-            throw new CryptographicException(StringTable.CachedText130());
+            throw new CryptographicException("La firma prodotta dalla smart card non corrisponde alla chiave pubblica del certificato.");
         return signature;
     }
 
     private static readonly byte[] Pkcs1Sha256DigestInfoPrefix =
-        Convert.FromHexString(StringTable.CachedText133());
+        Convert.FromHexString("3031300D060960864801650304020105000420");
 
     private static List<uint> FindObjects(uint sess, params (uint Type, byte[] Value)[] attrs)
     {
@@ -154,14 +153,14 @@ public sealed class Pkcs11Signer : IDisposable
                 pinnedHandles.Add(handle);
                 return new Pkcs11Native.Pkcs11Attribute { Type = a.Type, ValuePointer = handle.AddrOfPinnedObject(), ValueLength = (uint)a.Value.Length };
             }).ToArray();
-            Pkcs11Native.ThrowIfError(Pkcs11Native.FindObjectsInit(sess, requested, (uint)requested.Length), StringTable.CachedText131());
+            Pkcs11Native.ThrowIfError(Pkcs11Native.FindObjectsInit(sess, requested, (uint)requested.Length), "C_FindObjects");
             var found = new List<uint>();
             var batch = new uint[32];
             try
             {
                 do
                 {
-                    Pkcs11Native.ThrowIfError(Pkcs11Native.FindObjects(sess, batch, (uint)batch.Length, out uint count), StringTable.CachedText131());
+                    Pkcs11Native.ThrowIfError(Pkcs11Native.FindObjects(sess, batch, (uint)batch.Length, out uint count), "C_FindObjects");
                     if (count == 0) break;
                     found.AddRange(batch.Take((int)count));
                 } while (true);
@@ -182,13 +181,13 @@ public sealed class Pkcs11Signer : IDisposable
     private static byte[] GetBytes(uint sess, uint obj, uint type)
     {
         var attrs = new[] { new Pkcs11Native.Pkcs11Attribute { Type = type } };
-        Pkcs11Native.ThrowIfError(Pkcs11Native.GetAttributeValue(sess, obj, attrs, 1), StringTable.CachedText132());
+        Pkcs11Native.ThrowIfError(Pkcs11Native.GetAttributeValue(sess, obj, attrs, 1), "C_GetAttributeValue");
         byte[] buf = new byte[attrs[0].ValueLength];
         GCHandle h = GCHandle.Alloc(buf, GCHandleType.Pinned);
         try
         {
             attrs[0].ValuePointer = h.AddrOfPinnedObject();
-            Pkcs11Native.ThrowIfError(Pkcs11Native.GetAttributeValue(sess, obj, attrs, 1), StringTable.CachedText132());
+            Pkcs11Native.ThrowIfError(Pkcs11Native.GetAttributeValue(sess, obj, attrs, 1), "C_GetAttributeValue");
         }
         finally { h.Free(); }
 

@@ -1,4 +1,3 @@
-using App.Text;
 using DaldaRia.Core.Config;
 
 namespace DaldaRia.Core.SmartCard;
@@ -23,7 +22,7 @@ public sealed class SignerHost : IDisposable
             var cfg = ConfigStore.Load();
             if (string.IsNullOrWhiteSpace(cfg.SignCertThumbprint))
                 throw new InvalidOperationException(
-                    Lang.T(StringTable.CachedText134(), StringTable.CachedText135()));
+                    Lang.T("Certificato di firma non impostato: sceglierlo nelle impostazioni.", "Signing certificate not set: choose it in the settings."));
             signer = Pkcs11Signer.Open(cfg.SignCertThumbprint, Secrets.RequirePin(cfg));
             return sw.ElapsedMilliseconds;
         }
@@ -44,7 +43,7 @@ public sealed class SignerHost : IDisposable
     public byte[] SignFile(string xmlPath)
     {
         byte[] cms = Sign(File.ReadAllBytes(xmlPath));
-        File.WriteAllBytes(xmlPath + StringTable.CachedText136(), cms);
+        File.WriteAllBytes(xmlPath + ".p7m", cms);
         return cms;
     }
 

@@ -118,7 +118,7 @@ public static class UpdateService
     private static void Fail(string path, string reason)
     {
         try { File.Delete(path); } catch (IOException) { }
-        throw new InvalidDataException(App.Text.StringTable.CachedText63() + reason + App.Text.StringTable.CachedText64());
+        throw new InvalidDataException("The downloaded update was rejected and deleted: " + reason + ").");
     }
 
     /// <summary>Returns null when trusted, otherwise a human-readable reason.
