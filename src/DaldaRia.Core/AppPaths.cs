@@ -28,7 +28,7 @@ public static class AppPaths
     public const string CommentLogDirName = "Work";
 
     /// Il dato sta in ProgramData, dove gli utenti comuni non possono scrivere.
-    static bool RoamingData() =>
+    static bool InProgramData() =>
         Root.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)
                         + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 
@@ -72,7 +72,7 @@ public static class AppPaths
         Directory.CreateDirectory(Root);
         // Solo quando siamo noi a crearla: su una share in rete i permessi sono decisi
         // dall'amministratore e una modifica NTFS locale è solo rumore in un errore.
-        if (created && RoamingData()) EnsureWritable(Root);
+        if (created && InProgramData()) EnsureWritable(Root);
 
         foreach (var dir in new[] { Logs, Work, Archive, Orders, ScheduledOrders })
             Directory.CreateDirectory(dir);

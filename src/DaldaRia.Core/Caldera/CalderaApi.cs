@@ -83,27 +83,27 @@ public static partial class CalderaApi
             var r = Flatten(el);
             _ = int.TryParse(r[8], out int t);
             res[r[1]] = new ProductInfo(r[1], ParseOptionalDate(r[2]), ParseOptionalDate(r[3]), r[4], r[5], t,
-                ItNumber.TryParse(r[9], out var w) ? (decimal?)w : null);
+                ItNumber.TryParse(r[9], out var w) ? w : null);
         }
         return res;
     }
 
-    /// <summary>For each book the buy-side ('R') and sell-side ('I') warranty vector
-    /// values. Keyed by book code.</summary>
-    public static async Task<(Dictionary<string, decimal> buy, Dictionary<string, decimal> sell)> GetWarrantyVectorsAsync(CalderaSession s,
+    /// <summary>For each book the control price ('R') and the alpha ('I') of the warranty
+    /// vectors. Keyed by book code.</summary>
+    public static async Task<(Dictionary<string, decimal> ControlPrices, Dictionary<string, decimal> Alphas)> GetWarrantyVectorsAsync(CalderaSession s,
         CancellationToken ct = default)
     {
         using var j = await s.PostGridAsync(Endpoints.WarrantyVectors + " ORDER BY Book ASC",
             5000, ", ,  , ,  ,  ,  ,  ,  ,  ,  ,",
             "", TimeSpan.FromSeconds(30), ct);
-        var buy = new Dictionary<string, decimal>();
-        var sell = new Dictionary<string, decimal>();
+        var controlPrices = new Dictionary<string, decimal>();
+        var alphas = new Dictionary<string, decimal>();
         foreach (var r in j.RootElement.GetProperty("rows").EnumerateArray().Select(Flatten))
         {
             if (!ItNumber.TryParse(r[4], out decimal v)) continue;
-            if (r[3] == "R") buy[r[1]] = v; else if (r[3] == "I") sell[r[1]] = v;
+            if (r[3] == "R") controlPrices[r[1]] = v; else if (r[3] == "I") alphas[r[1]] = v;
         }
-        return (buy, sell);
+        return (controlPrices, alphas);
     }
 
     /// <summary>Open orders of the operator, stamped with the operator's code and name.</summary>
@@ -183,7 +183,7 @@ public static partial class CalderaApi
     /// <summary>Fetch a response's text by msdID and parse it.</summary>
     public static async Task<CalderaResponse> GetResponseAsync(CalderaSession s, string outId, CancellationToken ct = default)
     {
-        string x = await s.GetTextAsync(Caldera.Endpoints.Response + "?msdID=" + outId + "&Search=0", ct);
+        string x = await s.GetTextAsync(Endpoints.Response + "?msdID=" + outId + "&Search=0", ct);
         return ParseResponse(x);
     }
 
@@ -215,7 +215,7 @@ public static partial class CalderaApi
         string x;
         try
         {
-            x = await s.PostContentAsync(Caldera.Endpoints.Upload, mp, TimeSpan.FromSeconds(60), ct);
+            x = await s.PostContentAsync(Endpoints.Upload, mp, TimeSpan.FromSeconds(60), ct);
         }
         catch (Exception e) when (IsNetworkTransportFailure(e))
         {

@@ -10,7 +10,7 @@ namespace DaldaRia.Core.Caldera;
 public sealed class CalderaClient : IDisposable
 {
     private readonly CalderaConnection _connection;
-    private readonly bool _shutdownConnection;
+    private readonly bool _ownsConnection;
     private readonly Dictionary<string, CalderaSession> _sessions = [];
     private readonly SemaphoreSlim _gate = new(1, 1);
 
@@ -25,10 +25,10 @@ public sealed class CalderaClient : IDisposable
     /// <summary>The code/name pairs the card grants access to.</summary>
     public IReadOnlyList<Operator> Operators => Login.Operators;
 
-    private CalderaClient(CalderaConnection c, bool shutdown, CalderaSession main, LoginInfo login)
+    private CalderaClient(CalderaConnection connection, bool ownsConnection, CalderaSession main, LoginInfo login)
     {
-        _connection = c;
-        _shutdownConnection = shutdown;
+        _connection = connection;
+        _ownsConnection = ownsConnection;
         Main = main;
         Login = login;
     }
@@ -139,6 +139,6 @@ public sealed class CalderaClient : IDisposable
         foreach (var s in _sessions.Values) s.Dispose();
         _sessions.Clear();
         Main.Dispose();
-        if (_shutdownConnection) _connection.Dispose();
+        if (_ownsConnection) _connection.Dispose();
     }
 }

@@ -99,8 +99,7 @@ public sealed partial class CalderaSession : IDisposable
         {
             throw new CalderaException($"The server stopped answering about {request.RequestUri}.", ex);
         }
-        var serverDate = response.Headers.Date;
-        if (serverDate is { } date) LastServerDate = date;
+        if (response.Headers.Date is { } date) LastServerDate = date;
         if (!response.IsSuccessStatusCode)
         {
             var status = (int)response.StatusCode;
@@ -135,28 +134,28 @@ public sealed partial class CalderaSession : IDisposable
 
     public static LoginInfo ParseLogin(string html)
     {
-        var ident = GetReader().Match(html).Groups[1].Value;
+        var ident = SignedInUser().Match(html).Groups[1].Value;
         if (string.IsNullOrWhiteSpace(ident))
             throw new CalderaException("The login page did not show who is signed in.", null);
         var operators = new List<Operator>();
-        foreach (Match m in GetOperator().Matches(html))
+        foreach (Match m in OperatorOption().Matches(html))
         {
             var name = WebUtility.HtmlDecode(m.Groups[2].Value).Trim();
             if (operators.All(o => o.Code != m.Groups[1].Value))
                 operators.Add(new Operator(name, m.Groups[1].Value));
         }
-        var current = GetHasSelected().Match(html);
+        var current = SelectedOption().Match(html);
         return new LoginInfo(WebUtility.HtmlDecode(ident).Trim(), operators, current.Success ? current.Groups[1].Value : null);
     }
 
     [GeneratedRegex("<span class=\"userContent\">(.*?)</span>", RegexOptions.Singleline)]
-    private static partial Regex GetReader();
+    private static partial Regex SignedInUser();
 
     [GeneratedRegex("<option value='([^']+)'(?:selected=\"selected\")?\\s*>([^<]+)</option>")]
-    private static partial Regex GetOperator();
+    private static partial Regex OperatorOption();
 
     [GeneratedRegex("<option value='([^']+)'selected")]
-    private static partial Regex GetHasSelected();
+    private static partial Regex SelectedOption();
 
     public async Task SelectOperatorAsync(string code, bool force = false, CancellationToken ct = default)
     {
@@ -165,7 +164,7 @@ public sealed partial class CalderaSession : IDisposable
             new Dictionary<string, string> { ["en_OTHERCARD"] = code },
             new Dictionary<string, string> { ["Origin"] = Connection.BaseUri.ToString() },
             TimeSpan.FromSeconds(15), ct);
-        var match = GetHasSelected().Match(response);
+        var match = SelectedOption().Match(response);
         var current = match.Success ? match.Groups[1].Value : null;
         SelectedOperator = current;
         if (current != code)

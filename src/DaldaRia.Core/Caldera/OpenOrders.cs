@@ -1,4 +1,3 @@
-
 namespace DaldaRia.Core.Caldera;
 
 /// <summary>

@@ -73,7 +73,7 @@ public static class ConfigStore
     {
         path ??= AppPaths.ConfigFile;
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        using (var sem = AcquireLock(path + ".lock"))
+        using (var lockFile = AcquireLock(path + ".lock"))
         {
             var cfg = Load(path);
             change(cfg);
