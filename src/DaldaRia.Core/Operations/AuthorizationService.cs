@@ -13,7 +13,7 @@ namespace DaldaRia.Core.Operations;
 
 public static partial class AuthorizationService
 {
-    [GeneratedRegex("(\\d{2}/\\d{2}/\\d{4}) \\((\\d{2}:\\d{2})")] private static partial Regex LastLogAt();
+    [GeneratedRegex("(\\d{2}/\\d{2}/\\d{4}) \\((\\d{2}:\\d{2})")] private static partial Regex LastLoginAt();
     [GeneratedRegex("<input[^>]*name=\"([^\"]+)\"[^>]*type=\"hidden\"[^>]*value=\"([^\"]*)\"")] private static partial Regex HiddenInput();
     private const string SiteSystem = "MTGasWebSite";
 
@@ -28,7 +28,7 @@ public static partial class AuthorizationService
         string session = Schedule.MarketSession(DateTime.Now);
         if (!force && config.AuthSession == session)
         {
-            DateTime sessionDay = System.DateTime.ParseExact(session, "yyyyMMdd", CultureInfo.InvariantCulture);
+            DateTime sessionDay = DateTime.ParseExact(session, "yyyyMMdd", CultureInfo.InvariantCulture);
             string marketDay = sessionDay.ToString("dd/MM/yyyy");
             log.Write("Autorizzazione già registrata per la sessione di mercato del " + marketDay + ": nessun accesso al GME.");
             return (AuthOutcome.AlreadyAuthorized, Lang.IsEnglish ? ["User already enabled for the market session of " + marketDay + ": authorisation already sent from this PC.", "GME was not contacted; to repeat it run autorizza --forza."] : ["Utente già abilitato per la sessione di mercato del " + marketDay + ": autorizzazione già inviata da questo PC.", "Nessun accesso al GME; per ripeterla lanciare autorizza --forza."]);
@@ -42,22 +42,22 @@ public static partial class AuthorizationService
             log.Write("Selezionato l'operatore " + config.OperatorCode);
         }
 
-        string bntp3cp = await main.GetTextAsync("/Pages/Authorizations/LastLogin.aspx", ct);
-        Match match = LastLogAt().Match(bntp3cp);
+        string lastLoginHtml = await main.GetTextAsync("/Pages/Authorizations/LastLogin.aspx", ct);
+        Match match = LastLoginAt().Match(lastLoginHtml);
         if (!match.Success)
         {
             throw new CalderaException("Data dell'ultimo accesso non trovata nella pagina GME.");
         }
-        DateTime cutoff = System.DateTime.ParseExact(match.Groups[1].Value + " " + match.Groups[2].Value, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
+        DateTime cutoff = DateTime.ParseExact(match.Groups[1].Value + " " + match.Groups[2].Value, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
         log.Write("Ultimo accesso GME: " + match.Groups[1].Value + " ore " + match.Groups[2].Value);
         string sessionToken = cutoff.ToString("yyyyMMdd");
 
         List<AuthRow> rows = await CalderaApi.GetAuthRowsAsync(main, ct);
-        if (!force && rows.Any(row => row.System == "MTGasWebSite" && row.Action == "Authorization" && row.SendDate >= cutoff))
+        if (!force && rows.Any(row => row.System == SiteSystem && row.Action == "Authorization" && row.SendDate >= cutoff))
         {
             log.Write("Autorizzazione già inviata dopo l'ultimo accesso: nessun nuovo invio.");
             ConfigStore.Update(c => c.AuthSession = sessionToken);
-            AuthRow active = rows.Where(row => row.System == "MTGasWebSite" && row.Action == "Authorization").OrderByDescending(row => row.SendDate).First();
+            AuthRow active = rows.Where(row => row.System == SiteSystem && row.Action == "Authorization").OrderByDescending(row => row.SendDate).First();
             return (AuthOutcome.AlreadyRegistered, Lang.IsEnglish
                 ? ["User " + active.User + " already enabled after the last login (" + match.Groups[1].Value + " at " + match.Groups[2].Value + ").",
                    "Authorisation already present, sent on " + active.SendDate.ToString("dd/MM/yyyy HH:mm:ss") + " for " + active.System + " - " + active.Action + ").",
@@ -69,7 +69,7 @@ public static partial class AuthorizationService
 
         Dictionary<string, string> inputData = new()
         {
-            ["System"] = "MTGasWebSite",
+            ["System"] = SiteSystem,
             ["ShortTerm"] = "true",
             ["Confirm"] = "true",
             ["StartDate"] = "",
@@ -80,9 +80,9 @@ public static partial class AuthorizationService
             ["Notes"] = ""
         };
 
-        string bntp2Html = await main.PostFormAsync("/Pages/Authorizations/NewRequest.aspx", inputData, ct: ct);
+        string requestHtml = await main.PostFormAsync("/Pages/Authorizations/NewRequest.aspx", inputData, ct: ct);
         List<KeyValuePair<string, string>> hidden = [];
-        foreach (Match m in HiddenInput().Matches(bntp2Html))
+        foreach (Match m in HiddenInput().Matches(requestHtml))
         {
             if (hidden.All(kv => kv.Key != m.Groups[1].Value))
             {
@@ -97,8 +97,8 @@ public static partial class AuthorizationService
         }
         log.Write("Richiesta di autorizzazione creata (codice " + code + ")");
 
-        string bntp1Raw = await main.GetTextAsync("/Pages/Authorizations/Payload.aspx?RequestCode=" + code + "&System=MTGasWebSite&Format=xml", ct);
-        using JsonDocument json = JsonDocument.Parse(bntp1Raw);
+        string payloadJson = await main.GetTextAsync("/Pages/Authorizations/Payload.aspx?RequestCode=" + code + "&System=MTGasWebSite&Format=xml", ct);
+        using JsonDocument json = JsonDocument.Parse(payloadJson);
         string? payload = json.RootElement.GetProperty("Payload").GetString();
         if (string.IsNullOrEmpty(payload))
         {
@@ -118,7 +118,7 @@ public static partial class AuthorizationService
         for (int i = 0; i < 6 && row == null; i++)
         {
             await Task.Delay(5000, ct);
-            row = (await CalderaApi.GetAuthRowsAsync(main, ct)).Where(r => r.System == "MTGasWebSite" && r.Action == "Authorization" && r.SendDate >= sendTime.AddMinutes(-2)).OrderByDescending(r => r.SendDate).FirstOrDefault();
+            row = (await CalderaApi.GetAuthRowsAsync(main, ct)).Where(r => r.System == SiteSystem && r.Action == "Authorization" && r.SendDate >= sendTime.AddMinutes(-2)).OrderByDescending(r => r.SendDate).FirstOrDefault();
         }
 
         if (row == null)

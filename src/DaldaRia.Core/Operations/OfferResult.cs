@@ -6,7 +6,7 @@ namespace DaldaRia.Core.Operations;
 
 public sealed class OfferResult(OrderLine order, Operator op)
 {
-    private string? _statusDetail;
+    private string? _xmlFile;
     private byte[]? _payload;
     private CalderaSession? _session;
     private Task<UploadResult>? _uploadTask;
@@ -21,7 +21,7 @@ public sealed class OfferResult(OrderLine order, Operator op)
     public string Note { get; set; } = "";
     public DateTime? SentAt { get; set; }
 
-    internal string? StatusDetail { get => _statusDetail; set => _statusDetail = value; }
+    internal string? XmlFile { get => _xmlFile; set => _xmlFile = value; }
     internal byte[]? Payload { get => _payload; set => _payload = value; }
     internal CalderaSession? Session { get => _session; set => _session = value; }
     internal Task<UploadResult>? UploadTask { get => _uploadTask; set => _uploadTask = value; }

@@ -39,18 +39,18 @@ public sealed class OfferSender
 
             if (!opt.DryRun)
             {
-                var (outcome, log) = await AuthorizationService.EnsureAsync(_caldera, _signer, _log, false, ct);
+                var (outcome, detail) = await AuthorizationService.EnsureAsync(_caldera, _signer, _log, false, ct);
                 if (outcome == AuthOutcome.Authorized) _log.Write("Autorizzazione giornaliera CALDERA inviata prima delle offerte");
             }
 
-            var pairs = orders.Select(g => (g, op: OrderFile.ResolveCompany(g.Company, _caldera.Operators, g.Row))).ToList();
+            var pairs = orders.Select(order => (order, op: OrderFile.ResolveCompany(order.Company, _caldera.Operators, order.Row))).ToList();
             _log.SetCompanies(pairs.Select(x => x.op.Name).Distinct());
-            nameFor = n => pairs.FirstOrDefault(x => x.g.Company.Equals(n, StringComparison.OrdinalIgnoreCase)).op?.Name ?? CompanyFolders.NameFor(n);
+            nameFor = n => pairs.FirstOrDefault(x => x.order.Company.Equals(n, StringComparison.OrdinalIgnoreCase)).op?.Name ?? CompanyFolders.NameFor(n);
 
             // Due righe che si incrocerebbero tra operatori diversi bloccano l'invio
             var conflicts = WashTrade.Find(pairs.Select(x =>
             {
-                var line = x.g.Clone();
+                var line = x.order.Clone();
                 line.Company = x.op.Code;
                 return line;
             }));
@@ -59,29 +59,29 @@ public sealed class OfferSender
                     $"{pairs.First(x => x.op.Code == c.Company).op.Name}: {c.Product}, {WashTrade.Prices(c)}"))
                     .Replace("Skipped — ", "Sending stopped — "));
 
-            foreach (var (g, op) in pairs)
-                _log.WriteFor(op.Name, $"Ordine riga {g.Row}: {op.Name} ({op.Code}): " +
-                                       $"{(g.Type == 'A' ? "ACQUISTO" : "VENDITA")} {g.Product} {ItNumber.Format(g.Quantity)} MW a " +
-                                       $"{(g.Price is decimal p ? "prezzo limite " + ItNumber.Format(p) : "prezzo di mercato")}");
+            foreach (var (order, op) in pairs)
+                _log.WriteFor(op.Name, $"Ordine riga {order.Row}: {op.Name} ({op.Code}): " +
+                                       $"{(order.Type == 'A' ? "ACQUISTO" : "VENDITA")} {order.Product} {ItNumber.Format(order.Quantity)} MW a " +
+                                       $"{(order.Price is decimal p ? "prezzo limite " + ItNumber.Format(p) : "prezzo di mercato")}");
 
             var book = (await CalderaApi.GetBookAsync(_caldera.Main, ct)).ToDictionary(b => b.Product);
-            var badProducts = pairs.Select(x => x.g.Product).Distinct().Where(p => !book.ContainsKey(p)).ToList();
+            var badProducts = pairs.Select(x => x.order.Product).Distinct().Where(p => !book.ContainsKey(p)).ToList();
             if (badProducts.Count > 0)
                 throw new CalderaException("Prodotti non presenti nel book CALDERA: " + string.Join(", ", badProducts));
 
-            var products = pairs.Select(x => x.g.Product).Distinct().ToList();
+            var products = pairs.Select(x => x.order.Product).Distinct().ToList();
             var sendAt = opt.SendAt is { } at ? (DateTime.Today + at) : DateTime.Now;   // ora di oggi
             if (opt.SendAt.HasValue && DateTime.Now > sendAt.AddMinutes(2))
                 throw new CalderaException("Orario di invio " + opt.SendAt.Value.ToString(@"hh\:mm\:ss") + " già passato da più di 2 minuti: offerte non inviate");
 
             if (!opt.DryRun)
             {
-                foreach (var (g, op) in pairs)
+                foreach (var (order, op) in pairs)
                 {
                     CalderaSession session;
                     if (opt.ReuseSessions) session = await _caldera.SessionForAsync(op.Code, ct);   // una connessione per operatore
                     else sessions.Add(session = await _caldera.NewOperatorSessionAsync(op.Code, ct));
-                    results.Add(new OfferResult(g, op) { Session = session });
+                    results.Add(new OfferResult(order, op) { Session = session });
                 }
                 _log.Write(opt.ReuseSessions
                     ? $"Connessioni CALDERA aperte: {results.Select(r => r.Operator.Code).Distinct().Count()} (una per operatore)"
@@ -89,7 +89,7 @@ public sealed class OfferSender
                 long certTime = _signer.Open();
                 _log.Write(certTime <= 0 ? "Smart card di firma già aperta" : $"Smart card di firma aperta in {certTime} ms");
             }
-            else results.AddRange(pairs.Select(x => new OfferResult(x.g, x.op)));   // nessuna connessione eseguita
+            else results.AddRange(pairs.Select(x => new OfferResult(x.order, x.op)));   // nessuna connessione eseguita
 
             // Sincronizzazione dell'ora di sistema con quella di CALDERA
             if (opt.SendAt is not null)
@@ -155,20 +155,20 @@ public sealed class OfferSender
                     offer.Reference = reference;
                     if (offer.Order.Price.HasValue) offer.Note = Lang.T("prezzo limite indicato", "limit price given");
                     Directory.CreateDirectory(CompanyFolders.WorkDir(offer.Operator.Name));
-                    offer.StatusDetail = Path.Combine(CompanyFolders.WorkDir(offer.Operator.Name),
+                    offer.XmlFile = Path.Combine(CompanyFolders.WorkDir(offer.Operator.Name),
                         $"OFF_{offer.Operator.Code}_{DateTime.Now.ToString("yyMMddHHmmssfff")}.xml");
-                    await File.WriteAllBytesAsync(offer.StatusDetail,
+                    await File.WriteAllBytesAsync(offer.XmlFile,
                         CalderaXml.Offer(offer.Operator.Code, offer.Order.Type, offer.Order.Product, offer.Order.Quantity,
                                       offer.Price.Value, DateTime.Today), ct);
                     if (opt.DryRun) offer.Status = "SIMULATA";   // nessuna firma, nessun invio
                     else
                     {
                         long signStart = stopwatch.ElapsedMilliseconds;
-                        offer.Payload = _signer.SignFile(offer.StatusDetail);
+                        offer.Payload = _signer.SignFile(offer.XmlFile);
                         long signEnd = stopwatch.ElapsedMilliseconds;
                         offer.SentAt = DateTime.Now;
                         offer.UploadTask = CalderaApi.UploadSignedAsync(offer.Session,
-                            Path.GetFileName(offer.StatusDetail) + ".p7m", offer.Payload, null, ct);
+                            Path.GetFileName(offer.XmlFile) + ".p7m", offer.Payload, null, ct);
                         offer.Status = "IN INVIO";
                         offer.Note = $"firma in {signEnd - signStart} ms";
                     }
@@ -258,21 +258,21 @@ public sealed class OfferSender
                         opt.ReuseSessions ? 10 : 6, opt.ReuseSessions ? 600 : 1000, 25, ct);
                     foreach (var r in group)
                     {
-                        var ws = r.PendingOutcome.Response;
-                        if (ws is null)
+                        var response = r.PendingOutcome.Response;
+                        if (response is null)
                         {
                             r.Status = "SENZA ESITO";
                             r.Note = string.Join("; ", new[] { r.Note, Lang.T("nessuna risposta dal GME", "no response from GME") }.Where(t => t.Length > 0));
                         }
-                        else if (ws.Accepted)
+                        else if (response.Accepted)
                         {
                             r.Status = "ACCETTATA";
-                            r.OfferId = ws.RefId;
+                            r.OfferId = response.RefId;
                         }
                         else
                         {
                             r.Status = "RIFIUTATA";
-                            r.Note = (ws.Reason + " " + ws.ReasonText).Trim();
+                            r.Note = (response.Reason + " " + response.ReasonText).Trim();
                         }
                     }
                 }
@@ -290,8 +290,8 @@ public sealed class OfferSender
         foreach (var r in results)
             _log.WriteFor(r.Operator.Name, "  " + r.Line(false));
         var finalStatus = opt.DryRun ? "SIMULATA" : "ACCETTATA";
-        int measured = results.Count(r => r.Status == finalStatus);
-        bool ok = runError is null && results.Count > 0 && measured == results.Count;
+        int accepted = results.Count(r => r.Status == finalStatus);
+        bool ok = runError is null && results.Count > 0 && accepted == results.Count;
         if (opt.NoMail || opt.DryRun)
         {
             _log.Write("Mail non inviata (" + (opt.DryRun ? "simulazione, nessuna offerta inviata" : "opzione --no-mail") + ")");
@@ -300,11 +300,11 @@ public sealed class OfferSender
 
         var subject = Lang.T(
             $"[CALDERA] Invio offerte del {DateTime.Now.ToString("dd/MM/yyyy")}: " +
-            (ok ? $"OK {measured}/{results.Count} accettate"
-                : $"ATTENZIONE: {measured}/{results.Count} accettate"),
+            (ok ? $"OK {accepted}/{results.Count} accettate"
+                : $"ATTENZIONE: {accepted}/{results.Count} accettate"),
             $"[CALDERA] Offers sent on {DateTime.Now.ToString("dd/MM/yyyy")}: " +
-            (ok ? $"OK {measured}/{results.Count} accepted"
-                : $"WARNING: {measured}/{results.Count} accepted"));
+            (ok ? $"OK {accepted}/{results.Count} accepted"
+                : $"WARNING: {accepted}/{results.Count} accepted"));
         var body = new List<string>
         {
             Lang.T($"Invio offerte del {DateTime.Now.ToString("dd/MM/yyyy")} ({opt.Description ?? "ordini programmati"}):",
@@ -345,8 +345,7 @@ public sealed class OfferSender
     {
         var closer = ownBuys.Where(o => o.Price >= sellPrice).ToList();
         if (closer.Count == 0) return true;
-        return book?.BidPrice is decimal b && b > closer.Max(o => o.Price) ? book.BidQty.GetValueOrDefault() >= sellQty
-                                                                             : false;
+        return book?.BidPrice is decimal b && b > closer.Max(o => o.Price) && book.BidQty.GetValueOrDefault() >= sellQty;
     }
 
     /// <summary>Controlla se gli acquisti già inviati lasciano libero il prezzo della vendita.</summary>
@@ -356,8 +355,8 @@ public sealed class OfferSender
         if (offers.Any(o => o.UploadTask is { IsCompleted: false }))
             return (false, "acquisti propri ancora in caricamento", null);
         var bookRow = (await CalderaApi.GetBookAsync(_caldera.Main, cancellation)).FirstOrDefault(b => b.Product == offer.Order.Product);
-        decimal sellPrice = Pricing.PriceFor(offer.Order, bookRow, priceDelta).Item1;
-        var ownBuys = new List<(decimal, decimal)>();
+        decimal sellPrice = Pricing.PriceFor(offer.Order, bookRow, priceDelta).Limit;
+        var ownBuys = new List<(decimal Price, decimal Qty)>();
         foreach (var other in offers)
         {
             var since = (other.SentAt ?? DateTime.Now).AddSeconds(-3);
@@ -376,7 +375,7 @@ public sealed class OfferSender
         }
         return SellPathFree(sellPrice, offer.Order.Quantity, bookRow, ownBuys)
             ? (true, "", bookRow)
-            : (false, "acquisti propri aperti a " + string.Join(", ", ownBuys.Select(o => ItNumber.Format(o.Item1))) + ", pari o sopra il prezzo di vendita " + ItNumber.Format(sellPrice), bookRow);
+            : (false, "acquisti propri aperti a " + string.Join(", ", ownBuys.Select(o => ItNumber.Format(o.Price))) + ", pari o sopra il prezzo di vendita " + ItNumber.Format(sellPrice), bookRow);
     }
 
     private static string BookText(BookRow? b) => b is null

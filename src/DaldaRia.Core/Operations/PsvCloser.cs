@@ -26,7 +26,7 @@ public sealed class PsvCloser
             return new PsvCloseDecision(false, null, null, null, null,
                 Lang.T("PSV delle 17:30 non disponibile (nessuno scambio del prodotto)", "17:30 PSV not available (no trades of the product)"));
 
-        var user = side == 'A' ? p + range : p - range;
+        var limit = side == 'A' ? p + range : p - range;
         var name = side == 'A'
             ? Lang.T("limite acquisto", "buy limit")
             : Lang.T("limite vendita", "sell limit");
@@ -35,33 +35,33 @@ public sealed class PsvCloser
             : Lang.T("miglior acquisto", "best bid");
         var best = side == 'A' ? book?.AskPrice : book?.BidPrice;
         if (best is not { } b)
-            return new PsvCloseDecision(false, null, p, user, null,
+            return new PsvCloseDecision(false, null, p, limit, null,
                 Lang.T("Nessun prezzo di " + opp + " nel book",
                        "No " + opp + " price in the book"));
 
-        var inRange = side == 'A' ? b > user : b < user;
-        if (inRange)
-            return new PsvCloseDecision(false, null, p, user, b,
-                Lang.T($"Book: {opp} {ItNumber.Format(b)} fuori dal range (PSV {ItNumber.Format(p)}, {name} {ItNumber.Format(user)})",
-                       $"Book: {opp} {ItNumber.Format(b)} outside the range (PSV {ItNumber.Format(p)}, {name} {ItNumber.Format(user)})"));
+        var outOfRange = side == 'A' ? b > limit : b < limit;
+        if (outOfRange)
+            return new PsvCloseDecision(false, null, p, limit, b,
+                Lang.T($"Book: {opp} {ItNumber.Format(b)} fuori dal range (PSV {ItNumber.Format(p)}, {name} {ItNumber.Format(limit)})",
+                       $"Book: {opp} {ItNumber.Format(b)} outside the range (PSV {ItNumber.Format(p)}, {name} {ItNumber.Format(limit)})"));
 
         var opposite = ownOpposite
-            .Where(o => side == 'A' ? o.Price <= user : o.Price >= user)
+            .Where(o => side == 'A' ? o.Price <= limit : o.Price >= limit)
             .ToList();
 
         if (opposite.Count == 0)
-            return new PsvCloseDecision(true, user, p, user, b,
-                Lang.T($"Book: {opp} {ItNumber.Format(b)} entro il range (PSV {ItNumber.Format(p)}, {name} {ItNumber.Format(user)})",
-                       $"Book: {opp} {ItNumber.Format(b)} within the range (PSV {ItNumber.Format(p)}, {name} {ItNumber.Format(user)})"));
+            return new PsvCloseDecision(true, limit, p, limit, b,
+                Lang.T($"Book: {opp} {ItNumber.Format(b)} entro il range (PSV {ItNumber.Format(p)}, {name} {ItNumber.Format(limit)})",
+                       $"Book: {opp} {ItNumber.Format(b)} within the range (PSV {ItNumber.Format(p)}, {name} {ItNumber.Format(limit)})"));
 
         if (opposite.Any(o => o.Price == b))
-            return new PsvCloseDecision(false, null, p, user, b,
+            return new PsvCloseDecision(false, null, p, limit, b,
                 Lang.T("Offerte di società dell'utente al miglior prezzo " + ItNumber.Format(b) + " (rischio di abbinamento tra società proprie)",
                        "Offers of the user's companies at the best price " + ItNumber.Format(b) + " (risk of a match between own companies)"));
 
-        return new PsvCloseDecision(true, b, p, user, b,
-            Lang.T($"Al miglior prezzo del book {ItNumber.Format(b)} e non al limite {ItNumber.Format(user)}, per non abbinarsi con offerte proprie (PSV {ItNumber.Format(p)})",
-                   $"At the best book price {ItNumber.Format(b)} rather than the limit {ItNumber.Format(user)}, so as not to match own offers (PSV {ItNumber.Format(p)})"));
+        return new PsvCloseDecision(true, b, p, limit, b,
+            Lang.T($"Al miglior prezzo del book {ItNumber.Format(b)} e non al limite {ItNumber.Format(limit)}, per non abbinarsi con offerte proprie (PSV {ItNumber.Format(p)})",
+                   $"At the best book price {ItNumber.Format(b)} rather than the limit {ItNumber.Format(limit)}, so as not to match own offers (PSV {ItNumber.Format(p)})"));
     }
 
     public async Task<List<(OpenOrder Order, PsvCloseDecision Decision)>> PlanAsync(
@@ -86,19 +86,19 @@ public sealed class PsvCloser
             string result;
             if (d.Modify && o.Qty is { } q && o.Side != '\0')
             {
-                var np = d.NewPrice!.Value;
-                _log.WriteFor(o.OperatorName, $"  {Describe(o)}: {d.Reason} -> modifica al prezzo {ItNumber.Format(np)}");
+                var newPrice = d.NewPrice!.Value;
+                _log.WriteFor(o.OperatorName, $"  {Describe(o)}: {d.Reason} -> modifica al prezzo {ItNumber.Format(newPrice)}");
                 var ok = await new OfferChanges(_client, _signer).ModifyAsync(o.OperatorCode, o.OfferId, o.Product,
-                    o.Side, q, np, true, msg => _log.WriteFor(o.OperatorName, "    " + msg), ct);
+                    o.Side, q, newPrice, true, msg => _log.WriteFor(o.OperatorName, "    " + msg), ct);
                 if (ok)
                 {
-                    result = Lang.T($"{Describe(o)}: modificata a {ItNumber.Format(np)} - {d.Reason}",
-                                    $"{Describe(o)}: amended to {ItNumber.Format(np)} - {d.Reason}");
+                    result = Lang.T($"{Describe(o)}: modificata a {ItNumber.Format(newPrice)} - {d.Reason}",
+                                    $"{Describe(o)}: amended to {ItNumber.Format(newPrice)} - {d.Reason}");
                 }
                 else
                 {
-                    result = Lang.T(Describe(o) + ": modifica a " + ItNumber.Format(np) + " NON riuscita. Chiudere a mano.",
-                                    Describe(o) + ": amendment to " + ItNumber.Format(np) + " FAILED. Close it by hand.");
+                    result = Lang.T(Describe(o) + ": modifica a " + ItNumber.Format(newPrice) + " NON riuscita. Chiudere a mano.",
+                                    Describe(o) + ": amendment to " + ItNumber.Format(newPrice) + " FAILED. Close it by hand.");
                     manual++;
                 }
             }
@@ -134,15 +134,15 @@ public sealed class PsvCloser
         var enabled = cfg.EffectiveMatchMails && !noMail;
         var range = cfg.EffectivePsvRange;
         var start = offers.Min(r => r.SentAt) ?? DateTime.Now;
-        var farewell = offers.Max(r => r.SentAt) ?? DateTime.Now;
-        var modifyUntil = farewell.AddSeconds(cfg.EffectivePsvCloseWait);
+        var lastSent = offers.Max(r => r.SentAt) ?? DateTime.Now;
+        var modifyUntil = lastSent.AddSeconds(cfg.EffectivePsvCloseWait);
         var modifiable = psvClose
             ? offers.Where(r => r.Order.IsMarket).ToList()
             : new List<OfferResult>();
-        var announce = modifiable.Count == 0;
+        var closingDone = modifiable.Count == 0;
         var ops = offers.Select(r => r.Operator).DistinctBy(o => o.Code).ToList();
-        var baseline = new Dictionary<string, decimal>();
-        var counts = new Dictionary<string, decimal>();
+        var matched = new Dictionary<string, decimal>();
+        var offered = new Dictionary<string, decimal>();
 
         var header = $"== Controllo abbinamenti fino alle {until.ToString("HH:mm:ss")}{(enabled ? ", con mail a ogni abbinamento" : "")}";
         var psvNote = modifiable.Count <= 0
@@ -165,11 +165,11 @@ public sealed class PsvCloser
 
                     foreach (var r in offers.Where(r => r.Operator.Code == op.Code))
                     {
-                        baseline[r.OfferId] = matches.Where(m => m.OfferId == r.OfferId).Sum(m => m.Qty ?? 0);
+                        matched[r.OfferId] = matches.Where(m => m.OfferId == r.OfferId).Sum(m => m.Qty ?? 0);
                         var last = activity
                             .FirstOrDefault(m => m.OfferId == r.OfferId && m.Operation.Equals("inserita", StringComparison.OrdinalIgnoreCase))
                             ?.Qty;
-                        if (last is { } l) counts[r.OfferId] = l;
+                        if (last is { } l) offered[r.OfferId] = l;
                     }
 
                     var deal = MatchMails.Claim(matches);
@@ -187,42 +187,42 @@ public sealed class PsvCloser
                 }
             }
 
-            if (!announce & allRead && DateTime.Now >= modifyUntil)
+            if (!closingDone && allRead && DateTime.Now >= modifyUntil)
             {
-                announce = true;
-                await CloseRemainingAsync(modifiable, baseline, counts, range, noMail, ct);
+                closingDone = true;
+                await CloseRemainingAsync(modifiable, matched, offered, range, noMail, ct);
             }
-            if (offers.All(r => IsFullyFilled(r, baseline, counts)) & announce || DateTime.Now >= until)
+            if (offers.All(r => IsFullyFilled(r, matched, offered)) && closingDone || DateTime.Now >= until)
                 break;
             await Task.Delay(TimeSpan.FromSeconds(5), ct);
         }
 
-        var left = offers.Where(r => !IsFullyFilled(r, baseline, counts)).ToList();
+        var left = offers.Where(r => !IsFullyFilled(r, matched, offered)).ToList();
         _log.Write(left.Count == 0
             ? "Fine controllo abbinamenti: tutte le offerte risultano abbinate per intero."
             : $"Fine controllo abbinamenti alle {DateTime.Now.ToString("HH:mm:ss")}: {left.Count} offerte non abbinate per intero ("
-              + string.Join("; ", left.Select(r => $"{r.Operator.Name} {r.Order.Product} {DescribeFill(r, baseline, counts)}"))
+              + string.Join("; ", left.Select(r => $"{r.Operator.Name} {r.Order.Product} {DescribeFill(r, matched, offered)}"))
               + ")");
     }
 
-    private static bool IsFullyFilled(OfferResult r, Dictionary<string, decimal> baseline, Dictionary<string, decimal> counts)
+    private static bool IsFullyFilled(OfferResult r, Dictionary<string, decimal> matched, Dictionary<string, decimal> offered)
     {
-        return counts.TryGetValue(r.OfferId, out var total) && baseline.GetValueOrDefault(r.OfferId) >= total;
+        return offered.TryGetValue(r.OfferId, out var total) && matched.GetValueOrDefault(r.OfferId) >= total;
     }
 
-    private static string DescribeFill(OfferResult r, Dictionary<string, decimal> baseline, Dictionary<string, decimal> counts)
+    private static string DescribeFill(OfferResult r, Dictionary<string, decimal> matched, Dictionary<string, decimal> offered)
     {
-        return Lang.T("abbinati " + ItNumber.Format(baseline.GetValueOrDefault(r.OfferId)) + " MW su ",
-                      "matched " + ItNumber.Format(baseline.GetValueOrDefault(r.OfferId)) + " MW of ")
-               + (counts.TryGetValue(r.OfferId, out var total)
+        return Lang.T("abbinati " + ItNumber.Format(matched.GetValueOrDefault(r.OfferId)) + " MW su ",
+                      "matched " + ItNumber.Format(matched.GetValueOrDefault(r.OfferId)) + " MW of ")
+               + (offered.TryGetValue(r.OfferId, out var total)
                    ? ItNumber.Format(total) + " MW"
                    : ItNumber.Format(r.Order.Quantity) + " MW (ord.)");
     }
 
-    private async Task CloseRemainingAsync(List<OfferResult> offers, Dictionary<string, decimal> baseline,
-        Dictionary<string, decimal> counts, decimal range, bool skipReport, CancellationToken ct)
+    private async Task CloseRemainingAsync(List<OfferResult> offers, Dictionary<string, decimal> matched,
+        Dictionary<string, decimal> offered, decimal range, bool skipReport, CancellationToken ct)
     {
-        var behind = offers.Where(r => !IsFullyFilled(r, baseline, counts)).ToList();
+        var behind = offers.Where(r => !IsFullyFilled(r, matched, offered)).ToList();
         _log.Write($"== Chiusura nel range PSV ± {ItNumber.Format(range)} EUR/MWh: {behind.Count} offerte a mercato non chiuse su {offers.Count} ==");
         if (behind.Count == 0) return;
 
@@ -242,8 +242,8 @@ public sealed class PsvCloser
                 else
                 {
                     var line = Lang.T(
-                        $"{r.Operator.Name} {(r.Order.Type == 'A' ? "ACQUISTO" : "VENDITA")} {r.Order.Product} (OfferId {r.OfferId}: non è più tra le offerte aperte; {DescribeFill(r, baseline, counts)}. Verificare a mano.",
-                        $"{r.Operator.Name} {(r.Order.Type == 'A' ? "BUY" : "SELL")} {r.Order.Product} (OfferId {r.OfferId}: no longer among the open offers; {DescribeFill(r, baseline, counts)}. Check it by hand.");
+                        $"{r.Operator.Name} {(r.Order.Type == 'A' ? "ACQUISTO" : "VENDITA")} {r.Order.Product} (OfferId {r.OfferId}: non è più tra le offerte aperte; {DescribeFill(r, matched, offered)}. Verificare a mano.",
+                        $"{r.Operator.Name} {(r.Order.Type == 'A' ? "BUY" : "SELL")} {r.Order.Product} (OfferId {r.OfferId}: no longer among the open offers; {DescribeFill(r, matched, offered)}. Check it by hand.");
                     _log.WriteFor(r.Operator.Name, "  " + line);
                     lines.Add("  " + line);
                     manual++;
@@ -283,10 +283,9 @@ public sealed class PsvCloser
             $"[CALDERA] Chiusura nel range PSV del {DateTime.Now.ToString("dd/MM/yyyy")}: {(manual > 0 ? "OFFERTE DA CHIUDERE A MANO" : "OK")}",
             $"[CALDERA] PSV range close of {DateTime.Now.ToString("dd/MM/yyyy")}: {(manual > 0 ? "OFFERS TO CLOSE BY HAND" : "OK")}");
 
-        var log = _log;
         var sent = await Mailer.SendAsync(ConfigStore.Load().Mail, subject, string.Join("\r\n", body),
             [_log.CurrentFile], ct);
-        log.Write("Mail: " + sent);
+        _log.Write("Mail: " + sent);
     }
 
     public static string Rule(decimal range) =>
