@@ -51,15 +51,15 @@ public static class MatchMails
             var price = executed > 0 ? rows.Sum(r => (r.Qty ?? 0) * (r.PriceValue ?? 0)) / executed
                               : rows.Average(r => r.PriceValue ?? 0);
             var dir = g.Key.Side == 'A' ? Lang.T("ACQUISTO", "BUY") : g.Key.Side == 'V' ? Lang.T("VENDITA", "SELL") : rows[0].Type.ToUpperInvariant();
-            var q = ItNumber.Format(Math.Round(price, 3));
-            var subj = Lang.T("[CALDERA] Abbinamento - " + g.Key.OperatorName + " " + dir + " " + g.Key.Product + " " + ItNumber.Format(executed) + " MW, prezzo medio " + q,
-                                            "[CALDERA] Match - " + g.Key.OperatorName + " " + dir + " " + g.Key.Product + " " + ItNumber.Format(executed) + " MW, average price " + q);
+            var priceText = ItNumber.Format(Math.Round(price, 3));
+            var subj = Lang.T("[CALDERA] Abbinamento - " + g.Key.OperatorName + " " + dir + " " + g.Key.Product + " " + ItNumber.Format(executed) + " MW, prezzo medio " + priceText,
+                                            "[CALDERA] Match - " + g.Key.OperatorName + " " + dir + " " + g.Key.Product + " " + ItNumber.Format(executed) + " MW, average price " + priceText);
             List<string> body = !Lang.IsEnglish ? new() { "Abbinamento su CALDERA del " + DateTime.Now.ToString("dd/MM/yyyy") + " - DaldaRia", "", "Società: " + g.Key.OperatorName, "Offerta: " + dir + " " + g.Key.Product + " (OfferId " + g.Key.OfferId + ")", "" }
                     : new() { "Match on CALDERA of " + DateTime.Now.ToString("dd/MM/yyyy") + " - DaldaRia", "", "Company: " + g.Key.OperatorName, "Offer: " + dir + " " + g.Key.Product + " (OfferId " + g.Key.OfferId + ")", "" };
             foreach (var r in rows)
                 body.Add(Lang.T("  " + r.Time + " - " + r.Quantity + " MW al prezzo " + r.Price + " EUR/MWh (controvalore " + r.Value + " EUR, abbinamento n. " + r.MatchId + ")",
                                 "  " + r.Time + " - " + r.Quantity + " MW at price " + r.Price + " EUR/MWh (value " + r.Value + " EUR, match no. " + r.MatchId + ")"));
-            if (rows.Count > 1) body.AddRange(["", Lang.T("Totale abbinato: " + ItNumber.Format(executed) + " MW, prezzo medio ponderato " + q, "Total matched: " + ItNumber.Format(executed) + " MW, weighted average price " + q)]);
+            if (rows.Count > 1) body.AddRange(["", Lang.T("Totale abbinato: " + ItNumber.Format(executed) + " MW, prezzo medio ponderato " + priceText, "Total matched: " + ItNumber.Format(executed) + " MW, weighted average price " + priceText)]);
             body.AddRange(["", Lang.T("Mail automatica di DaldaRia: abbinamento letto dall'attività giornaliera di CALDERA.", "Automatic e-mail from DaldaRia: match read from the CALDERA daily activity.")]);
             sent.Add("Mail abbinamento " + g.Key.OperatorName + " " + dir + " " + g.Key.Product + " " + ItNumber.Format(executed) + " MW, prezzo medio " + ItNumber.Format(Math.Round(price, 3)) + ": " + await Mailer.SendAsync(cfg.Mail, subj, string.Join("\r\n", body), ct: ct));
         }

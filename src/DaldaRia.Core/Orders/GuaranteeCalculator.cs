@@ -40,10 +40,10 @@ public sealed partial class GuaranteeCalculator
         var bLimit = price ?? b;                         // limit price; absent ⇒ market order
         decimal alpha = start is not null && _alphas.TryGetValue(start, out var a) && a > 0 ? a : DefaultAlpha;
         var q = quantityMw * 24m * days;
-        var aGar = type == 'A'
+        var guarantee = type == 'A'
             ? q * Math.Max(bLimit, b)                     // buy
             : q * (alpha * b + Math.Max(0m, b - bLimit)); // sell
-        return aGar * (1 + _vat); // guarantee total including VAT
+        return guarantee * (1 + _vat); // guarantee total including VAT
     }
 
     // Days, delivery start date and control price from the product data;

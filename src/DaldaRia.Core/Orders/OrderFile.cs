@@ -50,7 +50,7 @@ public static class OrderFile
     public static void Write(string path, IEnumerable<string> lines)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllLines(path, new[] { "Societa;Prodotto;Operazione;Quantita;Prezzo" }.Concat(lines), new System.Text.UTF8Encoding(true));
+        File.WriteAllLines(path, new[] { Header }.Concat(lines), new System.Text.UTF8Encoding(true));
     }
 
     // Returns the data lines (excluding the header) verbatim, so callers can

@@ -12,10 +12,10 @@ public static class Pricing
         if (book is null) throw new InvalidOperationException("Prodotto " + o.Product + " non presente nel book: prezzo di mercato non calcolabile");
         if (o.Type == 'A')
         {
-            var ai = book.AskPrice ?? throw new InvalidOperationException("Nessuna offerta in vendita nel book: prezzo di acquisto a mercato non calcolabile");
-            return (ai + delta, ai);
+            var ask = book.AskPrice ?? throw new InvalidOperationException("Nessuna offerta in vendita nel book: prezzo di acquisto a mercato non calcolabile");
+            return (ask + delta, ask);
         }
-        var bi = book.BidPrice ?? throw new InvalidOperationException("Nessuna offerta in acquisto nel book: prezzo di vendita a mercato non calcolabile");
-        return (bi - delta, bi);
+        var bid = book.BidPrice ?? throw new InvalidOperationException("Nessuna offerta in acquisto nel book: prezzo di vendita a mercato non calcolabile");
+        return (bid - delta, bid);
     }
 }

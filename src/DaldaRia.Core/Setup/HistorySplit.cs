@@ -47,14 +47,14 @@ public static class HistorySplit
         var rules =
             folders
             .Select(kv =>
-                (Work: kv.Value, Re: new Regex(
+                (Company: kv.Value, Re: new Regex(
                     $@"(^|[^A-Za-z0-9])({Regex.Escape(kv.Key)}|{Regex.Escape(Normalize(kv.Value))})([^A-Za-z0-9]|$)",
                     RegexOptions.IgnoreCase)))
             .ToList();
 
         // ---- 1) logs/*.log → logs/<cég>/ ----
 
-        int LogHit = 0, LogFile = 0;
+        int logHits = 0, logCopies = 0;
         foreach (var path in Directory.GetFiles(AppPaths.Logs, "*.log").Order())
         {
             string fileName = Path.GetFileName(path);
@@ -64,72 +64,72 @@ public static class HistorySplit
                 continue;
             }
             var lines = File.ReadAllLines(path, Encoding.UTF8);
-            var orderParts = lines
+            var lineCompanies = lines
                 .Select(line => rules
                     .Where(p => p.Re.IsMatch(line))
-                    .Select(p => p.Work)
+                    .Select(p => p.Company)
                     .ToList())
                 .ToList();
             var candidates =
-                orderParts.SelectMany(p => p).Distinct().ToList();
+                lineCompanies.SelectMany(p => p).Distinct().ToList();
             if (candidates.Count == 0)
             {
                 continue;
             }
-            LogHit++;
-            foreach (var work in candidates)
+            logHits++;
+            foreach (var company in candidates)
             {
-            string dest = Path.Combine(
-                CompanyFolders.LogDir(work), fileName);
-            if (File.Exists(dest))
-            {
-            continue;
-            }
-            var writeLines = lines
-            .Where((_, ln) =>
-                orderParts[ln].Count != 1 ||
-                orderParts[ln][0] == work)
-            .ToList();
-            LogFile++;
-            log.Write(
-                $"  log: {fileName} → {work}/  " +
-                $"(áttöltve {writeLines.Count}/{lines.Length} sor)");
-            if (!dryRun)
-            {
-            Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-            File.WriteAllLines(dest, writeLines, new UTF8Encoding(true));
-            }
+                string dest = Path.Combine(
+                    CompanyFolders.LogDir(company), fileName);
+                if (File.Exists(dest))
+                {
+                    continue;
+                }
+                var writeLines = lines
+                    .Where((_, ln) =>
+                        lineCompanies[ln].Count != 1 ||
+                        lineCompanies[ln][0] == company)
+                    .ToList();
+                logCopies++;
+                log.Write(
+                    $"  log: {fileName} → {company}/  " +
+                    $"(áttöltve {writeLines.Count}/{lines.Length} sor)");
+                if (!dryRun)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+                    File.WriteAllLines(dest, writeLines, new UTF8Encoding(true));
+                }
             }
         }
 
         // ---- 2) archive/*.csv → archive/<cég>/ ----
 
-        int ArchHit = 0;
+        int archiveHits = 0;
         foreach (var path in Directory.GetFiles(
             AppPaths.Archive, "*.csv").Order())
         {
-        var work = OrderFile.ReadRawLines(path)
-        .Select(line => CompanyFolders.NameFor(
-            line.Split(';', ',')[0].Trim().Trim('"')))
-        .Distinct()
-        .ToList();
-        log.Write(
-        $"  archív: {Path.GetFileName(path)} → "
-        + (work.Count == 0 ? "(egy sem)" : string.Join(", ", work)));
-        if (work.Count != 0)
-        {
-        ArchHit++;
-        if (!dryRun)
-        {
-        CompanyFolders.ArchiveOrders(
-        path, Path.GetFileNameWithoutExtension(path), null);
-        }
-        }
+            var companies = OrderFile.ReadRawLines(path)
+                .Select(line => CompanyFolders.NameFor(
+                    line.Split(';', ',')[0].Trim().Trim('"')))
+                .Distinct()
+                .ToList();
+            log.Write(
+                $"  archív: {Path.GetFileName(path)} → "
+                + (companies.Count == 0 ? "(egy sem)" : string.Join(", ", companies)));
+            if (companies.Count != 0)
+            {
+                archiveHits++;
+                if (!dryRun)
+                {
+                    CompanyFolders.ArchiveOrders(
+                        path, Path.GetFileNameWithoutExtension(path), null);
+                }
+            }
         }
 
         // ---- 3) work/* → work/<cég>/ ----
 
-        int WorkHit = 0;
+        int workHits = 0;
         foreach (var path in Directory.GetFiles(
             AppPaths.Work).Order())
         {
@@ -141,15 +141,15 @@ public static class HistorySplit
                 continue;
             }
             string key = fileName.Substring(prefix.Length).Split('_')[0];
-            if (!folders.TryGetValue(key, out var work))
+            if (!folders.TryGetValue(key, out var company))
             {
                 log.Write(
                     $"  work: {fileName} — ismeretlen cégkód: {key}, kihagyva.");
                 continue;
             }
-            WorkHit++;
+            workHits++;
             string dest = Path.Combine(
-                CompanyFolders.WorkDir(work), fileName);
+                CompanyFolders.WorkDir(company), fileName);
             if (!dryRun && !File.Exists(dest))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
@@ -158,8 +158,8 @@ public static class HistorySplit
         }
 
         log.Write(
-            $"hist-split: {LogFile} sor / {LogHit} log-fájl, "
-            + $"{ArchHit} archívum-fájl, {WorkHit} work-fájl.");
+            $"hist-split: {logCopies} sor / {logHits} log-fájl, "
+            + $"{archiveHits} archívum-fájl, {workHits} work-fájl.");
     }
 
     private static string Normalize(string s) =>

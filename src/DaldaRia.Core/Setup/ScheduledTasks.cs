@@ -13,7 +13,7 @@ public static class ScheduledTasks
     private const int TaskCreateOrUpdate = 6;
     private const int TaskLogonPassword = 1;
     private const int TaskLogonInteractiveToken = 3;
-    private static readonly XNamespace Ns = "http://schemas.microsoft.com/windows/2004/02/mit/task";
+    private static readonly XNamespace Ns = TaskNamespace;
 
     public static IReadOnlyList<TaskDefinition> Definitions => new[]
     {
@@ -40,19 +40,19 @@ public static class ScheduledTasks
     };
 
     // ── trigger builders ────────────────────────────────────
-    private static XElement XDaily(DateTime td, TimeSpan at) =>
+    private static XElement XDaily(DateTime today, TimeSpan at) =>
         new(Ns + "CalendarTrigger",
-            new XElement(Ns + "StartBoundary", td.Date.Add(at).ToString("yyyy-MM-dd'T'HH:mm:ss")),
+            new XElement(Ns + "StartBoundary", today.Date.Add(at).ToString("yyyy-MM-dd'T'HH:mm:ss")),
             new XElement(Ns + "Enabled","true"),
             new XElement(Ns + "ScheduleByDay",
                 new XElement(Ns + "DaysInterval","1")));
 
-    private static XElement XRepeat(DateTime td) =>
+    private static XElement XRepeat(DateTime today) =>
         new(Ns + "TimeTrigger",
             new XElement(Ns + "Repetition",
                 new XElement(Ns + "Interval","PT1M"),
                 new XElement(Ns + "StopAtDurationEnd","false")),
-            new XElement(Ns + "StartBoundary", td.Date.ToString("yyyy-MM-dd'T'HH:mm:ss")),
+            new XElement(Ns + "StartBoundary", today.Date.ToString("yyyy-MM-dd'T'HH:mm:ss")),
             new XElement(Ns + "Enabled","true"));
 
     private static XElement XLogon() =>
@@ -109,7 +109,7 @@ public static class ScheduledTasks
         string folder = Folder, bool enabled = true)
     {
         string userId = Environment.UserDomainName + @"\" + Environment.UserName;
-        dynamic td = FolderGet(ConnectService(), folder);
+        dynamic taskFolder = FolderGet(ConnectService(), folder);
 
         foreach (var t in Definitions)
         {
@@ -119,12 +119,12 @@ public static class ScheduledTasks
                 if (string.IsNullOrEmpty(password))
                     throw new InvalidOperationException(
                         Lang.T("Password necessaria per le attività pianificate", "Password required for the scheduled tasks"));
-                td.RegisterTask(t.Name, xml,
+                taskFolder.RegisterTask(t.Name, xml,
                     TaskCreateOrUpdate, userId, password, TaskLogonPassword, null);
             }
             else
             {
-                td.RegisterTask(t.Name, xml,
+                taskFolder.RegisterTask(t.Name, xml,
                     TaskCreateOrUpdate, userId, null, TaskLogonInteractiveToken, null);
             }
         }
@@ -134,13 +134,13 @@ public static class ScheduledTasks
     public static void InstallWithoutPassword(string agentPath, string folder, bool enabled)
     {
         string userId = Environment.UserDomainName + @"\" + Environment.UserName;
-        dynamic td = FolderGet(ConnectService(), folder);
+        dynamic taskFolder = FolderGet(ConnectService(), folder);
         foreach (var t in Definitions)
         {
             var nt = t.Clone();
             nt.NeedsPassword = false;
             var xml = BuildXml(nt, agentPath, userId, enabled);
-            td.RegisterTask(t.Name, xml, TaskCreateOrUpdate,
+            taskFolder.RegisterTask(t.Name, xml, TaskCreateOrUpdate,
                 userId, null, TaskLogonInteractiveToken, null);
         }
     }
@@ -182,22 +182,22 @@ public static class ScheduledTasks
     public static List<TaskStatus> Status(string folder = Folder)
     {
         var result = new List<TaskStatus>();
-        dynamic? td = null;
+        dynamic? taskFolder = null;
         try
         {
-            td = ConnectService().GetFolder(folder);
+            taskFolder = ConnectService().GetFolder(folder);
         }
         catch (Exception ex) when (IsExpected(ex)) { }
 
         foreach (var t in Definitions)
         {
-            if (td == null) { result.Add(new TaskStatus(t.Name, t.Schedule, false, false, null, null, null)); continue; }
+            if (taskFolder == null) { result.Add(new TaskStatus(t.Name, t.Schedule, false, false, null, null, null)); continue; }
             try
             {
-                var task = td.GetTask(t.Name);
+                var task = taskFolder.GetTask(t.Name);
                 DateTime last = (DateTime)task.LastRunTime;
                 DateTime next = (DateTime)task.NextRunTime;
-                bool       enabled = (bool)task.Enabled;
+                bool enabled = (bool)task.Enabled;
                 result.Add(new TaskStatus(t.Name, t.Schedule, true, enabled,
                     last.Year > 2000 ? last : null,
                     last.Year > 2000 ? (int)task.LastTaskResult : null,
@@ -214,10 +214,10 @@ public static class ScheduledTasks
     // ── Enable / Disable ────────────────────────────────────
     public static void SetEnabled(bool enabled, string folder = Folder)
     {
-        dynamic td = ConnectService().GetFolder(folder);
+        dynamic taskFolder = ConnectService().GetFolder(folder);
         foreach (var t in Definitions)
         {
-            try { td.GetTask(t.Name).Enabled = enabled; }
+            try { taskFolder.GetTask(t.Name).Enabled = enabled; }
             catch (Exception ex) when (IsExpected(ex)) { }
         }
     }
@@ -226,13 +226,13 @@ public static class ScheduledTasks
     public static void Remove(string folder = Folder)
     {
         dynamic svc = ConnectService();
-        dynamic td;
-        try { td = svc.GetFolder(folder); }
+        dynamic taskFolder;
+        try { taskFolder = svc.GetFolder(folder); }
         catch (Exception ex) when (IsExpected(ex)) { return; }
 
         foreach (var t in Definitions)
         {
-            try { td.DeleteTask(t.Name, 0); }
+            try { taskFolder.DeleteTask(t.Name, 0); }
             catch (Exception ex) when (IsExpected(ex)) { }
         }
         try { svc.GetFolder(@"\").DeleteFolder(folder.TrimStart('\\'), 0); }

@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
-using DaldaRia.Core.SmartCard;
 
-namespace GeneratedMatchers;
+namespace DaldaRia.Core.SmartCard;
 
 internal static class Pkcs11Native
 {
@@ -15,7 +14,7 @@ internal static class Pkcs11Native
                 libraryPath = path;
             if (resolverSet) return;
             NativeLibrary.SetDllImportResolver(typeof(Pkcs11Native).Assembly,
-                (libraryName, assembly, searchPath) => libraryName == "caldera_pkcs11" ? NativeLibrary.Load(libraryPath) : IntPtr.Zero);
+                (libraryName, assembly, searchPath) => libraryName == LibraryName ? NativeLibrary.Load(libraryPath) : IntPtr.Zero);
             resolverSet = true;
         }
     }
@@ -23,22 +22,22 @@ internal static class Pkcs11Native
     private static readonly object sync = new();
 
     internal const string LibraryName = "caldera_pkcs11";
-    public const uint ResultOk = (uint)0L;
+    public const uint ResultOk = 0u;
     public const uint ResultPinIncorrect = 0x000000A0u;
     public const uint ResultPinLocked = 0x000000A4u;
-    public const uint ResultUserAlreadyLoggedIn = (uint)256L;
-    public const uint ResultIgnorable = 401u;
-    public const uint FlagRwSession = (uint)2L;
-    public const uint FlagSerialSession = (uint)4L;
-    public const uint ObjectCertificate = (uint)1L;
-    public const uint ClassPublicKey = (uint)2L;
-    public const uint AttributeClass = (uint)0L;
-    public const uint AttributeValue = (uint)17L;
-    public const uint AttributeId = (uint)258L;
-    public const uint AttributeAlwaysAuthenticate = (uint)514L;
-    public const uint LoginUserType = (uint)1L;
-    public const uint ClassPrivateKey = (uint)3L;
-    public const uint ClassCertificate = (uint)1L;
+    public const uint ResultUserAlreadyLoggedIn = 0x00000100u;
+    public const uint ResultAlreadyInitialized = 0x00000191u;
+    public const uint FlagRwSession = 2u;
+    public const uint FlagSerialSession = 4u;
+    public const uint ObjectCertificate = 1u;
+    public const uint ClassPublicKey = 2u;
+    public const uint AttributeClass = 0u;
+    public const uint AttributeValue = 17u;
+    public const uint AttributeId = 258u;
+    public const uint AttributeAlwaysAuthenticate = 514u;
+    public const uint LoginUserType = 1u;
+    public const uint ClassPrivateKey = 3u;
+    public const uint ClassCertificate = 1u;
     [DllImport(LibraryName, EntryPoint = "C_Initialize", CallingConvention = CallingConvention.Cdecl)]
     public static extern uint Initialize(IntPtr initArgs);
     [DllImport(LibraryName, EntryPoint = "C_Finalize", CallingConvention = CallingConvention.Cdecl)]
@@ -87,7 +86,7 @@ internal static class Pkcs11Native
 
     public static void ThrowIfError(uint result, string operation)
     {
-        if (result == 0) return;
+        if (result == ResultOk) return;
         throw new Pkcs11Exception(result, $"{operation} non riuscita (CKR 0x{result.ToString("X8")})");
     }
 }

@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using GeneratedMatchers;
 
 namespace DaldaRia.Core.SmartCard;
 
@@ -41,9 +40,8 @@ public sealed class Pkcs11Signer : IDisposable
     public static Pkcs11Signer Open(string thumbprint, string pin, string? libraryPath = null)
     {
         Pkcs11Native.SetLibraryPath(libraryPath);
-        uint rv;
-        rv = Pkcs11Native.Initialize(IntPtr.Zero);
-        if (rv != 0u && rv != Pkcs11Native.ResultIgnorable) Pkcs11Native.ThrowIfError(rv, "C_Initialize");
+        uint rv = Pkcs11Native.Initialize(IntPtr.Zero);
+        if (rv != Pkcs11Native.ResultOk && rv != Pkcs11Native.ResultAlreadyInitialized) Pkcs11Native.ThrowIfError(rv, "C_Initialize");
 
         uint count = 0;
         Pkcs11Native.ThrowIfError(Pkcs11Native.GetSlotList(1, null, ref count), "C_GetSlotList");
@@ -72,7 +70,7 @@ public sealed class Pkcs11Signer : IDisposable
                                 $"The smart card rejected the PIN (CKR 0x{rv.ToString("X8")}). Check the PIN stored in the settings before trying again: further wrong attempts lock the card."),
                             null);
                     // CKR_USER_ALREADY_LOGGED_IN: oturum zaten açık — hata DEĞİL.
-                    if (rv != 0u && rv != Pkcs11Native.ResultUserAlreadyLoggedIn)
+                    if (rv != Pkcs11Native.ResultOk && rv != Pkcs11Native.ResultUserAlreadyLoggedIn)
                         Pkcs11Native.ThrowIfError(rv, "C_Login");
                     signer.loggedIn = true;
 
@@ -85,8 +83,8 @@ public sealed class Pkcs11Signer : IDisposable
                     signer.keyObject = keys[0];
                     try
                     {
-                        byte[] wrap = GetBytes(session, keys[0], CKA_ALWAYS_AUTHENTICATE);
-                        signer.AlwaysAuthenticate = wrap is not null && wrap.Length >= 1 && wrap[0] != 0;
+                        byte[] alwaysAuthenticate = GetBytes(session, keys[0], CKA_ALWAYS_AUTHENTICATE);
+                        signer.AlwaysAuthenticate = alwaysAuthenticate is not null && alwaysAuthenticate.Length >= 1 && alwaysAuthenticate[0] != 0;
                     }
                     catch (Pkcs11Exception) { signer.AlwaysAuthenticate = false; }
                     keep = true;
@@ -114,7 +112,7 @@ public sealed class Pkcs11Signer : IDisposable
             if (AlwaysAuthenticate)
             {
                 uint lr = Pkcs11Native.Login(session, CKU_CONTEXT_SPECIFIC, pin, (uint)pin.Length); // imza işlemi için PIN'i yeniden ver
-                if (lr != 0u)
+                if (lr != Pkcs11Native.ResultOk)
                     throw new CapiPin.PinRejectedException(
                         Lang.T($"La smart card ha rifiutato il PIN per la firma (CKR 0x{lr.ToString("X8")}). Controllare il PIN salvato nelle impostazioni prima di riprovare: altri tentativi errati bloccano la carta.",
                             $"The smart card rejected the PIN for signing (CKR 0x{lr.ToString("X8")}). Check the PIN stored in the settings before trying again: further wrong attempts lock the card."),
