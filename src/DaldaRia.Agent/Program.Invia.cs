@@ -17,8 +17,8 @@ internal static partial class Program
         var log = Log("caldera_offers");
         var file = a.Value("file") ?? AppPaths.StandardOrdersFile;
         TimeSpan? at = a.Has("subito") ? null
-        : a.Has("alle") ? Schedule.ParseTime(a.Required("alle")) ?? throw new ArgumentException("orario non leggibile: --alle " + a.Value("alle"))
-        : Schedule.StandardSendTime;
+            : a.Has("alle") ? Schedule.ParseTime(a.Required("alle")) ?? throw new ArgumentException("orario non leggibile: --alle " + a.Value("alle"))
+            : Schedule.StandardSendTime;
         var dry = a.Has("prova");
         var noMail = a.Has("no-mail");
         log.Write($"=== Invio ordini CALDERA: {file}, {(at is { } t ? $"alle {t:hh\\:mm\\:ss}" : "subito")}{(dry ? ", PROVA senza invio" : "")} ===");

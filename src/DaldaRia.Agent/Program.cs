@@ -171,12 +171,12 @@ Uso: CalderaAgent <comando> [opzioni]
         var dry = a.Has("prova");
         await ScheduledLauncher.RunAsync((file, at) =>
         {
-            var i = new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false, CreateNoWindow = true };
-            i.ArgumentList.Add("invia");
-            i.ArgumentList.Add("--file"); i.ArgumentList.Add(file);
-            i.ArgumentList.Add("--alle"); i.ArgumentList.Add(at.ToString(@"hh\:mm\:ss"));
-            if (dry) { i.ArgumentList.Add("--prova"); i.ArgumentList.Add("--no-mail"); }
-            return Process.Start(i)!.Id;
+            var psi = new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false, CreateNoWindow = true };
+            psi.ArgumentList.Add("invia");
+            psi.ArgumentList.Add("--file"); psi.ArgumentList.Add(file);
+            psi.ArgumentList.Add("--alle"); psi.ArgumentList.Add(at.ToString(@"hh\:mm\:ss"));
+            if (dry) { psi.ArgumentList.Add("--prova"); psi.ArgumentList.Add("--no-mail"); }
+            return Process.Start(psi)!.Id;
         }, dry);
         return 0;
     }
@@ -248,17 +248,17 @@ Uso: CalderaAgent <comando> [opzioni]
             var prev = day.Where(m => m.Time <= close).OrderBy(m => m.Time).LastOrDefault();
             var win = day.Where(m => m.Time > close.AddMinutes(-5) && m.Time <= close).ToList();
             decimal? vwap = win.Sum(m => m.Quantity) > 0
-            ? Math.Round(win.Sum(m => m.Quantity * m.Price) / win.Sum(m => m.Quantity), 3) : null;
+                ? Math.Round(win.Sum(m => m.Quantity * m.Price) / win.Sum(m => m.Quantity), 3) : null;
 
             string prezzo1730 = "";
             var path = Book1730.FileFor(psv.TradeDay);
             if (File.Exists(path))
             {
                 // Media tra le colonne 4 e 5 della riga 17:30:00 del prodotto nel CSV del book 17:30.
-                var rEach = File.ReadAllLines(path).Skip(1).Select(l => l.Split(';'))
-                .FirstOrDefault(c => c.Length >= 6 && c[0].StartsWith("17:30:00") && c[1] == prod);
-                if (rEach != null && decimal.TryParse(rEach[3], System.Globalization.CultureInfo.InvariantCulture, out var bMin)
-                && decimal.TryParse(rEach[4], System.Globalization.CultureInfo.InvariantCulture, out var bMax))
+                var row = File.ReadAllLines(path).Skip(1).Select(l => l.Split(';'))
+                    .FirstOrDefault(c => c.Length >= 6 && c[0].StartsWith("17:30:00") && c[1] == prod);
+                if (row != null && decimal.TryParse(row[3], System.Globalization.CultureInfo.InvariantCulture, out var bMin)
+                    && decimal.TryParse(row[4], System.Globalization.CultureInfo.InvariantCulture, out var bMax))
                     prezzo1730 = ItNumber.Format(Math.Round((bMin + bMax) / 2, 3));
             }
 
@@ -368,8 +368,8 @@ Uso: CalderaAgent <comando> [opzioni]
                     var name = args[i][2..];
                     var hasValue = i + 1 < args.Length && !args[i + 1].StartsWith("--");
                     _opts[name] = hasValue && name is not ("prova" or "subito" or "forza" or "no-mail" or "ordini" or "solo-archivi")
-                    ? args[++i]
-                    : null;
+                        ? args[++i]
+                        : null;
                 }
                 else
                 {

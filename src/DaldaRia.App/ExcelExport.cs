@@ -73,22 +73,22 @@ public static class ExcelExport
         var cols = new (string Head, Func<ActivityRow, XLCellValue> Val)[]
         {
             ("ProductCode", a => a.Product),
-            ("Contracts", a => ec(a.Quantity)),
+            ("Contracts", a => NumberCell(a.Quantity)),
             ("OperationType", a => a.Type),
-            ("Price", a => ec(a.Price)),
-            ("CashEquivalents", a => ec(a.Value)),
+            ("Price", a => NumberCell(a.Price)),
+            ("CashEquivalents", a => NumberCell(a.Value)),
             ("MarketPlayerName", a => a.OperatorName),
             ("Status", a => a.Status),
             // istante di inserimento dell'offerta: si usa la data vera quando c'è
             // e non il solo orario, così il foglio resta ordinabile/confrontabile per giorno
-            ("Timestamp", a => a.When == DateTime.MinValue ? a.Time : (XLCellValue)a.When),
+            ("Timestamp", a => a.When == DateTime.MinValue ? a.Time : a.When),
             ("OTCMarketPlayerName", a => a.OtcMarketPlayerName),
             ("OfferMode", a => a.OfferMode),
             ("UserCode", a => a.User),
-            ("Volumes", a => ec(a.Volumes)),
+            ("Volumes", a => NumberCell(a.Volumes)),
             ("Operation", a => a.Operation),
-            ("OfferId", a => ed(a.OfferId)),
-            ("MatchId", a => ed(a.MatchId)),
+            ("OfferId", a => IdCell(a.OfferId)),
+            ("MatchId", a => IdCell(a.MatchId)),
             ("Code", a => a.Code),
             ("Notes", a => a.Notes),
             ("CancellationNotes", a => a.CancellationNotes),
@@ -123,11 +123,11 @@ public static class ExcelExport
     private static readonly XLColor Navy = XLColor.FromHtml("#1F3A5F"), Soft = XLColor.FromHtml("#F2F5F8"), Muted = XLColor.FromHtml("#5F6B7A");
 
     // numero se leggibile, altrimenti testo com'e'
-    internal static XLCellValue ec(string s) =>
-        ItNumber.Parse(s) is { } n ? (XLCellValue)n : s;
+    internal static XLCellValue NumberCell(string s) =>
+        ItNumber.Parse(s) is { } n ? n : s;
 
-    // come ec() ma per gli id: intero se leggibile, altrimenti testo com'e'
-    internal static XLCellValue ed(string s) =>
+    // come NumberCell() ma per gli id: intero se leggibile, altrimenti testo com'e'
+    internal static XLCellValue IdCell(string s) =>
         long.TryParse(s, out var n) ? n : s;
 
     private sealed record Col<T>(string Title, double Width, string? Format, Func<T, XLCellValue> Value);

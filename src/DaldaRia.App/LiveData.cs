@@ -212,27 +212,27 @@ public sealed class LiveData
         var targets = c.Operators.Where(o => chk.Contains(o.Code)).ToList();
         if (targets.Count == 0) okLists = true;                         // nessun operatore da leggere: il book resta l'esito
         foreach (var op in targets)
+        {
+            var step = "transazioni aperte " + op.Name;
+            try
             {
-                var step = "transazioni aperte " + op.Name;
-                try
-                {
-                    var ss = await c.SessionForAsync(op.Code, ct);
-                    var o = await CalderaApi.GetOpenOrdersAsync(ss, op, ct);
-                    step = "attivita' giornaliera " + op.Name;
-                    var a = await CalderaApi.GetDailyActivityAsync(ss, op, DateTime.Today, ct);
-                    open.AddRange(o);
-                    act.AddRange(a);
-                    okLists = true;
-                    NotifyMatches(a);
-                }
-                catch (Exception e) when (e is not OperationCanceledException)
-                {
-                    Log?.Invoke($"Aggiornamento non riuscito ({step}): {e.Message}");
-                    // ultimi valori letti per l'operatore, finche' la lista resta indisponibile
-                    open.AddRange(s.Open.Where(x => x.OperatorCode == op.Code));
-                    act.AddRange(s.Activity.Where(x => x.OperatorName == op.Name));
-                }
+                var ss = await c.SessionForAsync(op.Code, ct);
+                var o = await CalderaApi.GetOpenOrdersAsync(ss, op, ct);
+                step = "attivita' giornaliera " + op.Name;
+                var a = await CalderaApi.GetDailyActivityAsync(ss, op, DateTime.Today, ct);
+                open.AddRange(o);
+                act.AddRange(a);
+                okLists = true;
+                NotifyMatches(a);
             }
+            catch (Exception e) when (e is not OperationCanceledException)
+            {
+                Log?.Invoke($"Aggiornamento non riuscito ({step}): {e.Message}");
+                // ultimi valori letti per l'operatore, finche' la lista resta indisponibile
+                open.AddRange(s.Open.Where(x => x.OperatorCode == op.Code));
+                act.AddRange(s.Activity.Where(x => x.OperatorName == op.Name));
+            }
+        }
 
         s.Open = open;
         // piu' recenti in alto
@@ -427,22 +427,22 @@ public sealed class LiveData
 
         // PSV previsto del giorno gas scelto, dagli scambi del suo giorno di negoziazione: ogni
         // 30 secondi se quel giorno e' oggi, altrimenti al cambio di giorno o a rilettura forzata.
-        var pd = PsvGasDay.Date;
-        var tgd = ClosingPrices.TradeDayFor(pd);
-        if (_forcePsv || s.Psv?.GasDay != pd
-            || (tgd == DateTime.Today && (DateTime.Now - _lastPsv).TotalSeconds >= 30))
+        var gasDay = PsvGasDay.Date;
+        var tradeDay = ClosingPrices.TradeDayFor(gasDay);
+        if (_forcePsv || s.Psv?.GasDay != gasDay
+            || (tradeDay == DateTime.Today && (DateTime.Now - _lastPsv).TotalSeconds >= 30))
         {
             _forcePsv = false;
             _lastPsv = DateTime.Now;
             try
             {
-                var psvRows = await CalderaApi.GetMatchesAsync(c.Main, tgd, tgd, ct);
-                s.Psv = ClosingPrices.Compute(pd, psvRows);
+                var psvRows = await CalderaApi.GetMatchesAsync(c.Main, tradeDay, tradeDay, ct);
+                s.Psv = ClosingPrices.Compute(gasDay, psvRows);
                 s.PsvTime = DateTime.Now;
             }
             catch (Exception e) when (e is not OperationCanceledException)
             {
-                Log?.Invoke($"Aggiornamento non riuscito (PSV previsto del {pd:dd/MM/yyyy}): {e.Message}");
+                Log?.Invoke($"Aggiornamento non riuscito (PSV previsto del {gasDay:dd/MM/yyyy}): {e.Message}");
             }
         }
 

@@ -349,8 +349,8 @@ public partial class SettingsWindow : Window
         catch (Exception ex)
         {
             // 0x8007052E: wrong Windows password
-            var wrongPin = ex.HResult == -2147023570;
-            Dialogs.Error(this, wrongPin ? Lang.T("Password di Windows non corretta: attività non create.", "Wrong Windows password: tasks not created.") : Lang.T("Attività non create: ", "Tasks not created: ") + ex.Message, TasksTitle);
+            var wrongPassword = ex.HResult == -2147023570;
+            Dialogs.Error(this, wrongPassword ? Lang.T("Password di Windows non corretta: attività non create.", "Wrong Windows password: tasks not created.") : Lang.T("Attività non create: ", "Tasks not created: ") + ex.Message, TasksTitle);
         }
         RefreshTasks();
     }
@@ -389,7 +389,7 @@ public partial class SettingsWindow : Window
         BtnUpdates.IsEnabled = false;
         try
         {
-            await Updater.CheckAndOfferAsync(this, manual: true, mayInstallNow: Updater.BlockReason,
+            await Updater.CheckAndOfferAsync(this, manual: true, blockReason: Updater.BlockReason,
                 log: m =>
                 {
                     if (Application.Current.MainWindow is MainWindow main)
@@ -484,7 +484,7 @@ public partial class SettingsWindow : Window
         DialogResult = true;
     }
 
-    /// <summary>Configured enough to work (used by the main window to detect a fresh install).</summary>
+    /// <summary>Configured enough to work (used at startup to detect a fresh install).</summary>
     public static bool IsConfigured(AppConfig c) =>
         !string.IsNullOrWhiteSpace(c.AuthCertThumbprint) && !string.IsNullOrWhiteSpace(c.SignCertThumbprint) &&
         Secrets.Unprotect(c.PinProtected) is not null;

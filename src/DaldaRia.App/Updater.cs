@@ -46,9 +46,9 @@ public static class Updater
 
     /// <summary>Startup passes <paramref name="manual"/>:false (silent unless an update exists); the Settings
     /// button passes true (then "already up to date" and "cannot check" are reported explicitly).
-    /// <paramref name="mayInstallNow"/> is the "safe moment" contract: non-null = unsafe right now, with the human-readable reason
+    /// <paramref name="blockReason"/> is the "safe moment" contract: non-null = unsafe right now, with the human-readable reason
     /// (evaluated at offer time); null = go ahead and ask.</summary>
-    public static async Task CheckAndOfferAsync(Window owner, bool manual, Func<string?> mayInstallNow, Action<string> log)
+    public static async Task CheckAndOfferAsync(Window owner, bool manual, Func<string?> blockReason, Action<string> log)
     {
         UpdateInfo? info;
         try { info = await UpdateService.CheckAsync(TimeSpan.FromSeconds(manual ? 15 : 5)); }
@@ -75,7 +75,7 @@ public static class Updater
         var what = Lang.T($"È disponibile la versione {info.Version} di DaldaRia{date}. In uso: {current}.{notes}",
                       $"Version {info.Version} of DaldaRia is available{date}. In use: {current}.{notes}");
         var title = Lang.T("Aggiornamento disponibile", "Update available");
-        var why = mayInstallNow();
+        var why = blockReason();
         if (why != null)
         {
             // Safety gate: never step on a live window/operation. The update is offered again at the next start.
