@@ -210,7 +210,7 @@ public partial class MainWindow : Window
                 char side = r.Side.Value;
                 BookRow? book = _live!.Snapshot.Book.FirstOrDefault(x => x.Product == r.Prodotto);
                 string pricingInfo = price.HasValue
-                    ? Lang.T($"prezzo FISSO {ItNumber.Format(price!.Value)}", $"FIXED price {ItNumber.Format(price!.Value)}")
+                    ? Lang.T($"prezzo FISSO {ItNumber.Format(price.Value)}", $"FIXED price {ItNumber.Format(price.Value)}")
                     : side == 'A'
                         ? Lang.T($"prezzo di MERCATO (vendita sul book ora: {F(book?.AskPrice)} + {Fmt(Delta)})",
                                  $"MARKET price (book ask now: {F(book?.AskPrice)} + {Fmt(Delta)})")
@@ -238,7 +238,7 @@ public partial class MainWindow : Window
     /// </summary>
     private (List<string> Lines, bool Insufficient) GuaranteeCheck(
         IEnumerable<(string Operator, string Name, decimal? Exposure)> items,
-        (string Op, ISet<string> Products)? replacing = null)
+        (string file, ISet<string> societa)? replacing = null)
     {
         static string Eur(decimal v) => v.ToString("#,##0", ItNumber.It);
         var snap = _live!.Snapshot;
@@ -351,7 +351,7 @@ public partial class MainWindow : Window
     private FileLog ActionLog(string name)
     {
         FileLog fileLog = new(name);
-        fileLog.LineWritten += msg => Dispatcher.BeginInvoke(new System.Action(() => Log("    " + msg)));
+        fileLog.LineWritten += msg => Dispatcher.BeginInvoke(() => Log("    " + msg));
         return fileLog;
     }
 }

@@ -199,12 +199,12 @@ public partial class MainWindow : Window
         ChkPsvAuto.IsChecked = conf.EffectivePsvClose;
         TxtPsvAuto.Text = Fmt(conf.EffectivePsvRange);
         if (TxtPsvRange.Text.Length == 0) TxtPsvRange.Text = Fmt(conf.EffectivePsvRange);
-        var ampiezzaFaix = Fmt(conf.EffectivePsvRange);
+        var ampiezza = Fmt(conf.EffectivePsvRange);
         TxtDeltaHint.Text = Lang.T(
             $"Ordini senza prezzo (a mercato): acquisto = miglior vendita + {delta}, vendita = miglior acquisto - {delta}.",
             $"Orders without a price (market): buy = best ask + {delta}, sell = best bid - {delta}.");
         TxtPsvHint.Text = conf.EffectivePsvClose
-            ? Lang.T($"Programmati a mercato non chiusi dopo {conf.EffectivePsvCloseWait} s: modifica solo entro PSV 17:30 ± {ampiezzaFaix}, altrimenti mail per chiudere a mano.", $"Scheduled market orders not closed after {conf.EffectivePsvCloseWait} s: amended only within the 17:30 PSV ± {ampiezzaFaix}, otherwise an e-mail to close by hand.")
+            ? Lang.T($"Programmati a mercato non chiusi dopo {conf.EffectivePsvCloseWait} s: modifica solo entro PSV 17:30 ± {ampiezza}, altrimenti mail per chiudere a mano.", $"Scheduled market orders not closed after {conf.EffectivePsvCloseWait} s: amended only within the 17:30 PSV ± {ampiezza}, otherwise an e-mail to close by hand.")
             : Lang.T("Chiusura automatica disattivata: le offerte non chiuse restano nel book al prezzo di invio.",
                      "Automatic close disabled: offers not closed stay in the book at the sent price.");
     }

@@ -59,19 +59,19 @@ public partial class MainWindow : Window
         var calc = Calculator();
         decimal? post = calc.Exposure(type, newQty, newPrice, o.Product);
         decimal? pre = calc.Exposure(type, oldQty, oldPrice, o.Product);
-        decimal? inc = post.HasValue && pre.HasValue ? Math.Max(0m, post.Value - pre.Value) : (decimal?)post;
-        var (lines, has) = GuaranteeCheck(new[] { (o.OperatorCode, o.OperatorName, inc) });
-        if (GuaranteeBlocked(has, lines, Lang.T("modifica non inviata", "amendment not sent"),
+        decimal? inc = post.HasValue && pre.HasValue ? Math.Max(0m, post.Value - pre.Value) : post;
+        var (lines, insufficient) = GuaranteeCheck(new[] { (o.OperatorCode, o.OperatorName, inc) });
+        if (GuaranteeBlocked(insufficient, lines, Lang.T("modifica non inviata", "amendment not sent"),
             Lang.T("Modifica offerta", "Amend offer"))) return;
 
         string msgIt =
-            (has ? "ATTENZIONE: GARANZIA INSUFFICIENTE. Il GME rifiuterà la modifica se non coperta.\n\n" : "") +
+            (insufficient ? "ATTENZIONE: GARANZIA INSUFFICIENTE. Il GME rifiuterà la modifica se non coperta.\n\n" : "") +
             $"Modificare questa offerta?\n\n  {o.OperatorName} - OfferId {o.OfferId}\n  {o.Type} di {o.Product}\n" +
             $"  quantità: {o.Quantity} -> {ItNumber.Format(newQty)} MW\n  prezzo: {o.Price} -> {ItNumber.Format(newPrice)} EUR/MWh\n\n" +
             $"Garanzia (impegno aggiuntivo, DTF 15 CALDERA):\n{string.Join("\n", lines)}\n\n" +
             "L'offerta perde la priorità temporale. Se il nuovo prezzo incrocia il book, viene eseguita.";
         string msgEn =
-            (has ? "WARNING: INSUFFICIENT GUARANTEE. GME will reject the amendment if not covered.\n\n" : "") +
+            (insufficient ? "WARNING: INSUFFICIENT GUARANTEE. GME will reject the amendment if not covered.\n\n" : "") +
             $"Amend this offer?\n\n  {o.OperatorName} - OfferId {o.OfferId}\n  {SideText(o)} of {o.Product}\n" +
             $"  quantity: {o.Quantity} -> {ItNumber.Format(newQty)} MW\n  price: {o.Price} -> {ItNumber.Format(newPrice)} EUR/MWh\n\n" +
             $"Guarantee (additional use, CALDERA DTF 15):\n{string.Join("\n", lines)}\n\n" +
@@ -102,9 +102,9 @@ public partial class MainWindow : Window
         // Una revoca per società
         foreach (var g in sel.GroupBy(o => o.OperatorCode))
         {
-            var cid = g.First().OperatorName;
+            var company = g.First().OperatorName;
             var ids = g.Select(o => o.OfferId).ToList();
-            await RunActionAsync($"Revoca {cid} ({ids.Count} offerte)",
+            await RunActionAsync($"Revoca {company} ({ids.Count} offerte)",
                 () => new OfferChanges(_client, _signer).RevokeAsync(g.Key, ids, false, m => LogAction(m)));
         }
     }
@@ -188,8 +188,8 @@ public partial class MainWindow : Window
             }).ToList();
         if (guaranteeItems.Count > 0)
         {
-            var (lines, has) = GuaranteeCheck(guaranteeItems);
-            if (GuaranteeBlocked(has, lines, Lang.T("nessuna modifica inviata", "no amendment sent"), title)) return;
+            var (lines, insufficient) = GuaranteeCheck(guaranteeItems);
+            if (GuaranteeBlocked(insufficient, lines, Lang.T("nessuna modifica inviata", "no amendment sent"), title)) return;
         }
 
         await RunActionAsync($"{title} (range PSV ± {Fmt(range)}, {chosen.Count} offerte)", async () =>

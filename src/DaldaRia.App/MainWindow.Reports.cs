@@ -32,7 +32,7 @@ public partial class MainWindow : Window
     private void BtnActExport_Click(object sender, RoutedEventArgs e)
     {
         if (_live == null || GridAct.ItemsSource == null) return;
-        var rows = System.Windows.Data.CollectionViewSource.GetDefaultView(GridAct.ItemsSource)
+        var rows = CollectionViewSource.GetDefaultView(GridAct.ItemsSource)
             .Cast<ActivityRow>().ToList();
         var f = _live.ActFrom;
         var t = _live.ActTo;
@@ -79,7 +79,7 @@ public partial class MainWindow : Window
             : ((from.Length > 0 ? Lang.T("dalle " + from + " ", "from " + from + " ") : "")
                + (to.Length > 0 ? Lang.T("alle " + to, "to " + to) : "")).Trim())
             + "; " + Lang.T("prodotto: ", "product: ") + prod;
-        var rows = System.Windows.Data.CollectionViewSource.GetDefaultView(GridTrades.ItemsSource)
+        var rows = CollectionViewSource.GetDefaultView(GridTrades.ItemsSource)
             .Cast<TradeVm>().ToList();
         var day = snap.TradesDay.Value;
         var dlg = new Microsoft.Win32.SaveFileDialog
@@ -87,7 +87,7 @@ public partial class MainWindow : Window
             Title = Lang.T("Esporta lista scambi in Excel", "Export trade list to Excel"),
             Filter = Lang.T("Cartella di lavoro Excel (*.xlsx)|*.xlsx", "Excel workbook (*.xlsx)|*.xlsx"),
             FileName = $"Lista_scambi_CALDERA_{day:yyyyMMdd}"
-                + ((from.Length + to.Length > 0 ? "_" + from.Replace(":", "") + "-" + to.Replace(":", "") : "")) + ".xlsx",
+                + (from.Length + to.Length > 0 ? "_" + from.Replace(":", "") + "-" + to.Replace(":", "") : "") + ".xlsx",
             InitialDirectory = ExcelExport.DownloadsFolder(),
         };
         if (dlg.ShowDialog(this) != true) return;

@@ -21,24 +21,24 @@ public partial class MainWindow : Window
 
     private (bool Insufficient, List<string> Lines) RowGuaranteeCheck(OrderRowVm row)
     {
-        if (RowExposure(row) is not { } mine || mine.Item3 is null)
+        if (RowExposure(row) is not { } mine || mine.Exposure is null)
             return (false, []);
         var same = _orders.Select(RowExposure)
-            .Where(x => x.HasValue && x.GetValueOrDefault().Item1 == mine.Item1)
+            .Where(x => x.HasValue && x.Value.Operator == mine.Operator)
             .Select(x => x.Value)
             .ToList();
-        if (same.Any(i => i.Item3 is null))
+        if (same.Any(i => i.Exposure is null))
             return (false, []);
-        decimal? capacity = _live?.Snapshot.Guarantees.FirstOrDefault(g => g.OperatorCode == mine.Item1)?.Capacity;
+        decimal? capacity = _live?.Snapshot.Guarantees.FirstOrDefault(g => g.OperatorCode == mine.Operator)?.Capacity;
         if (capacity is null)
             return (false, []);
-        var total = same.Sum(i => i.Item3.Value);
+        var total = same.Sum(i => i.Exposure.Value);
 
         static string Eur(decimal s) => s.ToString("#,##0", ItNumber.It);
 
         var line = Lang.T(
-            $"  {mine.Item2}: impegno righe in tabella {Eur(total)} EUR su capienza GME {Eur(capacity.Value)} EUR -> {(total <= capacity ? "OK" : "INSUFFICIENTE")}",
-            $"  {mine.Item2}: use of the table rows {Eur(total)} EUR against GME capacity {Eur(capacity.Value)} EUR -> {(total <= capacity ? "OK" : "INSUFFICIENT")}");
+            $"  {mine.Name}: impegno righe in tabella {Eur(total)} EUR su capienza GME {Eur(capacity.Value)} EUR -> {(total <= capacity ? "OK" : "INSUFFICIENTE")}",
+            $"  {mine.Name}: use of the table rows {Eur(total)} EUR against GME capacity {Eur(capacity.Value)} EUR -> {(total <= capacity ? "OK" : "INSUFFICIENT")}");
         return (total > capacity, [line]);
     }
 
@@ -87,7 +87,7 @@ public partial class MainWindow : Window
                     ReuseSessions = true,
                     Description = Lang.T("invio immediato dalla finestra", "immediate send from the window"),
                 },
-                CancellationToken.None)).Item1;
+                CancellationToken.None)).ok;
             log.Write($"Tempo totale dal clic all'esito GME: {sw.Elapsed.TotalSeconds:0.0} s");
             return ok;
         });
@@ -249,7 +249,7 @@ public partial class MainWindow : Window
             if (remaining.Count > 0)
                 OrderFile.Write(sched.Path, remaining);
             else
-                System.IO.File.Delete(sched.Path);
+                File.Delete(sched.Path);
             Log($"Programmazione delle {sched.Time} annullata: {lines.Count} ordini non inviati, archiviati in {string.Join(", ", archived)}");
         }
         _schedStamp = "#";

@@ -27,14 +27,14 @@ public partial class MainWindow : Window
             return new GuaranteeVm(g.OperatorName, P1(g.Guarantee), P1(g.Exposure), P1(g.Capacity), P1(residual),
                 P1(g.Capacity - residual)); // the GME summary remains as it is: Scheduled is our impegno
         }).ToList();
-        var short_ = s.GuaranteeTime?.ToString("HH:mm:ss") ?? "-";
+        var readAt = s.GuaranteeTime?.ToString("HH:mm:ss") ?? "-";
         TxtGuar.Foreground = s.GuaranteeError is not null ? System.Windows.Media.Brushes.Red : System.Windows.Media.Brushes.Gray;
         TxtGuar.Text = (s.GuaranteeError is not null
-            ? Lang.T("ATTENZIONE: il sito GME al momento non rende disponibili le garanzie (succede verso fine giornata): valori NON AGGIORNATI, ultima lettura alle " + short_ + ". ",
-                     "WARNING: the GME website is not providing guarantees at the moment (this happens towards the end of the day): values NOT UPDATED, last read at " + short_ + ". ")
+            ? Lang.T("ATTENZIONE: il sito GME al momento non rende disponibili le garanzie (succede verso fine giornata): valori NON AGGIORNATI, ultima lettura alle " + readAt + ". ",
+                     "WARNING: the GME website is not providing guarantees at the moment (this happens towards the end of the day): values NOT UPDATED, last read at " + readAt + ". ")
             : "")
-            + Lang.T($"Aggiornato alle {short_} dal Sommario Garanzie MP (ogni 30 s e dopo ogni invio o revoca). Disponibile = capienza GME (già al netto del margine di mantenimento del 3%) - ordini programmati. Impegno stimato secondo la DTF 15 CALDERA: acquisto = MW x 24 x giorni x max(prezzo, prezzo di controllo); vendita = MW x 24 x giorni x (Alfa x prezzo di controllo + eventuale differenza se il prezzo è sotto il prezzo di controllo).",
-                     $"Updated at {short_} from the MP Guarantee Summary (every 30 s and after each send or withdrawal). Available = GME capacity (already net of the 3% maintenance margin) - scheduled orders. Use estimated according to CALDERA DTF 15: buy = MW x 24 x days x max(price, control price); sell = MW x 24 x days x (Alpha x control price + any difference when the price is below the control price).");
+            + Lang.T($"Aggiornato alle {readAt} dal Sommario Garanzie MP (ogni 30 s e dopo ogni invio o revoca). Disponibile = capienza GME (già al netto del margine di mantenimento del 3%) - ordini programmati. Impegno stimato secondo la DTF 15 CALDERA: acquisto = MW x 24 x giorni x max(prezzo, prezzo di controllo); vendita = MW x 24 x giorni x (Alfa x prezzo di controllo + eventuale differenza se il prezzo è sotto il prezzo di controllo).",
+                     $"Updated at {readAt} from the MP Guarantee Summary (every 30 s and after each send or withdrawal). Available = GME capacity (already net of the 3% maintenance margin) - scheduled orders. Use estimated according to CALDERA DTF 15: buy = MW x 24 x days x max(price, control price); sell = MW x 24 x days x (Alpha x control price + any difference when the price is below the control price).");
     }
 
     /// The orders awaiting wake-up across all checked companies.
@@ -114,7 +114,7 @@ public partial class MainWindow : Window
         if (mine is null) return;
         var rejected = Lang.T("La riga non è stata accettata: correggerla (prezzo, quantità, operazione o prodotto) oppure premere Esc per annullare la modifica.",
                               "The row was not accepted: correct it (price, quantity, side or product) or press Esc to undo the change.");
-        // 1) CHECK 0.8.0: opposite orders with equal price and quantity in the same table.
+        // 1) opposite orders with equal price and quantity in the same table.
         var others = _orders.Where(w => !ReferenceEquals(w, row)).Select(ToLine).OfType<OrderLine>().ToList();
         var conflicts = WashTrade.Find([mine, .. others]).Where(c => WashTrade.Involves(c, mine)).ToList();
         if (conflicts.Count > 0)
@@ -125,7 +125,7 @@ public partial class MainWindow : Window
             ShowRowMessage(() => MessageBox.Show(this, text + "\n\n" + rejected, "Anglais"));
             return;
         }
-        // 2) CHECK 0.8.7: the row with non-blank price cannot exceed the guarantee already available for its operator.
+        // 2) the row with non-blank price cannot exceed the guarantee already available for its operator.
         var (failed, gLines) = RowGuaranteeCheck(row);
         if (failed)
         {
@@ -138,7 +138,7 @@ public partial class MainWindow : Window
         if (_live is null) return;
         var own = _companies.FirstOrDefault(c => c.Name == row.Societa);
         if (own is null || !ItNumber.TryParse(row.Quantita, out var qty) || qty <= 0) return;
-        // 3) CHECK 0.9.8: wash trading against the operator's own open offers.
+        // 3) wash trading against the operator's own open offers.
         var snap = _live.Snapshot;
         var candidate = mine with { Company = own.Code, Quantity = qty };
         var findings = WashTrade.FindAgainstOpen(

@@ -22,7 +22,7 @@ public partial class MainWindow : Window
     /// lettura se non riescono).</summary>
     private async Task<(bool Blocked, string? Warning)> WashTradeConflictAsync(List<string> csv)
     {
-        var lines = OrderFile.Parse(new[] { "Societa;Prodotto;Operazione;Quantita;Prezzo" }.Concat(csv).ToList());
+        var lines = OrderFile.Parse(new[] { OrderFile.Header }.Concat(csv).ToList());
         List<BookRow> book;
         try
         {
@@ -59,9 +59,9 @@ public partial class MainWindow : Window
             Dialogs.ErrorBold(this, WashTrade.Headline, WashTrade.Body(WashTrade.OpenMessage(items)), Lang.T("Esegui subito", "Send now"));
             return (true, null);
         }
-        var items2 = conflicts.Select(Describe).ToList();
-        Log($"Esegui subito: offerte aperte proprie di segno opposto, ma book con offerte di altri operatori sufficienti ({string.Join("; ", items2)})");
-        var advice = WashTrade.CoveredWarning + "\n\n" + string.Join("\n", items2.Select(i => "• " + i));
+        var covered = conflicts.Select(Describe).ToList();
+        Log($"Esegui subito: offerte aperte proprie di segno opposto, ma book con offerte di altri operatori sufficienti ({string.Join("; ", covered)})");
+        var advice = WashTrade.CoveredWarning + "\n\n" + string.Join("\n", covered.Select(i => "• " + i));
         return (false, advice);
     }
 

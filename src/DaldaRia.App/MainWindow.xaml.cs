@@ -79,12 +79,12 @@ public partial class MainWindow : Window
             _connection = await Task.Run(() => CalderaConnection.Open(cfg));
             _client = await CalderaClient.FromConnectionAsync(_connection);
         }
-        catch (DaldaRia.Core.SmartCard.CapiPin.PinRejectedException ux)
+        catch (CapiPin.PinRejectedException ex)
         {
-            Log("Login CALDERA non riuscito: " + ux.Message);
+            Log("Login CALDERA non riuscito: " + ex.Message);
             var nuovo = Dialogs.AskSecret(this, Lang.T("DaldaRia - PIN smart card", "DaldaRia - smart card PIN"),
-                Lang.T($"Accesso non riuscito: {ux.Message}\n\nATTENZIONE: dopo 3 tentativi errati la smart card si blocca.\n\nInserire il PIN corretto della smart card:",
-                       $"Login failed: {ux.Message}\n\nWARNING: the smart card locks after 3 wrong attempts.\n\nEnter the correct smart card PIN:"));
+                Lang.T($"Accesso non riuscito: {ex.Message}\n\nATTENZIONE: dopo 3 tentativi errati la smart card si blocca.\n\nInserire il PIN corretto della smart card:",
+                       $"Login failed: {ex.Message}\n\nWARNING: the smart card locks after 3 wrong attempts.\n\nEnter the correct smart card PIN:"));
             if (!string.IsNullOrEmpty(nuovo))
             {
                 ConfigStore.Update(c => c.PinProtected = Secrets.Protect(nuovo));
@@ -95,12 +95,12 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            var msg = ex is DaldaRia.Core.SmartCard.CapiPin.CardNotAvailableException
+            var msg = ex is CapiPin.CardNotAvailableException
                 ? Lang.T("Il tool può funzionare solo con la chiavetta (smart card) inserita.\n\nChiudere il programma, inserire la chiavetta e riprovare.",
                          "The tool works only with the smart card inserted.\n\nClose the program, insert the smart card and try again.")
                 : Lang.T($"Login CALDERA non riuscito: {ex.Message}\n\nControllare che la chiavetta sia inserita e riaprire il programma.",
                          $"CALDERA login failed: {ex.Message}\n\nCheck that the smart card is inserted and reopen the program.");
-            TxtStatus.Text = ex is DaldaRia.Core.SmartCard.CapiPin.CardNotAvailableException
+            TxtStatus.Text = ex is CapiPin.CardNotAvailableException
                 ? Lang.T("Chiavetta non inserita: chiudere il programma, inserire la chiavetta e riprovare", "Smart card not inserted: close the program, insert the smart card and try again")
                 : Lang.T("Login CALDERA non riuscito: ", "CALDERA login failed: ") + ex.Message;
             TxtStatus.Foreground = Brushes.Red;
@@ -246,22 +246,22 @@ public partial class MainWindow : Window
         UpdateStatus();
     }
 
-    private System.Collections.Generic.IEnumerable<BookRowVm> BookWithTrend(System.Collections.Generic.IEnumerable<DaldaRia.Core.Caldera.BookRow> rows)
+    private IEnumerable<BookRowVm> BookWithTrend(IEnumerable<BookRow> rows)
     {
         foreach (var b in rows)
         {
             //la variazione e' dei prezzi; se cambia solo la quantita' resta la freccia precedente
             var had = _bookPrev.TryGetValue(b.Product, out var prev);
-            var bd = had ? DirAgainst(b.BidPrice, prev.bid, prev.bidDir) : "";
-            var ad = had ? DirAgainst(b.AskPrice, prev.ask, prev.askDir) : "";
-            _bookPrev[b.Product] = (b.BidPrice, b.AskPrice, bd, ad);
+            var bidDir = had ? DirAgainst(b.BidPrice, prev.bid, prev.bidDir) : "";
+            var askDir = had ? DirAgainst(b.AskPrice, prev.ask, prev.askDir) : "";
+            _bookPrev[b.Product] = (b.BidPrice, b.AskPrice, bidDir, askDir);
 
             yield return new BookRowVm
             {
                 Prodotto = b.Product,
                 QtaAcq = F(b.BidQty), PrezzoAcq = F(b.BidPrice),
                 PrezzoVend = F(b.AskPrice), QtaVend = F(b.AskQty),
-                AcqDir = bd, VendDir = ad,
+                AcqDir = bidDir, VendDir = askDir,
             };
         }
     }
@@ -297,7 +297,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                var line = OrderFile.Parse(new[] { "Societa;Prodotto;Operazione;Quantita;Prezzo", text })[0];
+                var line = OrderFile.Parse(new[] { OrderFile.Header, text })[0];
                 var e = calc.Exposure(line.Type, line.Quantity, EstimatedPrice(line.Type, line.Product, line.Price), line.Product);
                 if (e is not null) exp[line.Company] = exp.GetValueOrDefault(line.Company) + e.Value;
             }

@@ -6,7 +6,7 @@ using DaldaRia.Core.SmartCard;
 
 namespace DaldaRia.Tests;
 
-/// <summary>The reading jobs (prova-login, prova-chiusura, confronta-psv) as agent processes
+/// <summary>The reading commands (prova-login, prova-chiusura, confronta-psv) as agent processes
 /// against the CALDERA stand-in, each with a data root and a card of its own.</summary>
 public class CalderaReadTests
 {

@@ -7,7 +7,7 @@ using DaldaRia.Core.SmartCard;
 
 namespace DaldaRia.Tests;
 
-/// <summary>The card jobs through CalderaAgent, each test with its own data root and its own
+/// <summary>The card commands through CalderaAgent, each test with its own data root and its own
 /// card HOME (the card, the user's certificate store and the protection key live under HOME).</summary>
 public class CardTests
 {
