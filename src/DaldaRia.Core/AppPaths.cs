@@ -11,9 +11,9 @@ public static class AppPaths
 
     public static string Root => root;
     public static string ConfigFile => Path.Combine(Root, "config.json");
-    public static string Logs => Path.Combine(Root, "Logs");
-    public static string Work => Path.Combine(Root, "Work");
-    public static string Archive => Path.Combine(Root, "Archive");
+    public static string Logs => Path.Combine(Root, AktLogDirName);
+    public static string Work => Path.Combine(Root, CommentLogDirName);
+    public static string Archive => Path.Combine(Root, OrderArchiveDirName);
     public static string Orders => Path.Combine(Root, "Ordini");
     public static string StandardOrdersFile => Path.Combine(Orders, "Ordini_Standard.txt");
     public static string ScheduledOrders => Path.Combine(Orders, "Programmati");

@@ -9,7 +9,7 @@ public static class BackupService
 {
     private static readonly (string Root, string Sub)[] Pairs =
     {
-        ("Logs", "Log"), ("Work", "Messaggi"), ("Archive", "Ordini"),
+        (AppPaths.AktLogDirName, "Log"), (AppPaths.CommentLogDirName, "Messaggi"), (AppPaths.OrderArchiveDirName, "Ordini"),
     };
 
     /// <summary>Ścieżka folderu w postaci potrzebnej do sprawdzenia, czy folder firmy nie wskazuje «Folderu backupu».</summary>
