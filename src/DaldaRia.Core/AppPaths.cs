@@ -11,9 +11,9 @@ public static class AppPaths
 
     public static string Root => root;
     public static string ConfigFile => Path.Combine(Root, "config.json");
-    public static string Logs => Path.Combine(Root, AktLogDirName);
-    public static string Work => Path.Combine(Root, CommentLogDirName);
-    public static string Archive => Path.Combine(Root, OrderArchiveDirName);
+    public static string Logs => Path.Combine(Root, LogsDirName);
+    public static string Work => Path.Combine(Root, WorkDirName);
+    public static string Archive => Path.Combine(Root, ArchiveDirName);
     public static string Orders => Path.Combine(Root, "Ordini");
     public static string StandardOrdersFile => Path.Combine(Orders, "Ordini_Standard.txt");
     public static string ScheduledOrders => Path.Combine(Orders, "Programmati");
@@ -23,9 +23,9 @@ public static class AppPaths
     public const string OrdersFileName = "pending_orders.json";
     public const string ScheduledOrdersDirName = "Scheduled";
     // Cartelle dati copiate nel nuovo Root con i nomi che il programma legge
-    public const string AktLogDirName = "Logs";
-    public const string OrderArchiveDirName = "Archive";
-    public const string CommentLogDirName = "Work";
+    public const string LogsDirName = "Logs";
+    public const string ArchiveDirName = "Archive";
+    public const string WorkDirName = "Work";
 
     /// Il dato sta in ProgramData, dove gli utenti comuni non possono scrivere.
     static bool InProgramData() =>

@@ -81,9 +81,9 @@ public static partial class CalderaApi
         foreach (var el in j.RootElement.GetProperty("rows").EnumerateArray())
         {
             var r = Flatten(el);
-            _ = int.TryParse(r[8], out int t);
-            res[r[1]] = new ProductInfo(r[1], ParseOptionalDate(r[2]), ParseOptionalDate(r[3]), r[4], r[5], t,
-                ItNumber.TryParse(r[9], out var w) ? w : null);
+            _ = int.TryParse(r[8], out int days);
+            res[r[1]] = new ProductInfo(r[1], ParseOptionalDate(r[2]), ParseOptionalDate(r[3]), r[4], r[5], days,
+                ItNumber.TryParse(r[9], out var controlPrice) ? controlPrice : null);
         }
         return res;
     }
@@ -183,8 +183,7 @@ public static partial class CalderaApi
     /// <summary>Fetch a response's text by msdID and parse it.</summary>
     public static async Task<CalderaResponse> GetResponseAsync(CalderaSession s, string outId, CancellationToken ct = default)
     {
-        string x = await s.GetTextAsync(Endpoints.Response + "?msdID=" + outId + "&Search=0", ct);
-        return ParseResponse(x);
+        return ParseResponse(await s.GetTextAsync(Endpoints.Response + "?msdID=" + outId + "&Search=0", ct));
     }
 
     /// <summary>Parse a response wire text into status, reference, reason and message.</summary>
@@ -233,17 +232,17 @@ public static partial class CalderaApi
     public static ByteArrayContent BuildMultipart(string fileName, byte[] p7m,
         IEnumerable<KeyValuePair<string, string>>? extraFields = null)
     {
-        string b = Guid.NewGuid().ToString("N");
+        string boundary = Guid.NewGuid().ToString("N");
         var utf8 = new UTF8Encoding(false);
         using var ms = new MemoryStream();
-        void W(string t) { byte[] k = utf8.GetBytes(t); ms.Write(k, 0, k.Length); }
+        void Write(string text) { byte[] bytes = utf8.GetBytes(text); ms.Write(bytes, 0, bytes.Length); }
         foreach (var (n, v) in extraFields ?? [])
-            W("--" + b + "\r\nContent-Disposition: form-data; name=\"" + n + "\"\r\n\r\n" + v + "\r\n");
-        W("--" + b + "\r\nContent-Disposition: form-data; name=\"file\"; filename=\"" + fileName + "\"\r\nContent-Type: application/pkcs7-mime\r\n\r\n");
+            Write("--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + n + "\"\r\n\r\n" + v + "\r\n");
+        Write("--" + boundary + "\r\nContent-Disposition: form-data; name=\"file\"; filename=\"" + fileName + "\"\r\nContent-Type: application/pkcs7-mime\r\n\r\n");
         ms.Write(p7m, 0, p7m.Length);
-        W("\r\n--" + b + "--\r\n");
+        Write("\r\n--" + boundary + "--\r\n");
         var c = new ByteArrayContent(ms.ToArray());
-        c.Headers.TryAddWithoutValidation("Content-Type", "multipart/form-data; boundary=" + b);
+        c.Headers.TryAddWithoutValidation("Content-Type", "multipart/form-data; boundary=" + boundary);
         return c;
     }
 

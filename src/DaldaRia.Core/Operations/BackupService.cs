@@ -9,7 +9,7 @@ public static class BackupService
 {
     private static readonly (string Root, string Sub)[] Pairs =
     {
-        (AppPaths.AktLogDirName, "Log"), (AppPaths.CommentLogDirName, "Messaggi"), (AppPaths.OrderArchiveDirName, "Ordini"),
+        (AppPaths.LogsDirName, "Log"), (AppPaths.WorkDirName, "Messaggi"), (AppPaths.ArchiveDirName, "Ordini"),
     };
 
     /// <summary>Ścieżka folderu w postaci potrzebnej do sprawdzenia, czy folder firmy nie wskazuje «Folderu backupu».</summary>

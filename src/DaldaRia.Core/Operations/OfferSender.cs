@@ -29,7 +29,7 @@ public sealed class OfferSender
     {
         var results = new List<OfferResult>();
         string? runError = null;
-        var delta = ConfigStore.Load().EffectivePriceDelta;   // centesimi
+        var delta = ConfigStore.Load().EffectivePriceDelta;   // EUR/MWh
         var sessions = new List<CalderaSession>();
         Func<string, string> nameFor = CompanyFolders.NameFor;
 
@@ -343,21 +343,21 @@ public sealed class OfferSender
     public static bool SellPathFree(decimal sellPrice, decimal sellQty, BookRow? book,
                                     IEnumerable<(decimal Price, decimal Qty)> ownBuys)
     {
-        var closer = ownBuys.Where(o => o.Price >= sellPrice).ToList();
-        if (closer.Count == 0) return true;
-        return book?.BidPrice is decimal b && b > closer.Max(o => o.Price) && book.BidQty.GetValueOrDefault() >= sellQty;
+        var blocking = ownBuys.Where(o => o.Price >= sellPrice).ToList();
+        if (blocking.Count == 0) return true;
+        return book?.BidPrice is decimal b && b > blocking.Max(o => o.Price) && book.BidQty.GetValueOrDefault() >= sellQty;
     }
 
     /// <summary>Controlla se gli acquisti già inviati lasciano libero il prezzo della vendita.</summary>
     private async Task<(bool Free, string Reason, BookRow? Book)> CheckSellPathAsync(
-        OfferResult offer, List<OfferResult> offers, decimal priceDelta, CancellationToken cancellation)
+        OfferResult offer, List<OfferResult> sentBuys, decimal priceDelta, CancellationToken cancellation)
     {
-        if (offers.Any(o => o.UploadTask is { IsCompleted: false }))
+        if (sentBuys.Any(o => o.UploadTask is { IsCompleted: false }))
             return (false, "acquisti propri ancora in caricamento", null);
         var bookRow = (await CalderaApi.GetBookAsync(_caldera.Main, cancellation)).FirstOrDefault(b => b.Product == offer.Order.Product);
         decimal sellPrice = Pricing.PriceFor(offer.Order, bookRow, priceDelta).Limit;
         var ownBuys = new List<(decimal Price, decimal Qty)>();
-        foreach (var other in offers)
+        foreach (var other in sentBuys)
         {
             var since = (other.SentAt ?? DateTime.Now).AddSeconds(-3);
             var activity = (await CalderaApi.GetDailyActivityAsync(other.Session, other.Operator, DateTime.Today, cancellation))

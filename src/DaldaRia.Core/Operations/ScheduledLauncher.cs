@@ -20,13 +20,13 @@ public static class ScheduledLauncher {
     }
   }
   private static async Task ProcessFileAsync(string filePath, DateTime runStart, Func<string, TimeSpan, int> launch, bool dryRun, FileLog log, CancellationToken token) {
-    (DateTime Due, bool CustomTime)? parsed = Schedule.ParseCustomFileName(Path.GetFileName(filePath));
+    (DateTime Due, bool Launched)? parsed = Schedule.ParseCustomFileName(Path.GetFileName(filePath));
     if (!parsed.HasValue)
       return;
     DateTime due = parsed.Value.Due;
-    bool customTime = parsed.Value.CustomTime;
+    bool launched = parsed.Value.Launched;
     string dueText = due.ToString("HH:mm:ss");
-    if (customTime) {
+    if (launched) {
       if (runStart - due < CustomTimeGrace)
         return;
       string archived = ArchiveOrder(filePath, "non_concluso");
@@ -83,8 +83,8 @@ public static class ScheduledLauncher {
   }
   private static string ArchiveOrder(string path, string label) {
     string baseName = Path.GetFileNameWithoutExtension(path).Replace("_INVIO", "");
-    string folderName = baseName + "_" + label + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
-    return string.Join(", ", CompanyFolders.ArchiveOrders(path, folderName));
+    string archiveName = baseName + "_" + label + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
+    return string.Join(", ", CompanyFolders.ArchiveOrders(path, archiveName));
   }
   private static async Task NotifyAsync(FileLog log, bool dryRun, string subject, IEnumerable<string> lines, CancellationToken token) {
     if (dryRun) {

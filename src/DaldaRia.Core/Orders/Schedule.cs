@@ -46,7 +46,7 @@ public static partial class Schedule
     public static string CustomFileName(DateTime day, TimeSpan time) =>
         $"ordini_{day:yyyyMMdd}_{time:hhmmss}.csv";
 
-    public static (DateTime Day, bool Delta)? ParseCustomFileName(string fileName)
+    public static (DateTime Day, bool Launched)? ParseCustomFileName(string fileName)
     {
         var m = CustomFileNameRegex().Match(fileName);
         if (!m.Success)

@@ -13,7 +13,7 @@ namespace DaldaRia.Core.Setup;
 /// </summary>
 public static class HistorySplit
 {
-    private static readonly string[] SystemNoiseOrders =
+    private static readonly string[] SystemLogPrefixes =
     {
 
         "rendszer@mail.example",
@@ -58,7 +58,7 @@ public static class HistorySplit
         foreach (var path in Directory.GetFiles(AppPaths.Logs, "*.log").Order())
         {
             string fileName = Path.GetFileName(path);
-            if (SystemNoiseOrders.Any(e =>
+            if (SystemLogPrefixes.Any(e =>
                     fileName.StartsWith(e + "_", System.StringComparison.OrdinalIgnoreCase)))
             {
                 continue;

@@ -121,12 +121,12 @@ public static partial class Migration
     }
 
     /// <summary>
-    /// Copies the AktLog, OrderArchive and comment-log folders. Only copies that
+    /// Copies the Logs, Archive and Work folders. Only copies that
     /// are missing or differ, so a re-run repairs what an earlier run didn't cover.
     /// </summary>
     private static void CopyDataFolders(Options o, FileLog log)
     {
-        foreach (var dir in new[] { AppPaths.AktLogDirName, AppPaths.OrderArchiveDirName, AppPaths.CommentLogDirName })
+        foreach (var dir in new[] { AppPaths.LogsDirName, AppPaths.ArchiveDirName, AppPaths.WorkDirName })
         {
             var src = Path.Combine(o.SourceDir, dir);
             if (!Directory.Exists(src)) continue;
@@ -143,8 +143,8 @@ public static partial class Migration
         return thumbprint[..Math.Min(8, thumbprint.Length)] + "…";
     }
 
-    /// <param name="conflictSuffix">When a target differs from the source (e.g. an AktLog
-    /// roster from old-vs-migrated runs), copy to "&lt;stem&gt;&lt;suffix&gt;&lt;ext&gt;" instead of overwriting.</param>
+    /// <param name="conflictSuffix">When a target differs from the source (e.g. a Logs
+    /// file from old-vs-migrated runs), copy to "&lt;stem&gt;&lt;suffix&gt;&lt;ext&gt;" instead of overwriting.</param>
     private static (int Copied, int Skipped) CopyTreeMissing(string srcDir, string dstDir, bool dryRun, string? conflictSuffix = null)
     {
         var copied = 0;

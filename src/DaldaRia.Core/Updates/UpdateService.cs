@@ -109,8 +109,8 @@ public static class UpdateService
         if (!hash.Equals(info.Sha256, StringComparison.OrdinalIgnoreCase))
             Fail(dest, "SHA-256 mismatch.");
 
-        var tamper = VerifySignature(dest);
-        if (tamper is not null) Fail(dest, tamper);
+        var problem = VerifySignature(dest);
+        if (problem is not null) Fail(dest, problem);
 
         return dest;
     }
