@@ -61,7 +61,7 @@ public static class MatchMails
                                 "  " + r.Time + " - " + r.Quantity + " MW at price " + r.Price + " EUR/MWh (value " + r.Value + " EUR, match no. " + r.MatchId + ")"));
             if (rows.Count > 1) body.AddRange(["", Lang.T("Totale abbinato: " + ItNumber.Format(executed) + " MW, prezzo medio ponderato " + priceText, "Total matched: " + ItNumber.Format(executed) + " MW, weighted average price " + priceText)]);
             body.AddRange(["", Lang.T("Mail automatica di DaldaRia: abbinamento letto dall'attività giornaliera di CALDERA.", "Automatic e-mail from DaldaRia: match read from the CALDERA daily activity.")]);
-            sent.Add("Mail abbinamento " + g.Key.OperatorName + " " + dir + " " + g.Key.Product + " " + ItNumber.Format(executed) + " MW, prezzo medio " + ItNumber.Format(Math.Round(price, 3)) + ": " + await Mailer.SendAsync(cfg.Mail, subj, string.Join("\r\n", body), ct: ct));
+            sent.Add("Mail abbinamento " + g.Key.OperatorName + " " + dir + " " + g.Key.Product + " " + ItNumber.Format(executed) + " MW, prezzo medio " + priceText + ": " + await Mailer.SendAsync(cfg.Mail, subj, string.Join("\r\n", body), ct: ct));
         }
         return sent;
     }

@@ -97,7 +97,7 @@ public static partial class AuthorizationService
         }
         log.Write("Richiesta di autorizzazione creata (codice " + code + ")");
 
-        string payloadJson = await main.GetTextAsync("/Pages/Authorizations/Payload.aspx?RequestCode=" + code + "&System=MTGasWebSite&Format=xml", ct);
+        string payloadJson = await main.GetTextAsync("/Pages/Authorizations/Payload.aspx?RequestCode=" + code + "&System=" + SiteSystem + "&Format=xml", ct);
         using JsonDocument json = JsonDocument.Parse(payloadJson);
         string? payload = json.RootElement.GetProperty("Payload").GetString();
         if (string.IsNullOrEmpty(payload))

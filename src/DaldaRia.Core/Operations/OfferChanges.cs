@@ -39,7 +39,7 @@ public sealed class OfferChanges(Caldera.CalderaClient client, SmartCard.SignerH
                 {
                     var dir = CompanyFolders.WorkDir(op.Name);
                     var xmlFile = Path.Combine(dir, $"REV_{op.Code}_{offerId}_{DateTime.Now:yyMMddHHmmssfff}.xml");
-                    Directory.CreateDirectory(CompanyFolders.WorkDir(op.Name));
+                    Directory.CreateDirectory(dir);
                     await File.WriteAllBytesAsync(xmlFile, Caldera.CalderaXml.Revoke(op.Code, offerId), ct);
                     var p7m = _signer.SignFile(xmlFile);
                     var res = await Caldera.CalderaApi.UploadSignedAsync(session,
@@ -134,7 +134,7 @@ public sealed class OfferChanges(Caldera.CalderaClient client, SmartCard.SignerH
             var session = await _client.SessionForAsync(op.Code, ct);
             var dir = CompanyFolders.WorkDir(op.Name);
             var xmlFile = Path.Combine(dir, $"MOD_{op.Code}_{DateTime.Now:yyMMddHHmmssfff}.xml");
-            Directory.CreateDirectory(CompanyFolders.WorkDir(op.Name));
+            Directory.CreateDirectory(dir);
             await File.WriteAllBytesAsync(xmlFile,
                 Caldera.CalderaXml.Offer(op.Code, type, product, quantity, price, DateTime.Today, offerId), ct);
             var p7m = _signer.SignFile(xmlFile);
