@@ -6,13 +6,7 @@ public static class Lang
     public const string Italian = "it";
     public const string English = "en";
 
-    static bool _english;
-
-    public static bool IsEnglish
-    {
-        get => _english;
-        private set => _english = value;
-    }
+    public static bool IsEnglish { get; private set; }
 
     public static void Set(string code) =>
         IsEnglish = string.Equals(code, English, StringComparison.OrdinalIgnoreCase);

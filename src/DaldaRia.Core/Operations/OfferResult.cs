@@ -6,12 +6,6 @@ namespace DaldaRia.Core.Operations;
 
 public sealed class OfferResult(OrderLine order, Operator op)
 {
-    private string? _xmlFile;
-    private byte[]? _payload;
-    private CalderaSession? _session;
-    private Task<UploadResult>? _uploadTask;
-    private PendingResult? _pendingOutcome;
-
     public OrderLine Order { get; } = order;
     public Operator Operator { get; } = op;
     public decimal? Price { get; set; }
@@ -21,15 +15,15 @@ public sealed class OfferResult(OrderLine order, Operator op)
     public string Note { get; set; } = "";
     public DateTime? SentAt { get; set; }
 
-    internal string? XmlFile { get => _xmlFile; set => _xmlFile = value; }
-    internal byte[]? Payload { get => _payload; set => _payload = value; }
-    internal CalderaSession? Session { get => _session; set => _session = value; }
-    internal Task<UploadResult>? UploadTask { get => _uploadTask; set => _uploadTask = value; }
-    internal PendingResult? PendingOutcome { get => _pendingOutcome; set => _pendingOutcome = value; }
+    internal string? XmlFile { get; set; }
+    internal byte[]? Payload { get; set; }
+    internal CalderaSession? Session { get; set; }
+    internal Task<UploadResult>? UploadTask { get; set; }
+    internal PendingResult? PendingOutcome { get; set; }
 
     public string Line(bool user = false)
     {
-        if (user == false || Lang.IsEnglish == false)
+        if (!user || !Lang.IsEnglish)
         {
             return string.Format(
                 ItNumber.Culture,
