@@ -1,7 +1,7 @@
 namespace DaldaRia.Core.Operations;
 
 /// <summary>
-/// The result of one authorization step for a single project.
+/// The result of one authorization step.
 /// </summary>
 public enum AuthOutcome
 {

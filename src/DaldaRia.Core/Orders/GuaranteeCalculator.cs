@@ -10,7 +10,7 @@ namespace DaldaRia.Core.Orders;
 //   sell (V): Q × (αg × B + MAX(0, B − limit))
 // where B = the product's control price when positive, else the limit price,
 // and an absent limit price is taken as B.
-// αg comes from the settings for the product's delivery start, falling back to DefaultAlpha.
+// αg comes from CALDERA's warranty vectors for the product's delivery start, falling back to DefaultAlpha.
 public sealed partial class GuaranteeCalculator
 {
     public const decimal DefaultAlpha = 0.104m;
