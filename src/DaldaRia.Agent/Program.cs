@@ -257,9 +257,9 @@ Uso: CalderaAgent <comando> [opzioni]
                 // Media tra le colonne 4 e 5 della riga 17:30:00 del prodotto nel CSV del book 17:30.
                 var row = File.ReadAllLines(path).Skip(1).Select(l => l.Split(';'))
                     .FirstOrDefault(c => c.Length >= 6 && c[0].StartsWith("17:30:00") && c[1] == prod);
-                if (row != null && decimal.TryParse(row[3], System.Globalization.CultureInfo.InvariantCulture, out var bMin)
-                    && decimal.TryParse(row[4], System.Globalization.CultureInfo.InvariantCulture, out var bMax))
-                    prezzo1730 = ItNumber.Format(Math.Round((bMin + bMax) / 2, 3));
+                if (row != null && decimal.TryParse(row[3], System.Globalization.CultureInfo.InvariantCulture, out var bid)
+                    && decimal.TryParse(row[4], System.Globalization.CultureInfo.InvariantCulture, out var ask))
+                    prezzo1730 = ItNumber.Format(Math.Round((bid + ask) / 2, 3));
             }
 
             Console.WriteLine($"{d:dd/MM/yyyy};{prod};{F(psv.Price)};{F(prev?.Price)};{F(vwap)};{prezzo1730}");

@@ -343,9 +343,9 @@ public sealed class LiveData
     /// non riesce restano le sue ultime righe dello stesso periodo.</summary>
     private async Task ActivityRangeAsync(CalderaClient c, LiveSnapshot s, CancellationToken ct)
     {
-        var period = (ActFrom.Date, ActTo.Date);
+        var period = (From: ActFrom.Date, To: ActTo.Date);
         if (!_forceAct && s.ActRangePeriod == period
-            && (period.Item2 < DateTime.Today || (DateTime.Now - _lastAct).TotalSeconds < 30))
+            && (period.To < DateTime.Today || (DateTime.Now - _lastAct).TotalSeconds < 30))
             return;
         _forceAct = false;
         _lastAct = DateTime.Now;
@@ -356,12 +356,12 @@ public sealed class LiveData
             try
             {
                 var sess = await c.SessionForAsync(op.Code, ct);
-                rows.AddRange(await CalderaApi.GetDailyActivityRangeAsync(sess, op, period.Item1, period.Item2, ct));
+                rows.AddRange(await CalderaApi.GetDailyActivityRangeAsync(sess, op, period.From, period.To, ct));
                 ok = true;
             }
             catch (Exception e) when (e is not OperationCanceledException)
             {
-                Log?.Invoke($"Aggiornamento non riuscito (attivita' {op.Name} dal {period.Item1:dd/MM/yyyy} al {period.Item2:dd/MM/yyyy}): {e.Message}");
+                Log?.Invoke($"Aggiornamento non riuscito (attivita' {op.Name} dal {period.From:dd/MM/yyyy} al {period.To:dd/MM/yyyy}): {e.Message}");
                 // ultime righe dell'operatore per quel periodo, finche' la lista non torna raggiungibile
                 if (s.ActRangePeriod == period)
                     rows.AddRange(s.ActRange.Where(x => x.OperatorName == op.Name));

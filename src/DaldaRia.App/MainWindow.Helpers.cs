@@ -53,5 +53,5 @@ public partial class MainWindow : Window
         return new Line(r.Societa!, r.Prodotto!, r.Side == 'A' ? 'A' : 'V', 1m, price, 0);
     }
 
-    private sealed record ValidatedOrders(List<string> Lines, List<string> Csv, List<(string, string, decimal?)> Items);
+    private sealed record ValidatedOrders(List<string> Lines, List<string> Csv, List<(string Operator, string Name, decimal? Exposure)> Items);
 }

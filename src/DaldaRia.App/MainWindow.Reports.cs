@@ -18,7 +18,7 @@ public partial class MainWindow : Window
     private void CmbActOp_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (_updatingAct || _live == null) return;
-        _actKey = ""; // nuovo operatore
+        _actKey = ""; // nuova operazione
         Render();
     }
 

@@ -125,7 +125,7 @@ public partial class MainWindow : Window
             ShowRowMessage(() => MessageBox.Show(this, text + "\n\n" + rejected, "Anglais"));
             return;
         }
-        // 2) the row with non-blank price cannot exceed the guarantee already available for its operator.
+        // 2) the table rows of the same operator together cannot exceed its GME capacity.
         var (failed, gLines) = RowGuaranteeCheck(row);
         if (failed)
         {

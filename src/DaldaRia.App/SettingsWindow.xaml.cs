@@ -457,7 +457,7 @@ public partial class SettingsWindow : Window
             Dialogs.Warn(this, Lang.T("La cartella di backup generale contiene i dati di tutte le società e non può essere la stessa cartella di una società. Indicare una cartella propria oppure lasciarla vuota.", "The general backup folder contains the data of all companies and cannot be the same as a company's folder. Choose a folder of your own or leave it empty."), Title);
             return;
         }
-        var language = (CmbLanguage.SelectedItem as ComboBoxItem)?.Tag as string ?? "it";
+        var language = (CmbLanguage.SelectedItem as ComboBoxItem)?.Tag as string ?? Lang.Italian;
         ConfigStore.Update(c =>
         {
             c.AuthCertThumbprint = auth.Thumbprint;
@@ -477,9 +477,9 @@ public partial class SettingsWindow : Window
             c.MatchMails = ChkMatchMails.IsChecked == true;
             c.Language = language;
         });
-        if (language != (Lang.IsEnglish ? "en" : "it"))
+        if (language != (Lang.IsEnglish ? Lang.English : Lang.Italian))
         {
-            Dialogs.Info(this, language == "en" ? "The new language will be applied the next time DaldaRia is started." : "La nuova lingua sarà applicata al prossimo avvio di DaldaRia.", Title);
+            Dialogs.Info(this, language == Lang.English ? "The new language will be applied the next time DaldaRia is started." : "La nuova lingua sarà applicata al prossimo avvio di DaldaRia.", Title);
         }
         DialogResult = true;
     }

@@ -101,7 +101,7 @@ public sealed class OrderRowVm : Observable, IEditableObject
 /// <summary>One guarantee line with its pre-rendered text fragments.</summary>
 public sealed record GuaranteeVm(string Societa, string GaranziaT, string EsposizioneT, string CapienzaT, string ProgrammatiT, string DisponibileT);
 
-/// <summary>One fill row (ESEGUITI grid and the summary report).</summary>
+/// <summary>One market trade row (trade list grid, its summary and Excel export).</summary>
 public sealed record TradeVm(DateTime Time, string Prodotto, decimal Quantita, decimal Prezzo)
 {
     public string Ora => Time.ToString("HH:mm:ss");
