@@ -210,7 +210,7 @@ public sealed class LiveData
         var open = new List<OpenOrder>();
         var act = new List<ActivityRow>();
         var targets = c.Operators.Where(o => chk.Contains(o.Code)).ToList();
-        if (targets.Count == 0) okLists = true;                         // nessun operatore da leggere: il book resta l'esito
+        if (targets.Count == 0) okLists = okBook;                       // nessun operatore da leggere: il book resta l'esito
         foreach (var op in targets)
         {
             var step = "transazioni aperte " + op.Name;

@@ -55,11 +55,15 @@ public partial class MainWindow : Window
                     Lang.T("Esporta in Excel", "Export to Excel"), false))
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(dlg.FileName) { UseShellExecute = true });
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             Dialogs.Error(this, Lang.T("File non salvato: " + ex.Message +
                 "\n\nSe il file è aperto in Excel, chiuderlo e riprovare.",
                 "File not saved: " + ex.Message + "\n\nIf the file is open in Excel, close it and try again."), "DaldaRia");
+        }
+        catch (System.ComponentModel.Win32Exception ex)
+        {
+            Dialogs.Error(this, Lang.T("File salvato ma non aperto: " + ex.Message, "File saved but not opened: " + ex.Message), "DaldaRia");
         }
     }
 
@@ -101,11 +105,15 @@ public partial class MainWindow : Window
                     Lang.T("Esporta in Excel", "Export to Excel"), false))
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(dlg.FileName) { UseShellExecute = true });
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             Dialogs.Error(this, Lang.T("File non salvato: " + ex.Message +
                 "\n\nSe il file è aperto in Excel, chiuderlo e riprovare.",
                 "File not saved: " + ex.Message + "\n\nIf the file is open in Excel, close it and try again."), "DaldaRia");
+        }
+        catch (System.ComponentModel.Win32Exception ex)
+        {
+            Dialogs.Error(this, Lang.T("File salvato ma non aperto: " + ex.Message, "File saved but not opened: " + ex.Message), "DaldaRia");
         }
     }
 

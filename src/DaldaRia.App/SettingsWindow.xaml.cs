@@ -100,6 +100,7 @@ public partial class SettingsWindow : Window
     /// <summary>Reads the certificates of the smart card; never blocks the window if it fails.</summary>
     private void LoadCertificates()
     {
+        string? readError = null;
         try
         {
             _certs = CertificateCatalog.List();
@@ -107,7 +108,7 @@ public partial class SettingsWindow : Window
         catch (Exception ex)
         {
             _certs = [];
-            TxtLoginResult.Text = Lang.T("Certificati non leggibili: ", "Certificates cannot be read: ") + ex.Message;
+            readError = Lang.T("Certificati non leggibili: ", "Certificates cannot be read: ") + ex.Message;
         }
 
         var shown = ChkAllCerts.IsChecked == true ? _certs : _certs.Where(IsSmartCard).ToList();
@@ -120,7 +121,7 @@ public partial class SettingsWindow : Window
                                    ?? shown.FirstOrDefault(c => IsSmartCard(c) && c.NonRepudiation);
         if (shown.Count == 0)
         {
-            TxtLoginResult.Text = Lang.T("Nessun certificato della smart card trovato: inserire la chiavetta e premere \"Rileggi certificati\".", "No smart card certificate found: insert the smart card and press \"Reload certificates\".");
+            TxtLoginResult.Text = readError ?? Lang.T("Nessun certificato della smart card trovato: inserire la chiavetta e premere \"Rileggi certificati\".", "No smart card certificate found: insert the smart card and press \"Reload certificates\".");
         }
     }
 
@@ -362,13 +363,15 @@ public partial class SettingsWindow : Window
         {
             return;
         }
-        ScheduledTasks.SetEnabled(false);
+        try { ScheduledTasks.SetEnabled(false); }
+        catch (Exception ex) { Dialogs.Error(this, Lang.T("Attività non disattivate: ", "Tasks not disabled: ") + ex.Message, TasksTitle); }
         RefreshTasks();
     }
 
     private void BtnTasksEnable_Click(object sender, RoutedEventArgs e)
     {
-        ScheduledTasks.SetEnabled(true);
+        try { ScheduledTasks.SetEnabled(true); }
+        catch (Exception ex) { Dialogs.Error(this, Lang.T("Attività non attivate: ", "Tasks not enabled: ") + ex.Message, TasksTitle); }
         RefreshTasks();
     }
 
