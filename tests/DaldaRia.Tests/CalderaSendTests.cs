@@ -166,6 +166,17 @@ public class CalderaSendTests
 
         Assert.True(await new OfferChanges(client, signer).RevokeAsync("OP1", ["1001", "1002"], noMail: true));
         Assert.Empty(await OpenOrders(client, "OP1"));
+
+        // A file sent again under the same name: each send's result is followed by its own message id.
+        var session = await client.SessionForAsync("OP1");
+        var xml = Path.Combine(TestHome.NewFolder(), "REV_OP1_1001.xml");
+        File.WriteAllBytes(xml, CalderaXml.Revoke("OP1", "1001"));
+        var p7m = signer.SignFile(xml);
+        var first = await CalderaApi.UploadSignedAsync(session, "REV_OP1_1001.xml.p7m", p7m);
+        await CalderaApi.UploadSignedAsync(session, first.FileName, p7m);
+        var pending = new PendingResult(first.MessageId, first.FileName);
+        await GmeResults.WaitAsync(session, [pending], new FileLog("caldera_revoke"));
+        Assert.Equal((first.MessageId, false), (pending.MessageId, pending.Response!.Accepted));
     }
 
     [Fact]

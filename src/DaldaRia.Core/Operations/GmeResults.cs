@@ -18,7 +18,7 @@ public static class GmeResults
             catch (CalderaException ex) { log.Write("Wyniki GME: " + ex.Message); continue; }
             foreach (var p in items.Where(p => !p.Done))
             {
-                var item = messages.FirstOrDefault(m => m.OutId.Length > 0 && ((p.MessageId.Length > 0 && m.InId == p.MessageId) || m.FileName == p.FileName));
+                var item = messages.FirstOrDefault(m => m.OutId.Length > 0 && (p.MessageId.Length > 0 ? m.InId == p.MessageId : m.FileName == p.FileName));
                 if (item == null) continue;
                 p.MessageId = item.InId;
                 p.Response = await CalderaApi.GetResponseAsync(session, item.OutId, ct);

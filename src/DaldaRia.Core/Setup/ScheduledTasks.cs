@@ -218,7 +218,7 @@ public static class ScheduledTasks
         foreach (var t in Definitions)
         {
             try { taskFolder.GetTask(t.Name).Enabled = enabled; }
-            catch (Exception ex) when (IsExpected(ex)) { }
+            catch (Exception ex) when (ex is FileNotFoundException || ex.HResult == unchecked((int)0x80070002)) { }   // task not created
         }
     }
 

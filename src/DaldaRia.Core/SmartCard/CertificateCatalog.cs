@@ -36,6 +36,7 @@ public static class CertificateCatalog
         var result = new List<CertificateInfo>();
         foreach (var cert in store.Certificates)
         {
+            using var listed = cert;   // each listing makes new certificate objects
             if (!cert.HasPrivateKey)
                 continue;
             if (cert.NotAfter < DateTime.Today.AddYears(-1))

@@ -113,10 +113,16 @@ public sealed class Pkcs11Signer : IDisposable
             {
                 uint lr = Pkcs11Native.Login(session, CKU_CONTEXT_SPECIFIC, pin, (uint)pin.Length); // imza işlemi için PIN'i yeniden ver
                 if (lr != Pkcs11Native.ResultOk)
+                {
+                    // a C_Sign that is not a size query ends the operation C_SignInit started
+                    uint ended = 0;
+                    Pkcs11Native.Sign(session, digest, (uint)digest.Length, null, ref ended);
+                    Pkcs11Native.Sign(session, digest, (uint)digest.Length, new byte[ended], ref ended);
                     throw new CapiPin.PinRejectedException(
                         Lang.T($"La smart card ha rifiutato il PIN per la firma (CKR 0x{lr.ToString("X8")}). Controllare il PIN salvato nelle impostazioni prima di riprovare: altri tentativi errati bloccano la carta.",
                             $"The smart card rejected the PIN for signing (CKR 0x{lr.ToString("X8")}). Check the PIN stored in the settings before trying again: further wrong attempts lock the card."),
                         null);
+                }
             }
             byte[] input = Pkcs1Sha256DigestInfoPrefix.Concat(digest).ToArray();
             uint len = 0;

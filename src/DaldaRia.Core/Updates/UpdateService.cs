@@ -166,6 +166,7 @@ public static class UpdateService
         finally
         {
             Marshal.FreeHGlobal(dataMem);
+            Marshal.DestroyStructure<WinTrustFileInfo>(fileMem);   // the native copy of FilePath
             Marshal.FreeHGlobal(fileMem);
         }
     }
